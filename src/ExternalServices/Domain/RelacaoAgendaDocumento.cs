@@ -1,0 +1,32 @@
+namespace Faturacao.ExternalServices.Domain
+{
+    /// <summary>
+    /// Links a schedule entry to a historic document for one student and school year.
+    /// </summary>
+    public class RelacaoAgendaDocumento
+    {
+        public int IdAgenda { get; set; }
+        public int AnoLetivo { get; set; }
+        public string NomeAluno { get; set; }
+        public string EntAluno { get; set; }
+        public int NumProcesso { get; set; }
+        public string NomeResponsavel { get; set; }
+        public DocumentosHistorico Doc { get; set; }
+        public string Comentario { get; set; }
+        /// <summary>
+        /// Parameters share the property names, so this. is needed on every assignment.
+        /// </summary>
+        public RelacaoAgendaDocumento(int IdAgenda,int AnoLetivo,string NomeAluno, int NumProcesso, string NomeResponsavel, DocumentosHistorico Doc, string Comentario,string EntAluno)
+        {
+            this.IdAgenda = IdAgenda;
+            this.AnoLetivo = AnoLetivo;
+            this.NomeAluno = NomeAluno;
+            this.NumProcesso = NumProcesso;
+            this.NomeResponsavel = NomeResponsavel;
+            this.Doc = Doc;
+            this.Comentario = Comentario;
+            this.EntAluno = EntAluno;
+       
+        }
+    }
+}

@@ -1,0 +1,24 @@
+namespace Faturacao.ExternalServices.Domain
+{
+    /// <summary>
+    /// Product subfamily; strings start empty, not null.
+    /// </summary>
+    public class SubFamilias
+    {
+        public int Id { get; set; }
+
+        public string Familia { get; set; }
+
+        public string SubFamilia { get; set; }
+
+        public string Descricao { get; set; }
+
+        public SubFamilias()
+        {
+            Id = 0;
+            Familia = "";
+            SubFamilia = "";
+            Descricao = "";
+        }
+    }
+}
