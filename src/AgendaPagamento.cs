@@ -7,7 +7,6 @@ using Faturacao.ExternalServices;
 using Faturacao.ExternalServices.WebServiceFaturacao;
 using Faturacao.Helpers;
 using Faturacao.API.V1;
-using ServiceStack.ServiceHost;
 
 namespace Faturacao
 {

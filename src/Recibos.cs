@@ -86,7 +86,7 @@ namespace Faturacao
         /// </summary>
         /// <returns>Objecto do tipo Recibo</returns>
         /// <example>Faturacao.Recibos(Id = testeID, Recibo = testeRecibo, ValorPago = 0.5f, Data = 11-05-2009, ...)</example>
-        public Recibos(string Id, string Recibo, double ValorPago, DateTime Data, string TipoDoc, string Serie, int Numero)
+        public Recibos(string Id, string Recibo, double ValorPago, DateTime Data, string TipoDoc, string Serie, int Numero = 0)
         {
             // A default DateTime passed in is replaced by 1900-01-01, so both constructors agree
             // on the marker for an unset date.

@@ -1,4 +1,5 @@
 using ServiceStack.OrmLite;
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -19,6 +20,22 @@ namespace Faturacao.DBASE
         }
 
         /// <summary>
+        /// Rows whose ClassName is one of the given names.
+        /// </summary>
+        public IEnumerable<LogFat> ReadAll(string[] classNames)
+        {
+            return ReadAll().Where(x => classNames.Contains(x.ClassName)).ToList();
+        }
+
+        /// <summary>
+        /// Rows of the given class names recorded for one user.
+        /// </summary>
+        public IEnumerable<LogFat> ReadAll(string[] classNames, string idUtilizador)
+        {
+            return ReadAll(classNames).Where(x => x.IDUtilizador == idUtilizador).ToList();
+        }
+
+        /// <summary>
         /// Loads every log row into memory and then removes duplicate user ids. The cost grows with
         /// the size of the table.
         /// </summary>
@@ -29,6 +46,19 @@ namespace Faturacao.DBASE
                 var shipments = db.Select<LogFat>();
 				return shipments.ToArray().Select(x=>x.IDUtilizador).Distinct();
             }
+        }
+
+        /// <summary>
+        /// Distinct user ids of the rows of the given class names whose Data falls between start
+        /// and end, both days included: Data holds only the day.
+        /// </summary>
+        public IEnumerable<string> Users(string[] classNames, DateTime start, DateTime end)
+        {
+            return ReadAll(classNames)
+                .Where(x => x.Data.Date >= start.Date && x.Data.Date <= end.Date)
+                .Select(x => x.IDUtilizador)
+                .Distinct()
+                .ToList();
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using Faturacao.ExternalServices.Domain;
 using Faturacao.Helpers;
 using Faturacao.Logs.Models;
 using Faturacao.Services;
+using ServiceStack;
 using ServiceStack.Text;
 using System;
 using System.Collections.Generic;

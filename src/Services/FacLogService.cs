@@ -11,7 +11,7 @@ namespace Faturacao.Services
     {
         Faturacao.API.V2.APIFacLog logAPi;
         Faturacao.API.V1.AcessoAoServico ApiAcesso;
-        Faturacao.ExternalServices.AcessoServico DadosAcesso;
+        Faturacao.AcessoServico DadosAcesso;
 
         public FacLogService(string CnnIdent)
         {

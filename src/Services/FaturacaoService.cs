@@ -9,7 +9,6 @@ using System.IO;
 using RestSharp;
 using Faturacao.API.V2;
 using Faturacao.Helpers;
-using Faturacao.Models;
 using Faturacao.ExternalServices.Domain;
 using Faturacao.ExternalServices;
 using Faturacao.ExternalServices.WebServiceFaturacao;
@@ -250,7 +249,7 @@ namespace Faturacao.Services
             client.Authenticator = new HttpBasicAuthenticator(Ac.Nif, Ac.Secret);
             var request = new RestRequest("api/Primavera/Documentosv2/ExtratoCCGeral/"+nif, Method.GET);
 
-            IRestResponse<ServerRequest<List<ContaCorrenteEstruturada>>> response = client.Execute<ServerRequest<List<ContaCorrenteEstruturada>>>(request);
+            IRestResponse<APIResponse<List<ContaCorrenteEstruturada>>> response = client.Execute<APIResponse<List<ContaCorrenteEstruturada>>>(request);
             
             // Failures are checked in order: HTTP status, then body deserialization (Data null),
             // then the service's own Success flag. Each failure returns its own message.

@@ -170,7 +170,7 @@ namespace Faturacao.Services
 	                        inner join PerfilDaAplicacao pda on pda.PK_PerfilDaAplicacao = unp.FK_PerfilDaAplicacao
 	                        inner join Aplicacao app on app.PK_Aplicacao = pda.FK_Aplicacao
                         where PK_Utilizador  in {0}
-                        order by nu.Nome", Utils.BuildIn(idsNumericos));
+                        order by nu.Nome", Utils.BuildIN(idsNumericos, ""));
 
             
             DataTable dt = SQL.Q(conUsers, cmd);

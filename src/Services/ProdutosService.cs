@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using Faturacao.API.V1;
-using Faturacao.ExternalServices.Interfaces;
 using Faturacao.ExternalServices.WebServiceFaturacao;
 using System;
 using Faturacao.Helpers;
-using Faturacao.ExternalServices.Enums;
 using Faturacao.ExternalServices.Domain;
 
 namespace Faturacao.Services

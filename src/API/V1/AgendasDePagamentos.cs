@@ -1,14 +1,8 @@
 using System;
 using System.Collections.Generic;
-using InovarMais.Core.Helpers;
-using SisoDb.Linq;
 using System.Linq;
-using Toji.ExtensionMethods;
 using Faturacao.DAL;
-using Faturacao.BusinessLogic;
 using Faturacao.Helpers;
-using Faturacao.BusinessLogic.API.V1;
-using Faturacao.Pdf;
 using Faturacao.Services;
 using SisoDb;
 using Faturacao.ExternalServices;
@@ -58,6 +52,29 @@ namespace Faturacao.API.V1
             {
                 var res = session.Query<AgendaPagamento>().Where(r => r.IdAluno == idAluno && r.AnoLetivo == anoLetivo).FirstOrDefault();
                 return res;
+            }
+        }
+
+        /// <summary>
+        /// The agenda that holds the document id on a line, a credit note or a pending document,
+        /// or null.
+        /// </summary>
+        public AgendaPagamento GetAgendaDoDocumento(string IdDoc)
+        {
+            using (var session = DB.GetSession())
+            {
+                return session.Query<AgendaPagamento>().ToList().FirstOrDefault(r =>
+                    (r.LinhasAgenda != null && r.LinhasAgenda.Any(x => x.IDdoc == IdDoc || x.DocGerado.IDdoc == IdDoc))
+                    || (r.LstNotasCredito != null && r.LstNotasCredito.Any(x => x.IdDoc == IdDoc))
+                    || (r.LstPendentes != null && r.LstPendentes.Any(x => x.IdDoc == IdDoc)));
+            }
+        }
+
+        public List<AgendaPagamento> GetAgendasLstIds(List<int> IdsAgendas)
+        {
+            using (var session = DB.GetSession())
+            {
+                return session.Query<AgendaPagamento>().Where(r => IdsAgendas.Contains(r.Id)).ToList();
             }
         }
 
@@ -963,7 +980,7 @@ namespace Faturacao.API.V1
         }
         public void CriarRecibo(string IdDoc, Recibos Recibo)
         {
-            var Ag = GetAgendaIdDoc(IdDoc); 
+            var Ag = GetAgendaDoDocumento(IdDoc); 
             if (Ag == null)
                 return;
 

@@ -250,7 +250,7 @@ namespace Faturacao.API.V2
                         // not collected again.
                         if (!DcIdDocRecibos.ContainsKey(LinhaRem.IDDocOrig) || DcIdDocRecibos[LinhaRem.IDDocOrig].Count <= 0)
                         {
-                            if (Utils.IsNumber(LinhaRem.Mandato)) //Mandato válido
+                            if (Utils.IsNumeric(LinhaRem.Mandato)) //Mandato válido
                             {
                                 // The mandate must still be known; its NIF becomes the payer of
                                 // the new document.

@@ -105,7 +105,7 @@ namespace Faturacao.ExternalServices.Domain
             this.DataDoc = new DateTime(1900, 1, 1);
             // The parameterised constructor does not create this list, so ListaRecibos is null
             // there; the methods below guard against that.
-            this.ListaRecibos = new List<Recibos>();
+            this.ListaRecibos = new List<Faturacao.Recibos>();
             this.LinhaGuid = "";
             this.Anulado = false;
         }

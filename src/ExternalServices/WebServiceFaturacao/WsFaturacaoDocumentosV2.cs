@@ -47,7 +47,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
         /// Receipts are checked first so that a receipt is always printed through its own route by
         /// id, before any other routing or fine lookup happens.
         /// </summary>
-        public byte[] ImprimirDocumentos(string idDocumento, string tipoDocumento, bool A5, bool ComLogotipo, string IBAN, string connIdent, int IdVia, double taxaEuroMetical)
+        public byte[] ImprimirDocumentos(string idDocumento, string tipoDocumento, bool A5, bool ComLogotipo, string IBAN, string connIdent, int IdVia, double taxaEuroMetical = 0)
         {
             if (!Utils.TemDadosAcesso(DadosAcesso)) { return null; }
 
@@ -126,9 +126,9 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             request.RequestFormat = DataFormat.Json;
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            // The PDF comes back as a JSON list of bytes inside the ServerRequest envelope and is
+            // The PDF comes back as a JSON list of bytes inside the APIResponse envelope and is
             // turned into an array here.
-            var response = client.Execute<ServerRequest<List<byte>>>(request);
+            var response = client.Execute<APIResponse<List<byte>>>(request);
             // Any non-200 status, an empty envelope or missing bytes all give null. The status
             // text and the server message are read but not returned, so callers only see null.
             if (response.StatusCode != HttpStatusCode.OK)
@@ -182,7 +182,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             request.RequestFormat = DataFormat.Json;
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<byte>>>(request);
+            var response = client.Execute<APIResponse<List<byte>>>(request);
             if (response.StatusCode != HttpStatusCode.OK)
             {
                 string Err = response.StatusDescription;
@@ -259,9 +259,9 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            ServerRequest<Documento> Aux = new ServerRequest<Documento>();
+            APIResponse<Documento> Aux = new APIResponse<Documento>();
 
-            var response = client.Execute<ServerRequest<Documento>>(request);
+            var response = client.Execute<APIResponse<Documento>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -351,9 +351,9 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            ServerRequest<Documento> Aux = new ServerRequest<Documento>();
+            APIResponse<Documento> Aux = new APIResponse<Documento>();
 
-            var response = client.Execute<ServerRequest<Documento>>(request);
+            var response = client.Execute<APIResponse<Documento>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -432,9 +432,9 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            ServerRequest<Documento> Aux = new ServerRequest<Documento>();
+            APIResponse<Documento> Aux = new APIResponse<Documento>();
 
-            var response = client.Execute<ServerRequest<Documento>>(request);
+            var response = client.Execute<APIResponse<Documento>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -494,7 +494,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<byte>>>(request);
+            var response = client.Execute<APIResponse<List<byte>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -543,7 +543,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             string ds = JsonConvert.SerializeObject(ListaGuids);
             request.AddParameter("application/json", ds, ParameterType.RequestBody);
 
-            var response = client.Execute<ServerRequest<List<DocRequestInfo>>>(request);
+            var response = client.Execute<APIResponse<List<DocRequestInfo>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -639,7 +639,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<DocumentoLiquidacao>>(request);
+            var response = client.Execute<APIResponse<DocumentoLiquidacao>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -691,7 +691,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<Documento>>(request);
+            var response = client.Execute<APIResponse<Documento>>(request);
 
 
             if (response.StatusCode != HttpStatusCode.OK)
@@ -744,7 +744,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<ExtratoDocumentosContaCorrente>>>(request);
+            var response = client.Execute<APIResponse<List<ExtratoDocumentosContaCorrente>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -809,9 +809,9 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            ServerRequest<string> Aux = new ServerRequest<string>();
+            APIResponse<string> Aux = new APIResponse<string>();
 
-            var response = client.Execute<ServerRequest<string>>(request);
+            var response = client.Execute<APIResponse<string>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -854,7 +854,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<LinhasLiq>>>(request);
+            var response = client.Execute<APIResponse<List<LinhasLiq>>>(request);
 
 
             if (response.StatusCode != HttpStatusCode.OK)
@@ -902,7 +902,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             request.AddHeader("Observacoes", "");
             request.AddHeader("Motivo", "");
 
-            var response = client.Execute<ServerRequest<string>>(request);
+            var response = client.Execute<APIResponse<string>>(request);
 
 
             if (response.StatusCode != HttpStatusCode.OK)
@@ -959,7 +959,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             request.AddHeader("Observacoes", "");
             request.AddHeader("Motivo", "");
 
-            var response = client.Execute<ServerRequest<string>>(request);
+            var response = client.Execute<APIResponse<string>>(request);
 
 
             if (response.StatusCode != HttpStatusCode.OK)
@@ -1021,7 +1021,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<LinhaPendentes>>>(request);
+            var response = client.Execute<APIResponse<List<LinhaPendentes>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -1081,7 +1081,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<LinhaPendentes>>>(request);
+            var response = client.Execute<APIResponse<List<LinhaPendentes>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -1132,7 +1132,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<string>>(request);
+            var response = client.Execute<APIResponse<string>>(request);
             if (response.StatusCode != HttpStatusCode.OK)
             {
                 Msg = response.StatusDescription;
@@ -1180,7 +1180,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<Dictionary<string, string>>>(request);
+            var response = client.Execute<APIResponse<Dictionary<string, string>>>(request);
             if (response.StatusCode != HttpStatusCode.OK)
             {
                 Msg = response.StatusDescription;
@@ -1225,7 +1225,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<SeriesDocs>>>(request);
+            var response = client.Execute<APIResponse<List<SeriesDocs>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -1272,7 +1272,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<SeriesDocs>>>(request);
+            var response = client.Execute<APIResponse<List<SeriesDocs>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -1323,7 +1323,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<LinhasLiq>>>(request);
+            var response = client.Execute<APIResponse<List<LinhasLiq>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -1375,7 +1375,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<LinhaPendentes>>>(request);
+            var response = client.Execute<APIResponse<List<LinhaPendentes>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -1450,7 +1450,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<DataUltimoDocumento>>>(request);
+            var response = client.Execute<APIResponse<List<DataUltimoDocumento>>>(request);
 
             // All failures are merged into one generic message and an empty list. The status text
             // is dropped.
@@ -1482,7 +1482,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<EstadoDocumento>>>(request);
+            var response = client.Execute<APIResponse<List<EstadoDocumento>>>(request);
 
 
             if (response.StatusCode != HttpStatusCode.OK)
@@ -1528,7 +1528,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<TipoDocNatureza>>>(request);
+            var response = client.Execute<APIResponse<List<TipoDocNatureza>>>(request);
 
 
             if (response.StatusCode != HttpStatusCode.OK)
@@ -1573,7 +1573,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<string>>>(request);
+            var response = client.Execute<APIResponse<List<string>>>(request);
 
 
             if (response.StatusCode != HttpStatusCode.OK)
@@ -1624,7 +1624,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<ValorPendente>>>(request);
+            var response = client.Execute<APIResponse<List<ValorPendente>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -1684,7 +1684,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<ExtratoDocumentosContaCorrente>>>(request);
+            var response = client.Execute<APIResponse<List<ExtratoDocumentosContaCorrente>>>(request);
 
 
             if (response.StatusCode != HttpStatusCode.OK)
@@ -1727,7 +1727,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<DocumentosPendentes>>>(request);
+            var response = client.Execute<APIResponse<List<DocumentosPendentes>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -1774,7 +1774,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<ModosPagamento>>>(request);
+            var response = client.Execute<APIResponse<List<ModosPagamento>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -1817,7 +1817,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<CodigosIVA>>>(request);
+            var response = client.Execute<APIResponse<List<CodigosIVA>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -1858,7 +1858,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<ContasBancarias>>>(request);
+            var response = client.Execute<APIResponse<List<ContasBancarias>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -1913,7 +1913,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<DocumentosHistorico>>>(request);
+            var response = client.Execute<APIResponse<List<DocumentosHistorico>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -1967,7 +1967,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<ContaCorrenteEstruturadaV2>>>(request);
+            var response = client.Execute<APIResponse<List<ContaCorrenteEstruturadaV2>>>(request);
 
 
             if (response.StatusCode != HttpStatusCode.OK)
@@ -2011,7 +2011,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<Liquidacao>>>(request);
+            var response = client.Execute<APIResponse<List<Liquidacao>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -2061,7 +2061,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<Liquidacao>>>(request);
+            var response = client.Execute<APIResponse<List<Liquidacao>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -2107,7 +2107,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<LinhasLiquidacao>>>(request);
+            var response = client.Execute<APIResponse<List<LinhasLiquidacao>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -2156,7 +2156,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            var response = client.Execute<ServerRequest<List<LinhasLiquidacao>>>(request);
+            var response = client.Execute<APIResponse<List<LinhasLiquidacao>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {

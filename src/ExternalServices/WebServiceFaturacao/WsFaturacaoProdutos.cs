@@ -43,7 +43,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             pedido.AddBody(Lids);
 
-            var r = cliente.Execute<ServerRequest<List<Artigos>>>(pedido);
+            var r = cliente.Execute<APIResponse<List<Artigos>>>(pedido);
 
             // Any non-200 status, including transport failures where RestSharp leaves the status
             // at zero, is treated as a failure, and the status description is passed on as the
@@ -54,7 +54,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
                 return null;
             }
 
-            // A 200 response whose body does not fit ServerRequest gives null Data, so a generic
+            // A 200 response whose body does not fit APIResponse gives null Data, so a generic
             // message is used here.
             if (r.Data == null)
             {
@@ -95,7 +95,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             cliente.Authenticator = new HttpBasicAuthenticator(this.DadosAcesso.Nif, this.DadosAcesso.Secret);
             pedido.RequestFormat = DataFormat.Json;
 
-            var r = cliente.Execute<ServerRequest<List<Artigos>>>(pedido);
+            var r = cliente.Execute<APIResponse<List<Artigos>>>(pedido);
 
             if (r.StatusCode != System.Net.HttpStatusCode.OK)
             {
@@ -132,7 +132,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             cliente.Authenticator = new HttpBasicAuthenticator(this.DadosAcesso.Nif, this.DadosAcesso.Secret);
 
-            var r = cliente.Execute<ServerRequest<Artigos>>(pedido);
+            var r = cliente.Execute<APIResponse<Artigos>>(pedido);
 
             if (r.StatusCode != System.Net.HttpStatusCode.OK)
             {
@@ -166,11 +166,12 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             var cliente = new RestClient(this.DadosAcesso.WsUrl);
             var pedido = new RestRequest("api/Primavera/Produtos/Novo", Method.POST);
+            pedido.RequestFormat = DataFormat.Json;
             pedido.AddBody(Produto);
 
             cliente.Authenticator = new HttpBasicAuthenticator(this.DadosAcesso.Nif, this.DadosAcesso.Secret);
 
-            var r = cliente.Execute<ServerRequest<Artigos>>(pedido);
+            var r = cliente.Execute<APIResponse<Artigos>>(pedido);
 
             if (r.StatusCode != System.Net.HttpStatusCode.OK)
             {
@@ -207,7 +208,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             cliente.Authenticator = new HttpBasicAuthenticator(this.DadosAcesso.Nif, this.DadosAcesso.Secret);
 
-            var r = cliente.Execute<ServerRequest<string>>(pedido);
+            var r = cliente.Execute<APIResponse<string>>(pedido);
 
             if (r.StatusCode != System.Net.HttpStatusCode.OK)
             {

@@ -52,9 +52,9 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             };
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
-            // The response is expected to wrap the list in ServerRequest; its Dados holds the
+            // The response is expected to wrap the list in APIResponse; its Dados holds the
             // rows.
-            var response = client.Execute<ServerRequest<List<T>>>(request);
+            var response = client.Execute<APIResponse<List<T>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
@@ -97,7 +97,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             var request = new RestRequest(APIURL, Method.GET);
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
-            var response = client.Execute<ServerRequest<List<T>>>(request);
+            var response = client.Execute<APIResponse<List<T>>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
             {

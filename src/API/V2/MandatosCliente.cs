@@ -4,14 +4,12 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Web;
 using System.Collections.Generic;
-using System.Web.UI;
 using Faturacao.DAL;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Xml.XPath;
 using System.Xml.Serialization;
 using System.Xml.Xsl;
 using Faturacao.Helpers;
-using Faturacao.Models.V1;
 using Faturacao.API.V2;
 
 namespace Faturacao.API.V2
