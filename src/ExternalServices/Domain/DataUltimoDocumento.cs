@@ -8,6 +8,6 @@ namespace Faturacao.ExternalServices.Domain
     public class DataUltimoDocumento
     {
         public string Serie { get; set; }
-        public DateTime DataDoc { get; set; }
+        public DateTime Data { get; set; }
     }
 }

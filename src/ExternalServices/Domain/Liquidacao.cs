@@ -10,9 +10,9 @@ namespace Faturacao.ExternalServices.Domain
         public string IdDoc { get; set; }
         public string TipoDoc { get; set; }
         public string Serie { get; set; }
-        public int NumDoc { get; set; }
+        public int Numero { get; set; }
         public DateTime DataDoc { get; set; }
         public string Entidade { get; set; }
-        public double ValorTotal { get; set; }
+        public double Total { get; set; }
     }
 }
