@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
-using System.Xml.Linq;
 
 namespace ServicoFaturacao
 {
@@ -29,15 +28,7 @@ namespace ServicoFaturacao
             }
             if (p.E("POST", "Produtos/Novo"))
             {
-                // The client sends this one as RestSharp XML (<Artigos><Referencia>..</Referencia>..); JSON is accepted too.
-                Artigo a;
-                if (p.Xml)
-                {
-                    XElement raiz = XDocument.Parse(p.Corpo).Root;
-                    a = st.GuardarArtigo(n => raiz.Elements().FirstOrDefault(e => string.Equals(e.Name.LocalName, n, StringComparison.OrdinalIgnoreCase))?.Value
-                                             ?? raiz.Attributes().FirstOrDefault(x => string.Equals(x.Name.LocalName, n, StringComparison.OrdinalIgnoreCase))?.Value);
-                }
-                else a = st.GuardarArtigo(p.Json(), J.S);
+                Artigo a = st.GuardarArtigo(p.Json(), J.S);
                 return a == null ? Resposta.Erro("Artigo sem referência") : Resposta.Ok(ArtigoOut(a, null));
             }
             if (p.E("GET", "Produtos/{cod}"))

@@ -204,7 +204,6 @@ namespace ServicoFaturacao
         public string H(string nome) { string v = req.Headers[nome].ToString(); return v == "" ? null : v; }
         public string Q(string nome) { string v = req.Query[nome].ToString(); return v == "" ? null : v; }
         public JsonNode Json() { return Corpo.Trim() == "" ? null : JsonNode.Parse(Corpo); }
-        public bool Xml { get { return Corpo.TrimStart().StartsWith("<"); } }
     }
 
     /// <summary>Lenient readers of request JSON: names exact first, then ignoring case.</summary>

@@ -31,23 +31,12 @@ namespace Faturacao.API.V1
         }
 
         /// <summary>
-        /// Upsert by Id. A new record (Id 0) takes the Id of the notes already stored for its
-        /// IdDoc, so a document never has two.
+        /// Updates when a record with this Id exists and inserts otherwise.
         /// </summary>
         public DocumentoObservacoes Save(DocumentoObservacoes obs)
         {
             using (ISession session = DB.GetSession())
             {
-                if (obs.Id == 0)
-                {
-                    string idDoc = obs.IdDoc;
-                    DocumentoObservacoes guardada = session.Query<DocumentoObservacoes>().Where(x => x.IdDoc == idDoc).FirstOrDefault();
-                    if (guardada != null)
-                    {
-                        obs.Id = guardada.Id;
-                    }
-                }
-
                 if (session.Exists<DocumentoObservacoes>(obs.Id))
                 {
                     session.Update(obs);
