@@ -32,6 +32,9 @@ namespace SisoDb
             ConstructorHandling = ConstructorHandling.AllowNonPublicDefaultConstructor,
             DateTimeZoneHandling = DateTimeZoneHandling.RoundtripKind,
             MissingMemberHandling = MissingMemberHandling.Ignore,
+            // A null member is not written, so reading the document back leaves what the type's
+            // constructor creates (an empty list rather than null).
+            NullValueHandling = NullValueHandling.Ignore,
             ContractResolver = new DocumentContractResolver()
         };
 
