@@ -735,12 +735,11 @@ namespace Faturacao.API.V1
                 //Neste caso E a agenda nao existe. Todas as datas de aplicabilidade ficam para de junho do ano seguinte. Logo tem que ser removidas.
                 Plano.LinhasPlano.RemoveAll(x => x.AplicavelAte < new DateTime(DataInicial.Year, DataInicial.Month, DataInicial.Day));
                 Agenda.CopiaLinhasPlano(Plano.LinhasPlano);
-                // The returned list is not kept here. What persists is the in-place change to each
-                // unbilled line: it takes the first guardian whose share is above zero, and its
-                // Valor becomes that share. For example, 100 split 60/40 leaves one line of 60 for
-                // the first guardian. With no guardians, or none above zero, the line stays whole
-                // with its original responsible.
-                CriarLinhasResponsaveis(Agenda.LinhasAgenda, LstRespAluno);
+                // The returned list holds a line per guardian share (100 split 60/40 gives 60 and
+                // 40). With no guardians, or none above zero, it is empty and the lines stay whole.
+                List<LinhaAgenda> LinhasResp = CriarLinhasResponsaveis(Agenda.LinhasAgenda, LstRespAluno);
+                if (LinhasResp.Count > 0)
+                    Agenda.LinhasAgenda = LinhasResp;
 
                 
                 //Ordena por idPlano, depois IdProd, depois IdRespFin
@@ -866,13 +865,18 @@ namespace Faturacao.API.V1
                 if (Plano != null)
                     Agenda = this.AplicarPlano(Plano, Agenda, LstRespAluno, IdAluno, AnoLetivo, DataInicial, Nif, removerPlano, forceApply);
 
-                // Lines with IdPlano 0 are not tied to a plan. Each is passed through
-                // AlterarLinhaAgenda, which removes it together with its unbilled splits and
-                // divides it again among the current guardians. This keeps hand-added charges in
-                // step with any change to the shares.
-                var LLL = Agenda.LinhasAgenda.Where(x => x.IdPlano == 0).ToList();
-                foreach (var x in LLL)
+                // Lines with IdPlano 0 are not tied to a plan. Each unbilled charge (its splits
+                // summed) is passed once through AlterarLinhaAgenda, which removes its unbilled
+                // splits and divides it again among the current guardians. This keeps hand-added
+                // charges in step with any change to the shares.
+                var LLL = Agenda.LinhasAgenda.Where(x => x.IdPlano == 0 && x.Fatura == "").GroupBy(x => new { x.DataFaturacaoEsperada, x.IdProduto }).ToList();
+                foreach (var g in LLL)
+                {
+                    var x = g.First().Clone(false);
+                    x.Valor = g.Sum(y => y.Valor);
+                    x.LinhaGuid = g.First().LinhaGuid;
                     Agenda = this.AlterarLinhaAgenda(Agenda, x);
+                }
 
                 return Agenda; 
             }
