@@ -63,6 +63,7 @@ namespace Faturacao.Tests
         {
             li.Fatura = nome;
             li.DocGerado.IDdoc = nome;
+            li.DocGerado.TotalDocumento = li.Valor;
         }
 
         static double[] Valores(AgendaPagamento ag, Func<LinhaAgenda, bool> filtro)
@@ -79,7 +80,9 @@ namespace Faturacao.Tests
             Assert.Equal(id, Assert.Single(api.Get(id).LinhasAgenda).IdAgenda);
             // A second agenda for the same student and year is not written: the stored one's Id comes back.
             Assert.Equal(id, api.Save(new AgendaPagamento { IdAluno = 7, AnoLetivo = 2024, NIF = "999999990" }));
+            Assert.Equal(id, api.Save(new AgendaPagamento { Id = 500, IdAluno = 7, AnoLetivo = 2024 }));
             Assert.Equal("", api.Get(7, 2024).NIF);
+            Assert.Null(api.Get(500));
             int id8 = api.Save(new AgendaPagamento { IdAluno = 8, AnoLetivo = 2024, NIF = "123456789" });
             int id25 = api.Save(new AgendaPagamento { IdAluno = 7, AnoLetivo = 2025 });
 
@@ -155,7 +158,7 @@ namespace Faturacao.Tests
             Assert.True(api.VerificaSePodeCriarLinhaAgenda(ag, li).OK);
             Assert.True(api.AplicarLinhaAgenda(ag, li));
             ag = api.Get(ag.Id);
-            Assert.Equal(new[] { r[0], r[1] }, ag.LinhasAgenda.Select(x => x.IdResponsavel));
+            Assert.Equal(new[] { r[0], r[1] }, ag.GetLstIdsResponsaveis());
             Assert.Equal(new[] { 60.0, 40.0 }, Valores(ag, x => true));
 
             // The same charge twice is refused.
@@ -185,6 +188,13 @@ namespace Faturacao.Tests
             Assert.False(api.AplicarLinhaAgenda(ag, ag.LinhasAgenda[0].Clone()));
             api.DeleteLinhaAgenda(ag, ag.LinhasAgenda.Last());
             Assert.Equal(2, api.Get(ag.Id).LinhasAgenda.Count);
+
+            // The invoice is to settle until its receipts reach its total.
+            Assert.Contains(api.GetLinhasAgendaPorRegularizar(7, 2024), x => x.Fatura != "");
+            ag = api.Get(ag.Id);
+            ag.LinhasAgenda[0].Recibos.Add(new Recibos("R1", "RE 2024/1", 120, Set, "RE", "2024", 1));
+            api.Save(ag);
+            Assert.DoesNotContain(api.GetLinhasAgendaPorRegularizar(7, 2024), x => x.Fatura != "");
 
             // A student without guardians gets the whole charge.
             AgendaPagamento ag9 = api.Get(api.Save(new AgendaPagamento { IdAluno = 9, AnoLetivo = 2024 }));
@@ -261,12 +271,14 @@ namespace Faturacao.Tests
         public void Plano_ResponsaveisSemQuota_LinhaInteiraNoAluno()
         {
             Responsaveis(7, 0);
-            PlanoPagamento plano = GuardaPlano(LinhaPlano(10, 100, Set, new DateTime(2025, 6, 30)));
-            api.AplicarPlano(plano.Id, 7, 2024, Inicio, "", false, false);
-            api.AplicarPlano(plano.Id, 7, 2024, Inicio, "", false, false);
+            // Applicable until the start day itself: still applied when started later that day.
+            PlanoPagamento plano = GuardaPlano(LinhaPlano(10, 100, Set, Inicio));
+            api.AplicarPlano(plano.Id, 7, 2024, Inicio.AddHours(15), "", false, false);
+            api.AplicarPlano(plano.Id, 7, 2024, Inicio.AddHours(15), "", false, false);
             LinhaAgenda li = Assert.Single(api.Get(7, 2024).LinhasAgenda);
             Assert.Equal(0, li.IdResponsavel);
             Assert.Equal(100, li.Valor);
+            Assert.Empty(api.PreValidarAplicarPlano(plano, null, Inicio.AddHours(15)));
         }
 
         static string Log(string classe)
