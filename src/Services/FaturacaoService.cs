@@ -904,7 +904,7 @@ namespace Faturacao.Services
                             List<LinhasRemessasBanc> LinhasProcessar = Rem.LinhasRem.FindAll(x => x.Mandato == Li.Mandato && x.EstadoCobranca == "FRST");
                             if (LinhasProcessar.Count > 1)
                             {
-                                string Erro = "O Mandato Nº" + Li.Mandato + ", tem mais que uma cobrança INICIAL para " + Est.DataCobranca.ToString("dd-MM-yyyy") + "\r\n";
+                                string Erro = "O Mandato Nº" + Li.Mandato + ", tem mais que uma cobrança INICIAL para " + Rem.DataCobranca.ToString("dd-MM-yyyy") + "\r\n";
                                 Erro += "Só pode enviar uma cobrança INICIAL nesta data para o Mandato Nº " + Li.Mandato;
                                 Erros.Add(Erro);
                                 ListaErrosNifs.Add(Li.NIF);
