@@ -51,7 +51,7 @@ namespace Faturacao.Tests
             return doc;
         }
 
-        static void Responsavel(int id, int idAluno, string nif)
+        static void Pagador(int id, int idAluno, string nif)
         {
             using (var s = DB.GetSession())
             {
@@ -159,8 +159,8 @@ namespace Faturacao.Tests
         {
             Mandato("211111111", true);
             Mandato("233333333", false);
-            Responsavel(1, 10, "211111111");
-            Responsavel(2, 20, "233333333");
+            Pagador(1, 10, "211111111");
+            Pagador(2, 20, "233333333");
             Documento a = Fatura(10, 1, "211111111", 40);
             Documento a2 = Fatura(10, 0, "100000001", 25);
             Documento pago = Fatura(10, 1, "211111111", 5);
