@@ -147,6 +147,8 @@ namespace Faturacao.Services
             Documento documento;
             APIResponse<Documento> doc;
             string DocumentoMulta;
+            List<Documento> docsMultas = new List<Documento>();
+            Dictionary<string, int> dicNifAlunos = new Dictionary<string, int>();
             // Each document is sent separately, so one failure does not stop the rest and every
             // input gets exactly one result.
             foreach (var docMulta in documentosAMultar)
@@ -182,6 +184,8 @@ namespace Faturacao.Services
                     DocumentoMulta = doc.Dados.TipoDocumento + " " + doc.Dados.Serie + "/" + doc.Dados.Numero;
                     doc.Dados.NifResponsavel = docMulta.Nif;
                     doc.Dados.DocGuid = documento.DocGuid;
+                    docsMultas.Add(doc.Dados);
+                    dicNifAlunos[docMulta.Nif] = docMulta.IdAluno;
                     resultado.Add(new ResultadoOperacao() { Mensagem = string.Format(" Multa referente ao documento {0} gerada com sucesso {1}", docMulta.Doc, DocumentoMulta), Sucesso = true });
                 }
                 else
@@ -189,6 +193,13 @@ namespace Faturacao.Services
                     // The failure message comes straight from the service response.
                     resultado.Add(new ResultadoOperacao() { Mensagem = doc.Message, Sucesso = false });
                 }
+            }
+            // The issued fines go on the students' schedules; a failure there is reported as one
+            // more result.
+            ResultadoOperacao resAgenda = new AgendaService(CnnIdent, AnoLetivo).CriaLinhaNaAgenda(docsMultas, dicNifAlunos);
+            if (!resAgenda.Sucesso)
+            {
+                resultado.Add(resAgenda);
             }
             return resultado;
         }
