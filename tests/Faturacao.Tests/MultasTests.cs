@@ -134,7 +134,8 @@ namespace Faturacao.Tests
             Assert.Equal(6, l.IdProduto);
             Assert.Equal(7.5, l.Valor);
             Assert.Equal("Multa referente ao documento FA A/1", l.Descricao);
-            Assert.False(string.IsNullOrEmpty(l.LinhaGuid));
+            Assert.False(string.IsNullOrEmpty(fa.DocGuid));
+            Assert.Equal(fa.DocGuid, l.LinhaGuid);
             Assert.Equal("111111111", l.DocGerado.NifEntidade);
             Assert.Equal("Ana", l.DocGerado.NomeCliente);
             Assert.Null(apiAg.Get(8, Ano));
