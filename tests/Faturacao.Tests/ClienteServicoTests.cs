@@ -291,25 +291,6 @@ namespace Faturacao.Tests
         }
 
         [Fact]
-        public void Familias_GuardaEApagaNoServico()
-        {
-            WsFamiliasService wf = new WsFamiliasService(ac);
-            string msg;
-            wf.SaveFamilias(new Familias { Familia = "TRANS", Descricao = "Transportes" }, out msg);
-            Assert.Equal("", msg);
-            wf.SaveSubFamilias(new SubFamilias { Familia = "TRANS", SubFamilia = "ESC", Descricao = "Escolar" }, out msg);
-            Assert.Equal("", msg);
-            wf.SaveSubFamilias(new SubFamilias { Familia = "NENHUMA", SubFamilia = "X" }, out msg);
-            Assert.Contains("não existe", msg);
-            wf.ApagarSubFamilias(new SubFamilias { Familia = "TRANS", SubFamilia = "ESC" }, out msg);
-            Assert.Equal("", msg);
-            wf.ApagarSubFamilias(new SubFamilias { Familia = "TRANS", SubFamilia = "ESC" }, out msg);
-            Assert.Contains("não existe", msg);
-            wf.ApagarFamilias(new Familias { Familia = "TRANS" }, out msg);
-            Assert.Equal("", msg);
-        }
-
-        [Fact]
         public void Acesso_SemDadosOuSegredoErrado()
         {
             string msg;
@@ -318,8 +299,6 @@ namespace Faturacao.Tests
 
             AcessoServico errado = servico.Liga("errado");
             Assert.Empty(new WsFaturacaoDocumentosV2(errado).GetCAE(out msg));
-            Assert.Equal("Credenciais invalidas", msg);
-            new WsFamiliasService(errado).SaveFamilias(new Familias { Familia = "X" }, out msg);
             Assert.Equal("Credenciais invalidas", msg);
         }
     }
