@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Faturacao.API.V1;
+using Faturacao.DAL;
+using Faturacao.ExternalServices.Domain;
+using Faturacao.ExternalServices.WebServiceFaturacao;
+using Faturacao.Services;
+using Xunit;
+
+namespace Faturacao.Tests
+{
+    /// <summary>
+    /// Issue 6, jobs 4-12: documents built from a student's schedule, issued through the stand-in
+    /// service and written back, recovered, credited, settled, listed, reconciled and printed.
+    /// </summary>
+    public class DocumentosAgendaTests : IClassFixture<ServicoDeTeste>
+    {
+        const string Cnn = "ident";
+        const int Ano = 2024;
+        const string NifAluno = "123456789";
+        static readonly DateTime D0 = new DateTime(1900, 1, 1);
+        static readonly DateTime Dia = new DateTime(Ano, 10, 1);
+
+        readonly AcessoServico ac;
+        readonly AgendasDePagamentos api = new AgendasDePagamentos(Cnn);
+        readonly FaturacaoService fs = new FaturacaoService();
+        readonly Responsavel pai = new Responsavel(0, 7, "Pai", "111111111", 60, false, "", "", "", "", "", "", "");
+        readonly Responsavel mae = new Responsavel(0, 7, "Mae", "222222222", 40, true, "", "", "", "", "", "", "");
+
+        public DocumentosAgendaTests(ServicoDeTeste servico)
+        {
+            ac = servico.Liga();
+            // Products, the plan (its invoices go in series B) and the guardians, as their own programs keep them.
+            using (var s = DB.GetSession())
+            {
+                s.Insert(new Artigos { Id = 1, Referencia = "PROPINA", Descricao = "Propina", Iva = 0, MotivoIsencao = "M07" });
+                s.Insert(new Artigos { Id = 2, Referencia = "ALMOCO", Descricao = "Almoço", Iva = 13, MotivoIsencao = "" });
+                var plano = new PlanoPagamento { Id = 1, Nome = "Mensal" };
+                plano.Series["FA"] = "B";
+                s.Insert(plano);
+                s.Insert(pai);
+                s.Insert(mae);
+            }
+        }
+
+        static LinhaAgenda L(int produto, double valor, int resp = 0)
+        {
+            return new LinhaAgenda("", 1, produto, "P" + produto, 0, valor, Dia, Dia, resp, "Linha " + valor, 0, 0, valor, "", false, 0, D0, false, 0, D0, 0);
+        }
+
+        AgendaPagamento Nova(params LinhaAgenda[] linhas)
+        {
+            var ag = new AgendaPagamento { IdAluno = 7, AnoLetivo = Ano, NIF = NifAluno };
+            ag.LinhasAgenda.AddRange(linhas);
+            api.Save(ag);
+            return ag;
+        }
+
+        static DadosCliente Aluno()
+        {
+            return new DadosCliente { Nome = "Aluno", Nif = NifAluno };
+        }
+
+        List<Documento> Gera(AgendaPagamento ag, string tipo, bool agrupado = true)
+        {
+            var art = new ArtigosServicos(Cnn).GetDcArtigos();
+            var resp = new ResponsaveisFinanceiros(Cnn).GetDc();
+            DateTime data = new DateTime(Ano, 11, 5), venc = new DateTime(Ano, 11, 1);
+            return agrupado
+                ? fs.GeraListaDocumentosAgendaAgrupado(ag.Id, Ano, Aluno(), tipo, data, venc, art, resp, ag.LinhasAgenda, false, Cnn, false)
+                : fs.GeraListaDocumentosAgendaIndividual(ag.Id, Ano, Aluno(), tipo, data, venc, art, resp, ag.LinhasAgenda, false, Cnn, false);
+        }
+
+        Documento Emite(AgendaPagamento ag, Documento doc)
+        {
+            return api.CriaDocumento(ag, doc, "u1", "menu", ac).Dados;
+        }
+
+        // J4
+        [Fact]
+        public void GeraDocumentos_AgrupaPorClienteOuUmPorLinha_SoComLinhasPorFaturar()
+        {
+            var faturada = L(1, 7);
+            faturada.Fatura = "FA B/9";
+            var comPedido = L(1, 8);
+            comPedido.LinhaGuid = Guid.NewGuid().ToString();
+            var ag = Nova(L(1, 60, pai.Id), L(2, 40, mae.Id), L(1, 100), L(2, 20), L(99, 5), faturada, comPedido);
+
+            List<Documento> docs = Gera(ag, "FA");
+            Assert.Equal(3, docs.Count);
+            Documento dPai = docs.Single(d => d.Cliente.Nif == pai.Nif);
+            Assert.Equal(60, dPai.TotalDocumento);
+            Assert.Equal("Responsável pelo Pagamento NIF: 111111111, Pai", dPai.Obs);
+            Documento dMae = docs.Single(d => d.NifResponsavel == mae.Nif);
+            Assert.Equal(NifAluno, dMae.Cliente.Nif);
+            Documento dAluno = docs.Single(d => d.NifResponsavel == "");
+            Assert.Equal(new double[] { 100, 20 }, dAluno.LinhasDoc.Select(x => x.Valor));
+            Assert.Equal(120, dAluno.TotalDocumento);
+            Assert.Same(ag.LinhasAgenda[3], dAluno.LinhasDoc[1].RefLinhaAgenda);
+            Assert.All(docs, d => Assert.Equal("B", d.Serie));
+            // The date is held to the due date; VAT comes from the product onto the line.
+            Assert.All(docs, d => Assert.Equal(new DateTime(Ano, 11, 1), d.DataDoc));
+            Assert.Equal(13, ag.LinhasAgenda[3].Iva);
+            Assert.Equal("M07", dAluno.LinhasDoc[0].CodigoIva);
+
+            List<Documento> um = Gera(ag, "FR", false);
+            Assert.Equal(new double[] { 60, 40, 100, 20 }, um.Select(d => d.TotalDocumento));
+            Assert.Equal("", um[0].Obs);
+            Assert.Equal("", um[0].Serie);
+        }
+
+        // J4: display groups per plan, product and date; the student's line heads its group.
+        [Fact]
+        public void DevLinhasAgendaAgrupada_LinhaDoAlunoPrincipalENotasDeCreditoAParte()
+        {
+            var nc = L(2, 20);
+            nc.NC = true;
+            nc.ValorNC = 5;
+            nc.DataPrevNC = new DateTime(Ano, 12, 1);
+            var ag = Nova(L(1, 60, pai.Id), L(1, 100), L(1, 30, mae.Id), nc);
+
+            List<LinhaAgendaAgrupada> g = fs.DevLinhasAgendaAgrupada(ag, Cnn);
+            Assert.Equal(3, g.Count);
+            Assert.Equal(100, g[0].LinhaPrincipal.Valor);
+            Assert.Equal(new double[] { 60, 30 }, g[0].Linhas.Select(x => x.Valor));
+            Assert.Null(g[1].Linhas);
+            Assert.True(g[2].SaoNotasDeCredito);
+            Assert.Equal(-5, g[2].LinhaPrincipal.Valor);
+            Assert.Single(fs.DevLinhasAgendaAgrupadaNC(ag, Cnn));
+            Assert.Equal(4, ag.LinhasAgenda.Count);
+        }
+
+        // J5
+        [Fact]
+        public void CriaDocumentos_EmiteRelataEEscreveNasLinhas()
+        {
+            var ag = Nova(L(1, 60, pai.Id), L(1, 100), L(2, 20));
+            List<Documento> docs = Gera(ag, "FA");
+            docs[1].Cliente = new DadosCliente();
+
+            List<RelatorioProcessamentoDocs> rel = api.CriaDocumentos(ag, docs, "u1", "menu", ac);
+            Assert.True(rel[0].Sucesso);
+            Assert.Equal(1, rel[0].Numero);
+            Assert.Equal(60, rel[0].TotalDocumento);
+            Assert.False(rel[1].Sucesso);
+            Assert.Contains("cliente", rel[1].Mensagem);
+
+            AgendaPagamento guardada = api.Get(ag.Id);
+            LinhaAgenda lPai = guardada.LinhasAgenda[0];
+            Assert.Equal("FA B/1", lPai.Fatura);
+            Assert.Equal(rel[0].IdDoc, lPai.DocGerado.IDdoc);
+            Assert.Equal("Pai", lPai.DocGerado.NomeCliente);
+            Assert.Equal(60, lPai.DevValorPorRegularizar());
+            // The failed request stays pending: its lines carry the request's GUID, no document.
+            Assert.Equal("", guardada.LinhasAgenda[1].Fatura);
+            Assert.Equal(docs[1].DocGuid, guardada.LinhasAgenda[1].LinhaGuid);
+
+            // An invoice-receipt gets its settlement receipt; a pro forma only its id.
+            ag.LinhasAgenda.Add(L(1, 50, pai.Id));
+            ag.LinhasAgenda.Add(L(2, 10));
+            api.Save(ag);
+            Documento fr = Emite(ag, Gera(ag, "FR").Single(d => d.Cliente.Nif == pai.Nif));
+            LinhaAgenda lFr = api.Get(ag.Id).LinhasAgenda[3];
+            Assert.Equal("FR A/1", lFr.Fatura);
+            Recibos aul = Assert.Single(lFr.Recibos);
+            Assert.Equal(fr.DocLiquidacao.IDdoc, aul.Id);
+            Assert.Equal("AUL", aul.TipoDoc);
+            Assert.Equal(50, aul.ValorPago);
+            Assert.True(lFr.EstaTotalmentePago());
+
+            Documento fp = Emite(ag, Gera(ag, "FP").Single());
+            LinhaAgenda lFp = api.Get(ag.Id).LinhasAgenda[4];
+            Assert.Equal(fp.IDdoc, lFp.IdDocProForma);
+            Assert.Equal("", lFp.Fatura);
+            Assert.Equal("", lFp.LinhaGuid);
+
+            Assert.Throws<Exception>(() => api.CriaDocumento(ag, new Documento(Aluno(), new List<LinhasDocumento>()) { TipoDocumento = "FA" }, "u1", "menu", ac));
+        }
+    }
+}
