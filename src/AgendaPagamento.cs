@@ -1257,12 +1257,10 @@ namespace Faturacao
 
             LstTodosGuids.AddRange(LstGuidsSemDocumento);
             LstTodosGuids.AddRange(LstGuidsNC);
+            LstTodosGuids.AddRange(LstGuidsND);
             List<DocRequestInfo> LstDocginfo = new List<DocRequestInfo>();
             if (LstTodosGuids.Count>0)
             {
-                // Only billing-line and credit-note guids are sent to the service. Debit-note
-                // guids are collected but not added to this request, so the debit-note loop below
-                // can only match entries that come back for the other guids.
                 LstDocginfo = WsDoc.VerificarPedidos(LstTodosGuids, Mocambique);
             }
             // When the service returns nothing, every pending guid of the billing lines is cleared

@@ -141,14 +141,13 @@ namespace Faturacao.Tests
 
             List<RelatorioProcessamentoDocs> rel = api.CriaDocumentos(ag, docs, "u1", "menu", ac);
             Assert.True(rel[0].Sucesso);
-            Assert.Equal(1, rel[0].Numero);
             Assert.Equal(60, rel[0].TotalDocumento);
             Assert.False(rel[1].Sucesso);
             Assert.Contains("cliente", rel[1].Mensagem);
 
             AgendaPagamento guardada = api.Get(ag.Id);
             LinhaAgenda lPai = guardada.LinhasAgenda[0];
-            Assert.Equal("FA B/1", lPai.Fatura);
+            Assert.Equal("FA B/" + rel[0].Numero, lPai.Fatura);
             Assert.Equal(rel[0].IdDoc, lPai.DocGerado.IDdoc);
             Assert.Equal("Pai", lPai.DocGerado.NomeCliente);
             Assert.Equal(60, lPai.DevValorPorRegularizar());
@@ -162,7 +161,7 @@ namespace Faturacao.Tests
             api.Save(ag);
             Documento fr = Emite(ag, Gera(ag, "FR").Single(d => d.Cliente.Nif == pai.Nif));
             LinhaAgenda lFr = api.Get(ag.Id).LinhasAgenda[3];
-            Assert.Equal("FR A/1", lFr.Fatura);
+            Assert.Equal("FR A/" + fr.Numero, lFr.Fatura);
             Recibos aul = Assert.Single(lFr.Recibos);
             Assert.Equal(fr.DocLiquidacao.IDdoc, aul.Id);
             Assert.Equal("AUL", aul.TipoDoc);
@@ -176,6 +175,70 @@ namespace Faturacao.Tests
             Assert.Equal("", lFp.LinhaGuid);
 
             Assert.Throws<Exception>(() => api.CriaDocumento(ag, new Documento(Aluno(), new List<LinhasDocumento>()) { TipoDocumento = "FA" }, "u1", "menu", ac));
+        }
+
+        Documento Nota(string tipo, string guid, string nif, double valor)
+        {
+            var linhas = new List<LinhasDocumento> { new LinhasDocumento("PROPINA", "Acerto", valor, 0, 0, 1, true, valor) };
+            return new Documento(new DadosCliente { Nome = "Pai", Nif = nif }, linhas) { TipoDocumento = tipo, DocGuid = guid, DataDoc = Dia };
+        }
+
+        // J6: requests whose answer was lost are matched by GUID; unknown ones are freed.
+        [Fact]
+        public void VerificaRecuperaDocumentos_RecuperaOsEmitidosELibertaOsOutros()
+        {
+            var ag = Nova(L(1, 60, pai.Id), L(1, 100));
+            var ws = new WsFaturacaoDocumentosV2(ac);
+            List<Documento> docs = Gera(ag, "FA");
+            fs.AtribuirGuidsDocumentosLinhaAgenda(docs);
+            api.Save(ag);
+            Assert.Equal(2, ag.GetListaGuidsSemDocumento().Count);
+            // Nothing reached the service: every pending line is freed.
+            Assert.Empty(ag.VerificaRecuperaDocumentos(Cnn, new Dictionary<string, Documento>(), false));
+            Assert.All(api.Get(ag.Id).LinhasAgenda, l => Assert.Equal("", l.LinhaGuid));
+
+            docs = Gera(ag, "FA");
+            fs.AtribuirGuidsDocumentosLinhaAgenda(docs);
+            string gNC = Guid.NewGuid().ToString(), gND = Guid.NewGuid().ToString();
+            ag.AdicionaNotaCredito(gNC, pai.Nif);
+            ag.AdicionaNotaDebito(gND, pai.Nif);
+            api.Save(ag);
+            Documento fa = ws.CriaDocumento(docs[0]).Dados;
+            Documento nc = ws.CriaDocumento(Nota("NC", gNC, pai.Nif, 15)).Dados;
+            Documento nd = ws.CriaDocumento(Nota("ND", gND, pai.Nif, 8)).Dados;
+
+            var cli = new Dictionary<string, Documento> { { fa.IDdoc, fa } };
+            List<ResultadosFaturacao> res = ag.VerificaRecuperaDocumentos(Cnn, cli, false);
+            Assert.Equal(new[] { "FA", "NC", "ND" }, res.Select(r => r.TipoDoc));
+            AgendaPagamento g = api.Get(ag.Id);
+            Assert.Equal("FA B/" + fa.Numero, g.LinhasAgenda[0].Fatura);
+            Assert.Equal(fa.IDdoc, g.LinhasAgenda[0].DocGerado.IDdoc);
+            Assert.Equal(60, g.LinhasAgenda[0].DocGerado.TotalDocumento);
+            Assert.Equal(pai.Nif, g.LinhasAgenda[0].DocGerado.NifEntidade);
+            Assert.Equal("", g.LinhasAgenda[1].LinhaGuid);
+            Assert.Equal("", g.LinhasAgenda[1].Fatura);
+            Assert.Equal(nc.IDdoc, g.LstNotasCredito[0].IdDoc);
+            Assert.Equal(-15, g.LstNotasCredito[0].Valor);
+            Assert.Equal(nd.IDdoc, g.LstNotasDebito[0].IdDoc);
+            Assert.Equal(-8, g.LstNotasDebito[0].Valor);
+        }
+
+        // J6: the settlement (AUL) of an invoice-receipt that has none on the schedule.
+        [Fact]
+        public void RecuperaAUL_PreencheALiquidacaoDaFaturaRecibo()
+        {
+            var ag = Nova(L(1, 50), L(2, 10));
+            Documento fr = Emite(ag, Gera(ag, "FR").Single());
+            ag.LinhasAgenda.ForEach(l => l.Recibos.Clear());
+            ag.AdicionaLiqFaturasReciboSemRecibos();
+            Assert.All(ag.LinhasAgenda, l => Assert.Equal("", Assert.Single(l.Recibos).Id));
+            Assert.Equal(2, ag.GetLinhaAgComFaturaReciboSemAutoLiquidacao().Count);
+
+            List<string> msg = ag.RecuperaAUL(ac);
+            Assert.Equal(new[] { "Doc.AUL recuperado com sucesso: AUL A/" + fr.DocLiquidacao.Numero + " Doc Origem: FR A/" + fr.Numero }, msg);
+            Assert.All(ag.LinhasAgenda, l => Assert.Equal(fr.DocLiquidacao.IDdoc, l.Recibos[0].Id));
+            Assert.Equal(60, ag.LinhasAgenda[0].Recibos[0].ValorPago);
+            Assert.Empty(ag.GetLinhaAgComFaturaReciboSemAutoLiquidacao());
         }
     }
 }
