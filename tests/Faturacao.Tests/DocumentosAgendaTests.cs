@@ -240,5 +240,175 @@ namespace Faturacao.Tests
             Assert.Equal(60, ag.LinhasAgenda[0].Recibos[0].ValorPago);
             Assert.Empty(ag.GetLinhaAgComFaturaReciboSemAutoLiquidacao());
         }
+
+        // J7: planned credit notes of invoiced lines, proposed and issued.
+        [Fact]
+        public void GeraListaNotasDeCredito_PropoeENotaEmitida()
+        {
+            var a = L(1, 100);
+            a.NC = true;
+            a.ValorNC = 30;
+            var b = L(2, 50);
+            b.NC = true;
+            b.ValorNC = 80;
+            var ag = Nova(a, b, L(1, 40, pai.Id));
+            api.CriaDocumentos(ag, Gera(ag, "FA"), "u1", "menu", ac);
+            string nome = ag.LinhasAgenda[0].Fatura;
+
+            // A credit note bigger than the line it credits is not proposed.
+            Documento nc = Assert.Single(fs.GeraListaNotasDeCredito(new DateTime(Ano, 12, 1), new List<AgendaPagamento> { ag }, Cnn));
+            Assert.Equal("NC", nc.TipoDocumento);
+            Assert.Equal(NifAluno, nc.Cliente.Nif);
+            Assert.Equal(30, nc.TotalDocumento);
+            Assert.Equal("REF.Doc. " + nome, nc.LinhasDoc[1].Descricao);
+            Assert.True(nc.LinhasDoc[1].LinhaComentario);
+            Assert.Equal(ag.LinhasAgenda[0].IDdoc, nc.NumDocOriginal);
+            Documento emitida = Emite(ag, nc);
+            Assert.Equal(30, emitida.TotalDocumento);
+            Assert.Equal(nome, api.Get(ag.Id).LinhasAgenda[0].Fatura);
+            Assert.Empty(fs.GeraListaNotasDeCredito(Dia, new List<AgendaPagamento>(), Cnn));
+        }
+
+        // J7: a whole document credited, its lines read back from the service.
+        [Fact]
+        public void CriaNotaCredito_CreditaODocumentoInteiro()
+        {
+            var ag = Nova(L(1, 40, pai.Id), L(2, 20, pai.Id));
+            Documento fa = Emite(ag, Gera(ag, "FA").Single());
+            string m = "";
+            DocumentosHistorico h = new WsFaturacaoDocumentosV2(ac).GetListaDocumentosAgendas(ref m, Ano).Single(x => x.Iddoc == fa.IDdoc);
+            List<LinhaPendentes> linhas = fs.GetDcIdDocLinhasDocumento(new DateTime(2000, 1, 1), DateTime.Today, Cnn)[fa.IDdoc];
+
+            // Without lines nothing is written.
+            Assert.Throws<Exception>(() => api.CriaNotaCredito(ag, Dia, "A", "", new DocLinhaDocumento(h, new List<LinhaPendentes>()), "u1", "menu"));
+            Assert.Empty(api.Get(ag.Id).LstNotasCredito);
+
+            Documento nc = api.CriaNotaCredito(ag, Dia, "A", "Anulação", new DocLinhaDocumento(h, linhas), "u1", "menu");
+            Assert.Equal(60, nc.TotalDocumento);
+            AgendaPagamento g = api.Get(ag.Id);
+            DetalheNotaCredito det = Assert.Single(g.LstNotasCredito);
+            Assert.Equal(nc.IDdoc, det.IdDoc);
+            Assert.Equal(pai.Nif, det.NifEntidade);
+            Assert.All(g.LinhasAgenda, l => Assert.Equal("NC A/" + nc.Numero, l.DescrNC));
+            Assert.All(g.LinhasAgenda, l => Assert.Equal(nc.IDdoc, l.IdDocNC));
+        }
+
+        // J7: invoices issued without VAT for lines that carry it are found, credited and reissued.
+        [Fact]
+        public void FaturasSemIVA_EncontradasCreditadasECorrigidas()
+        {
+            var ag = Nova(L(2, 30), L(1, 100, pai.Id));
+            List<Documento> docs = Gera(ag, "FA");
+            docs.Single(d => d.TotalDocumento == 30).LinhasDoc[0].Iva = 0;
+            api.CriaDocumentos(ag, docs, "u1", "menu", ac);
+            string errada = ag.LinhasAgenda[0].IDdoc;
+
+            AgendaDocumento ad = Assert.Single(api.GetDocumentosSemIVA_Errados(Ano, ac.Nif));
+            Assert.Equal(errada, ad.Doc.Iddoc);
+            Assert.Equal(ag.Id, ad.IdAgenda);
+
+            List<RelatorioProcessamentoDocs> rel = api.CriaNotasCredito_FaturasDocumentosSemIVA(Ano, ac.Nif, Dia, Dia, "A", "u1", "menu", ac, false, false);
+            Assert.Equal(new[] { "NC", "FA" }, rel.Select(r => r.TipoDoc));
+            Assert.All(rel, r => Assert.True(r.Sucesso, r.Mensagem));
+            AgendaPagamento g = api.Get(ag.Id);
+            Assert.Equal(rel[0].IdDoc, g.LinhasAgenda[0].IdDocNC);
+            LinhaAgenda nova = g.LinhasAgenda[2];
+            Assert.Equal(rel[1].IdDoc, nova.IDdoc);
+            Assert.Equal(30, nova.Valor);
+            Assert.Equal(13, nova.Iva);
+            Assert.Empty(api.GetDocumentosSemIVA_Errados(Ano, ac.Nif));
+        }
+
+        static LinhaAgenda F(string id, string tipo, int num, double total, bool anulado = false)
+        {
+            LinhaAgenda l = L(1, total);
+            l.SetDadosFatura(id, tipo, "A", "2024", num, Dia, Dia, total, NifAluno, NifAluno, Dia, anulado);
+            return l;
+        }
+
+        // J8: receipts put on and taken off documents, cancellations and look-ups, all in the store.
+        [Fact]
+        public void RecibosEAnulacoes_DentroDasAgendas()
+        {
+            AgendaPagamento ag = Nova(F("F1", "FA", 1, 100), F("F1", "FA", 1, 100), F("F2", "FR", 2, 50), F("F3", "FA", 3, 30));
+            DetalheDocPendendes pen = ag.AdicionaDocumentoPendente("g0", NifAluno, "Aluno");
+            ag.SetDetalhesDocumentoPendente(ref pen, Dia, "P1", "FAC", "A", 1, 20, NifAluno, "Aluno");
+            api.Save(ag);
+            var re = new Recibos("R1", "RE A/1", 40, Dia, "RE", "A", 1);
+            api.CriarRecibo("F1", re);
+            api.CriarRecibo("F2", new Recibos("R2", "AUL A/2", 50, Dia, "AUL", "A", 2));
+            api.CriarRecibo("X9", re);
+
+            AgendaPagamento g = api.Get(ag.Id);
+            Assert.Equal(60, g.LinhasAgenda[1].DevValorPorRegularizar());
+            Assert.Equal(ag.Id, api.GetIdAgendaDoRecibo("R1", "RE", "A", 1));
+            Assert.Equal(0, api.GetIdAgendaDoRecibo("R1", "RE", "A", 2));
+            Assert.True(api.VerificaReciboExisteAgenda(ag.Id, "R1", "RE", "A", 1));
+            Assert.True(api.VerificaDocumentoExternoExisteAgenda(ag.Id, "P1"));
+            Assert.Equal(ag.Id, api.GetIdAgendaDoDocumentoExterno("F3"));
+            Assert.Equal(0, api.GetIdAgendaDoDocumentoExterno("X9"));
+            Assert.False(api.PossoAnularDocumentoExterno(ag.Id, "F1"));
+            Assert.True(api.PossoAnularDocumentoExterno(ag.Id, "F3"));
+            Assert.Equal("R1", api.GetDcIdDocsRecibos()["F1"].Single().Id);
+
+            Assert.True(api.RetiraReciboAgenda("R1", g));
+            Assert.Equal(100, api.Get(ag.Id).LinhasAgenda[0].DevValorPorRegularizar());
+            api.CriarRecibo("F1", re);
+            g = api.Get(ag.Id);
+            Assert.True(api.RetiraReciboAgenda("RE", "A", 1, g));
+            Assert.Empty(api.Get(ag.Id).LinhasAgenda[1].Recibos);
+
+            // Cancelling an invoice-receipt drops its settlement; an unknown document is refused.
+            Assert.True(api.AnulaDocumento("FR", "A", 2, g));
+            Assert.False(api.AnulaDocumento("FA", "A", 9, g));
+            Assert.True(api.RetiraNotaLancamento("P1", g));
+            g = api.Get(ag.Id);
+            Assert.True(g.LinhasAgenda[2].DocGerado.Anulado);
+            Assert.Empty(g.LinhasAgenda[2].Recibos);
+            Assert.Empty(g.LstPendentes);
+
+            api.LimparDocumentosAgendas();
+            Assert.All(api.Get(ag.Id).LinhasAgenda, l => Assert.True(l.Fatura == "" && l.DocGerado.IDdoc == ""));
+        }
+
+        // J9: statement of the schedule; a cancelled document and its reversal cancel out (the
+        // reversing row's balance is its own).
+        [Fact]
+        public void ContaCorrenteEPendentes_DaAgenda()
+        {
+            AgendaPagamento ag = Nova(F("C1", "FA", 11, 100), F("C2", "FA", 12, 50, true), F("C3", "FR", 13, 30));
+            ag.LinhasAgenda[0].Recibos.Add(new Recibos("CR1", "RE A/11", 40, Dia, "RE", "A", 11));
+            ag.LinhasAgenda[2].Recibos.Add(new Recibos("CA1", "AUL A/13", 30, Dia, "AUL", "A", 13));
+            DetalheNotaCredito nc = ag.AdicionaNotaCredito("g1", NifAluno);
+            ag.SetDetalhesNota(ref nc, Dia, "CN1", "NC", "A", 11, -20, NifAluno);
+            nc.Anulado = true;
+            DetalheNotaCredito nd = ag.AdicionaNotaDebito("g2", NifAluno);
+            ag.SetDetalhesNota(ref nd, Dia, "CD1", "ND", "A", 11, 10, NifAluno);
+            nd.Anulado = true;
+            api.Save(ag);
+
+            List<ContaCorrente> cc = ag.GetContaCorrente(Cnn);
+            Assert.Equal(10, cc.Count);
+            Assert.All(cc, x => Assert.Equal(x.Credito - x.Debito, x.Saldo));
+            Assert.Equal(-60, cc.Sum(x => x.Saldo));
+
+            // Pending: the invoice's balance; cancelled notes and paid documents are left out.
+            DocumentosPendentes p = Assert.Single(ag.GetPendentes(NifAluno, Cnn));
+            Assert.Equal("FA A/11", p.Documento);
+            Assert.Equal(60, p.Pendente);
+            Assert.Equal(60, ag.GetTotalDivida(NifAluno, Cnn));
+            Assert.Single(ag.GetPendentes(Cnn));
+            Assert.Equal(new[] { "AUL A/13", "RE A/11" }, ag.GetRecibos(Cnn).Select(r => r.DescricaoDoc).OrderBy(x => x));
+            Assert.Equal(70, ag.GetTotalLiquidado(NifAluno, Cnn));
+            Assert.Equal(180, ag.GetTotalFaturado(NifAluno));
+            Assert.Equal(20, ag.GetTotalNotasCreditoCliente(NifAluno));
+            Assert.Equal(10, ag.GetTotalNotasDebitoCliente(NifAluno));
+            Assert.Equal(new[] { "FA A/11", "FA A/12", "FR A/13" }, ag.GetDocumentosVenda(Cnn).Select(d => d.DescricaoDoc).OrderBy(x => x));
+            Assert.Equal("NC A/11", Assert.Single(ag.GetDocumentosNC(Cnn)).DescricaoDoc);
+            Assert.True(Assert.Single(ag.GetDocumentosND(Cnn)).Anulado);
+            Assert.True(ag.TemDocumentos(Cnn));
+            Assert.True(api.VerificaAgendasSeTemDocumentos());
+            Assert.Equal(10, api.DevNumeroDocumentosExistentes());
+        }
     }
 }
