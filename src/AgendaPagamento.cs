@@ -657,8 +657,7 @@ namespace Faturacao
                 LstContaCorrente.Add(ObjCc);
 
                 // A cancelled document keeps its original row and gets an opposite row, so the two
-                // cancel out in the running balance. Its Saldo is copied from the original row,
-                // not worked out from the reversing amounts.
+                // cancel out in the running balance.
                 if (LinhaAg.DocGerado.Anulado)
                 {
                     ContaCorrente ObjCcAnulado = new ContaCorrente();
@@ -670,7 +669,7 @@ namespace Faturacao
                     ObjCcAnulado.IdDoc = LinhaAg.DocGerado.IDdoc;
                     ObjCcAnulado.NifCliente = LinhaAg.DocGerado.NifEntidade;
                     ObjCcAnulado.Numero = LinhaAg.DocGerado.Numero;
-                    ObjCcAnulado.Saldo = ObjCc.Credito - ObjCc.Debito;
+                    ObjCcAnulado.Saldo = ObjCcAnulado.Credito - ObjCcAnulado.Debito;
                     ObjCcAnulado.Serie = LinhaAg.DocGerado.Serie;
                     ObjCcAnulado.TipoDoc = LinhaAg.DocGerado.TipoDoc;
                     ObjCcAnulado.NomeCliente = LinhaAg.DocGerado.NomeCliente;
@@ -737,7 +736,7 @@ namespace Faturacao
                     ObjCCAnulado.IdDoc = DetCredito.IdDoc;
                     ObjCCAnulado.NifCliente = DetCredito.NifEntidade;
                     ObjCCAnulado.Numero = DetCredito.Numero;
-                    ObjCCAnulado.Saldo = ObjCC.Credito - ObjCC.Debito;
+                    ObjCCAnulado.Saldo = ObjCCAnulado.Credito - ObjCCAnulado.Debito;
                     ObjCCAnulado.Serie = DetCredito.Serie;
                     ObjCCAnulado.TipoDoc = DetCredito.TipoDoc;
                     LstContaCorrente.Add(ObjCCAnulado);
@@ -799,7 +798,7 @@ namespace Faturacao
                     ObjCCAnulado.IdDoc = DetDebito.IdDoc;
                     ObjCCAnulado.NifCliente = DetDebito.NifEntidade;
                     ObjCCAnulado.Numero = DetDebito.Numero;
-                    ObjCCAnulado.Saldo = ObjCC.Credito - ObjCC.Debito;
+                    ObjCCAnulado.Saldo = ObjCCAnulado.Credito - ObjCCAnulado.Debito;
                     ObjCCAnulado.Serie = DetDebito.Serie;
                     ObjCCAnulado.TipoDoc = DetDebito.TipoDoc;
                     LstContaCorrente.Add(ObjCCAnulado);
