@@ -410,5 +410,108 @@ namespace Faturacao.Tests
             Assert.True(api.VerificaAgendasSeTemDocumentos());
             Assert.Equal(10, api.DevNumeroDocumentosExistentes());
         }
+
+        // J10: a client's current account, the receipts map and the line dictionaries, read from the service.
+        [Fact]
+        public void ContaCorrenteGeralEMapaDeRecebimentos_DoServico()
+        {
+            var tia = new DadosCliente { Nome = "Tia", Nif = "333333333" };
+            DateTime di = new DateTime(2000, 1, 1), df = DateTime.Today.AddDays(1);
+            var ag = Nova(L(1, 100));
+            Documento fa = Gera(ag, "FA").Single();
+            fa.Cliente = tia;
+            fa = Emite(ag, fa);
+            ag.LinhasAgenda.Add(L(2, 40));
+            api.Save(ag);
+            Documento fr = Gera(ag, "FR").Single();
+            fr.Cliente = tia;
+            fr.ModoPag = "NUM";
+            fr = Emite(ag, fr);
+            fa.ValorPendente = 30;
+            string m;
+            Documento re = new WsFaturacaoDocumentosV2(ac).CriaRecibo(new List<Documento> { fa }, "MB", "A", ExternalServices.TipoDocumento.Recibo, out m, "");
+
+            ContaCorrenteEstruturada cc = Assert.Single(fs.GetContaCorrenteGeral(Cnn, tia.Nif, di, df));
+            Assert.Equal(new double[] { 140, 70, 70 }, new[] { cc.LinhaCabecalho.Debito, cc.LinhaCabecalho.Credito, cc.LinhaCabecalho.Saldo });
+            Assert.Equal(new[] { "FA", "FR", "AUL", "RE" }, cc.LinhasDetalhe.Select(x => x.TipoDoc));
+            Assert.Equal(70, cc.LinhasDetalhe.Last().Saldo);
+            Assert.Equal("Linha 100", cc.LinhasDetalhe[0].Obs);
+            Assert.Contains("FA B\\" + fa.Numero, cc.LinhasDetalhe[3].Obs);
+            APIResponse<List<ContaCorrenteEstruturada>> porNif = fs.GetContaCorrenteGeralByNIF(Cnn, tia.Nif);
+            Assert.True(porNif.Success);
+            Assert.Equal(70, Assert.Single(porNif.Dados).LinhaCabecalho.Saldo);
+
+            List<ExtratoDocumentosContaCorrente> mapa = fs.GetMapaRecebimentosModoPagamento(Cnn, di, df, "0").FindAll(x => x.Nif == tia.Nif);
+            Assert.Equal(new[] { "Numerário 40", "Multibanco 30" }, mapa.Select(x => x.ModoPag + " " + x.Total));
+            Assert.Equal("u1", mapa[0].IdUtilizador);
+            Assert.Equal(fr.IDdoc, Assert.Single(fs.GetMapaRecebimentosModoPagamento(Cnn, di, df, "u1"), x => x.Nif == tia.Nif).IdDoc);
+
+            Assert.Equal("Linha 100", fs.GetDcIdDocDescricaoLinhasPendendentes(Cnn, tia.Nif)[fa.IDdoc]);
+            Assert.Equal(fa.IDdoc, Assert.Single(fs.GetDcNifLinhasPendendentes(Cnn)[tia.Nif]).IdDoc);
+            Assert.Single(fs.GetDcIdDocLinhasPendendentes(Cnn)[fa.IDdoc]);
+            Assert.Equal(40, Assert.Single(fs.GetDcIdDocLinhasDocumento(di, df, Cnn)[fr.IDdoc]).TotalLinha);
+            Assert.Equal(fa.Numero, Assert.Single(fs.GetDcIdLinhasRecibosSemValores(di, df, Cnn)[re.IDdoc]).NumDocOrig);
+        }
+
+        // J11: documents recovered without client data are mended from the service; documents of the
+        // year missing from the schedules are listed and can be brought in.
+        [Fact]
+        public void Reconciliacao_ComOsDocumentosDoServico()
+        {
+            var ws = new WsFaturacaoDocumentosV2(ac);
+            var ag = Nova(L(1, 100));
+            List<Documento> docs = Gera(ag, "FA");
+            fs.AtribuirGuidsDocumentosLinhaAgenda(docs);
+            api.Save(ag);
+            Documento fa = ws.CriaDocumento(docs[0]).Dados;
+            ag.VerificaRecuperaDocumentos(Cnn, new Dictionary<string, Documento>(), false);
+            Documento fora = Nota("FR", "", pai.Nif, 50);
+            fora.AnoEconomico = Ano.ToString();
+            fora = ws.CriaDocumento(fora).Dados;
+
+            Assert.Equal(fa.IDdoc, Assert.Single(fs.GetDocumentosVendaInvalidos(Cnn)).IDdoc);
+            fs.AtualizaDocumentosVendaInvalidos(Cnn, new List<string> { fa.IDdoc });
+            Assert.Empty(fs.GetDocumentosVendaInvalidos(Cnn));
+            InfoDocGerado dg = api.Get(ag.Id).LinhasAgenda[0].DocGerado;
+            Assert.Equal(NifAluno + " Aluno " + new DateTime(Ano, 11, 1), dg.NifEntidade + " " + dg.NomeCliente + " " + dg.DataDoc);
+
+            // For either school NIF, the document already on a schedule is not reported.
+            foreach (string nifEscola in new[] { ac.Nif, "600063500" })
+            {
+                List<DocumentosHistorico> faltam = fs.GetDocsPrimaveraNaoPresentesAgenda(Cnn, Ano, nifEscola);
+                Assert.Contains(faltam, x => x.Iddoc == fora.IDdoc);
+                Assert.DoesNotContain(faltam, x => x.Iddoc == fa.IDdoc);
+            }
+
+            DocumentosHistorico h = fs.GetDocsPrimaveraNaoPresentesAgenda(Cnn, Ano, ac.Nif).Single(x => x.Iddoc == fora.IDdoc);
+            var linhas = fs.GetDcIdDocLinhasDocumento(new DateTime(2000, 1, 1), DateTime.Today, Cnn);
+            ag = api.Get(ag.Id);
+            ag.CriaLinhasDocumento(h, Cnn, linhas);
+            api.Save(ag);
+            LinhaAgenda nova = ag.LinhasAgenda[1];
+            Assert.Equal("FR A/" + fora.Numero, nova.Fatura);
+            Assert.Equal(1, nova.IdProduto);
+            Assert.Equal(fora.DocLiquidacao.IDdoc, nova.Recibos[0].Id);
+            Assert.Throws<Exception>(() => ag.CriaLinhasDocumento(h, Cnn, linhas));
+            Assert.DoesNotContain(fs.GetDocsPrimaveraNaoPresentesAgenda(Cnn, Ano, ac.Nif), x => x.Iddoc == fora.IDdoc);
+            LinhaAgenda copia = Assert.Single(ag.CopiaLinhasAgendaDocumento(h, Cnn));
+            Assert.Equal(50, copia.Valor);
+            Assert.Equal("", copia.Fatura);
+        }
+
+        // J12
+        [Fact]
+        public void ImprimirDocumentos_DevolveOPdfDoDocumentoOuDoRecibo()
+        {
+            var ag = Nova(L(1, 50));
+            Documento fr = Emite(ag, Gera(ag, "FR").Single());
+            string pdf = System.Text.Encoding.Latin1.GetString(fs.ImprimirDocumentos(Cnn, fr.IDdoc, "FR", true, true, "PT50 123"));
+            Assert.StartsWith("%PDF", pdf);
+            Assert.Contains("FR A/" + fr.Numero, pdf);
+            Assert.Contains("IBAN: PT50 123", pdf);
+            string aul = System.Text.Encoding.Latin1.GetString(fs.ImprimirDocumentos(Cnn, fr.DocLiquidacao.IDdoc, "AUL", false, false, ""));
+            Assert.Contains("AUL A/" + fr.DocLiquidacao.Numero, aul);
+            Assert.Null(fs.ImprimirDocumentos(Cnn, "nao-existe", "FA", false, false, ""));
+        }
     }
 }
