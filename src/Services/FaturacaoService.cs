@@ -1411,9 +1411,6 @@ namespace Faturacao.Services
             List<AgendaPagamento> ListaAgendasAll = AgAPI.GetAgendasAnoLetivo(AnoLetivo).FindAll(x=>x.Id>0);
             Dictionary<string, int> DcLinhasInAgenda = new Dictionary<string, int>();
             List<string> TiposDoc = new List<string>() { "FA", "FR" };
-            // This NIF uses the long codes, matching the mapping in ImprimirDocumentos.
-            if (NIFEscola=="600063500")
-                 TiposDoc = new List<string>() { "FAC", "FAR" };
             foreach (AgendaPagamento Ag in ListaAgendasAll)
             {
                 foreach (LinhaAgenda Linha in Ag.LinhasAgenda)
