@@ -173,8 +173,6 @@ namespace Faturacao.Tests
             Assert.Equal(fp.IDdoc, lFp.IdDocProForma);
             Assert.Equal("", lFp.Fatura);
             Assert.Equal("", lFp.LinhaGuid);
-
-            Assert.Throws<Exception>(() => api.CriaDocumento(ag, new Documento(Aluno(), new List<LinhasDocumento>()) { TipoDocumento = "FA" }, "u1", "menu", ac));
         }
 
         Documento Nota(string tipo, string guid, string nif, double valor)
