@@ -22,48 +22,12 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
         public void SaveFamilias(Familias familia, out string Msg)
         {
-            Msg = "";
-
-            if (!Utils.TemDadosAcesso(this.DadosAcesso))
-            {
-                Msg = "Sem dados de acesso";
-                return;
-            }
-
-            var cliente = new RestClient(this.DadosAcesso.WsUrl);
-            var pedido = new RestRequest("api/Primavera/Familias/Novo", Method.POST);
-
-            cliente.Authenticator = new HttpBasicAuthenticator(this.DadosAcesso.Nif, this.DadosAcesso.Secret);
-            pedido.RequestFormat = DataFormat.Json;
-
-            pedido.AddBody(familia);
-
-            var r = cliente.Execute<APIResponse<string>>(pedido);
-
-            Msg = MensagemErro(r);
+            Msg = Envia("api/Primavera/Familias/Novo", Method.POST, familia);
         }
 
         public void SaveSubFamilias(SubFamilias subFamilia, out string Msg)
         {
-            Msg = "";
-
-            if (!Utils.TemDadosAcesso(this.DadosAcesso))
-            {
-                Msg = "Sem dados de acesso";
-                return;
-            }
-
-            var cliente = new RestClient(this.DadosAcesso.WsUrl);
-            var pedido = new RestRequest("api/Primavera/SubFamilias/Novo", Method.POST);
-
-            cliente.Authenticator = new HttpBasicAuthenticator(this.DadosAcesso.Nif, this.DadosAcesso.Secret);
-            pedido.RequestFormat = DataFormat.Json;
-
-            pedido.AddBody(subFamilia);
-
-            var r = cliente.Execute<APIResponse<string>>(pedido);
-
-            Msg = MensagemErro(r);
+            Msg = Envia("api/Primavera/SubFamilias/Novo", Method.POST, subFamilia);
         }
 
         /// <summary>
@@ -71,22 +35,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
         /// </summary>
         public void ApagarFamilias(Familias familia, out string Msg)
         {
-            Msg = "";
-
-            if (!Utils.TemDadosAcesso(this.DadosAcesso))
-            {
-                Msg = "Sem dados de acesso";
-                return;
-            }
-
-            var cliente = new RestClient(this.DadosAcesso.WsUrl);
-            var pedido = new RestRequest(string.Concat("api/Primavera/Familias/", Uri.EscapeDataString(familia.Familia ?? "")), Method.DELETE);
-
-            cliente.Authenticator = new HttpBasicAuthenticator(this.DadosAcesso.Nif, this.DadosAcesso.Secret);
-
-            var r = cliente.Execute<APIResponse<string>>(pedido);
-
-            Msg = MensagemErro(r);
+            Msg = Envia(string.Concat("api/Primavera/Familias/", Uri.EscapeDataString(familia.Familia ?? "")), Method.DELETE, null);
         }
 
         /// <summary>
@@ -94,22 +43,30 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
         /// </summary>
         public void ApagarSubFamilias(SubFamilias subFamilia, out string Msg)
         {
-            Msg = "";
+            Msg = Envia(string.Concat("api/Primavera/SubFamilias/", Uri.EscapeDataString(subFamilia.Familia ?? ""), "/", Uri.EscapeDataString(subFamilia.SubFamilia ?? "")), Method.DELETE, null);
+        }
 
+        /// <summary>
+        /// Sends one request, with the body as JSON when there is one, and gives its message.
+        /// </summary>
+        private string Envia(string recurso, Method metodo, object corpo)
+        {
             if (!Utils.TemDadosAcesso(this.DadosAcesso))
             {
-                Msg = "Sem dados de acesso";
-                return;
+                return "Sem dados de acesso";
             }
 
             var cliente = new RestClient(this.DadosAcesso.WsUrl);
-            var pedido = new RestRequest(string.Concat("api/Primavera/SubFamilias/", Uri.EscapeDataString(subFamilia.Familia ?? ""), "/", Uri.EscapeDataString(subFamilia.SubFamilia ?? "")), Method.DELETE);
+            var pedido = new RestRequest(recurso, metodo);
 
             cliente.Authenticator = new HttpBasicAuthenticator(this.DadosAcesso.Nif, this.DadosAcesso.Secret);
+            if (corpo != null)
+            {
+                pedido.RequestFormat = DataFormat.Json;
+                pedido.AddBody(corpo);
+            }
 
-            var r = cliente.Execute<APIResponse<string>>(pedido);
-
-            Msg = MensagemErro(r);
+            return MensagemErro(cliente.Execute<APIResponse<string>>(pedido));
         }
 
         /// <summary>
