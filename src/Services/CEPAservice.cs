@@ -103,11 +103,7 @@ namespace Faturacao.Services
             W.WriteEndElement();
             W.WriteEndElement();
 
-            W.WriteStartElement("CdtrAcct", NS);
-            W.WriteStartElement("Id", NS);
-            Elemento(W, "IBAN", Conta(Info.IBANCredor));
-            W.WriteEndElement();
-            W.WriteEndElement();
+            ContaIBAN(W, "CdtrAcct", Info.IBANCredor);
 
             W.WriteStartElement("CdtrAgt", NS);
             Banco(W, Info.BICCredor);
@@ -157,11 +153,7 @@ namespace Faturacao.Services
                 Elemento(W, "Nm", Texto(M.NomeDevedor, 70));
                 W.WriteEndElement();
 
-                W.WriteStartElement("DbtrAcct", NS);
-                W.WriteStartElement("Id", NS);
-                Elemento(W, "IBAN", Conta(M.IBAN));
-                W.WriteEndElement();
-                W.WriteEndElement();
+                ContaIBAN(W, "DbtrAcct", M.IBAN);
 
                 W.WriteStartElement("RmtInf", NS);
                 Elemento(W, "Ustrd", Texto(M.Referencia, 140));
@@ -194,6 +186,18 @@ namespace Faturacao.Services
             {
                 Elemento(W, "BIC", Conta(BIC));
             }
+            W.WriteEndElement();
+        }
+
+        /// <summary>
+        /// Conta (CdtrAcct ou DbtrAcct) identificada pelo IBAN.
+        /// </summary>
+        private static void ContaIBAN(XmlWriter W, string Nome, string IBAN)
+        {
+            W.WriteStartElement(Nome, NS);
+            W.WriteStartElement("Id", NS);
+            Elemento(W, "IBAN", Conta(IBAN));
+            W.WriteEndElement();
             W.WriteEndElement();
         }
 
