@@ -38,8 +38,7 @@ namespace SisoDb
     }
 
     /// <summary>
-    /// Reads and writes documents. The id of a document is its public property Id (int, long, Guid
-    /// or string).
+    /// Reads and writes documents. The id of a document is its public property Id (int or long).
     /// </summary>
     public interface ISession : IDisposable
     {
@@ -51,8 +50,8 @@ namespace SisoDb
         bool Exists<T>(object id) where T : class;
 
         /// <summary>
-        /// Stores a new document. An int Id of 0 gets the next free number (max + 1) and an empty
-        /// Guid Id a new Guid, both set on item. A Guid property ConcurrencyToken gets a new value.
+        /// Stores a new document. An Id of 0 gets the next free number (max + 1), set on item. A
+        /// Guid property ConcurrencyToken gets a new value.
         /// Throws InvalidOperationException when a document with that id already exists.
         /// </summary>
         void Insert<T>(T item) where T : class;

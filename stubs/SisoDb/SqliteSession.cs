@@ -58,109 +58,59 @@ namespace SisoDb
 
         public void Insert<T>(T item) where T : class
         {
-            if (item == null)
-            {
-                throw new ArgumentNullException("item");
-            }
             StructureSchema schema = Schema<T>();
-            object oldId = schema.GetId(item);
-            Guid oldToken = schema.HasConcurrencyToken ? schema.GetToken(item) : Guid.Empty;
-
             using (SqliteConnection connection = Connect(schema))
             {
                 using (SqliteTransaction transaction = connection.BeginTransaction())
                 {
-                    try
+                    if (schema.IsUnset(schema.GetId(item)))
                     {
-                        if (schema.IsUnset(oldId))
-                        {
-                            if (schema.Kind == IdKind.Integer)
-                            {
-                                using (SqliteCommand command = SqliteSisoDatabase.Command(connection, transaction,
-                                    "SELECT IFNULL(MAX(Id), 0) + 1 FROM " + schema.QuotedName))
-                                {
-                                    schema.SetId(item, Convert.ToInt64(command.ExecuteScalar()));
-                                }
-                            }
-                            else if (schema.Kind == IdKind.Guid)
-                            {
-                                schema.SetId(item, Guid.NewGuid());
-                            }
-                            else
-                            {
-                                throw new InvalidOperationException("Can't insert a " + schema.Name + " without an Id: string ids are given by the caller.");
-                            }
-                        }
-                        object key = schema.Key(schema.GetId(item));
-                        if (Exists(connection, transaction, schema, key))
-                        {
-                            throw new InvalidOperationException("Can't insert " + schema.Name + " " + key + ": a document with that Id already exists.");
-                        }
-                        if (schema.HasConcurrencyToken)
-                        {
-                            schema.SetToken(item, Guid.NewGuid());
-                        }
                         using (SqliteCommand command = SqliteSisoDatabase.Command(connection, transaction,
-                            "INSERT INTO " + schema.QuotedName + " (Id, Json) VALUES ($id, $json)"))
+                            "SELECT IFNULL(MAX(Id), 0) + 1 FROM " + schema.QuotedName))
                         {
-                            command.Parameters.AddWithValue("$id", key);
-                            command.Parameters.AddWithValue("$json", schema.Serialize(item));
-                            command.ExecuteNonQuery();
+                            schema.SetId(item, Convert.ToInt64(command.ExecuteScalar()));
                         }
-                        transaction.Commit();
                     }
-                    catch
+                    object key = schema.Key(schema.GetId(item));
+                    if (Exists(connection, transaction, schema, key))
                     {
-                        // The caller's object is left as it was given.
-                        schema.SetId(item, oldId);
-                        if (schema.HasConcurrencyToken)
-                        {
-                            schema.SetToken(item, oldToken);
-                        }
-                        throw;
+                        throw new InvalidOperationException("Can't insert " + schema.Name + " " + key + ": a document with that Id already exists.");
                     }
+                    if (schema.HasConcurrencyToken)
+                    {
+                        schema.SetToken(item, Guid.NewGuid());
+                    }
+                    using (SqliteCommand command = SqliteSisoDatabase.Command(connection, transaction,
+                        "INSERT INTO " + schema.QuotedName + " (Id, Json) VALUES ($id, $json)"))
+                    {
+                        command.Parameters.AddWithValue("$id", key);
+                        command.Parameters.AddWithValue("$json", schema.Serialize(item));
+                        command.ExecuteNonQuery();
+                    }
+                    transaction.Commit();
                 }
             }
         }
 
         public void Update<T>(T item) where T : class
         {
-            if (item == null)
-            {
-                throw new ArgumentNullException("item");
-            }
             StructureSchema schema = Schema<T>();
             object key = schema.Key(schema.GetId(item));
-            Guid oldToken = schema.HasConcurrencyToken ? schema.GetToken(item) : Guid.Empty;
-
             using (SqliteConnection connection = Connect(schema))
             {
-                try
+                if (schema.HasConcurrencyToken)
                 {
-                    if (schema.HasConcurrencyToken)
-                    {
-                        schema.SetToken(item, Guid.NewGuid());
-                    }
-                    int rows;
-                    using (SqliteCommand command = SqliteSisoDatabase.Command(connection, null,
-                        "UPDATE " + schema.QuotedName + " SET Json = $json WHERE Id = $id"))
-                    {
-                        command.Parameters.AddWithValue("$id", key ?? DBNull.Value);
-                        command.Parameters.AddWithValue("$json", schema.Serialize(item));
-                        rows = command.ExecuteNonQuery();
-                    }
-                    if (rows == 0)
+                    schema.SetToken(item, Guid.NewGuid());
+                }
+                using (SqliteCommand command = SqliteSisoDatabase.Command(connection, null,
+                    "UPDATE " + schema.QuotedName + " SET Json = $json WHERE Id = $id"))
+                {
+                    command.Parameters.AddWithValue("$id", key ?? DBNull.Value);
+                    command.Parameters.AddWithValue("$json", schema.Serialize(item));
+                    if (command.ExecuteNonQuery() == 0)
                     {
                         throw new InvalidOperationException("Can't update " + schema.Name + " " + key + ": there is no document with that Id.");
                     }
-                }
-                catch
-                {
-                    if (schema.HasConcurrencyToken)
-                    {
-                        schema.SetToken(item, oldToken);
-                    }
-                    throw;
                 }
             }
         }
@@ -186,45 +136,10 @@ namespace SisoDb
 
         public void DeleteByQuery<T>(Expression<Func<T, bool>> predicate) where T : class
         {
-            if (predicate == null)
-            {
-                throw new ArgumentNullException("predicate");
-            }
             StructureSchema schema = Schema<T>();
-            Func<T, bool> match = predicate.Compile();
-
-            using (SqliteConnection connection = Connect(schema))
+            foreach (T item in Load<T>(schema, new[] { predicate.Compile() }, false))
             {
-                using (SqliteTransaction transaction = connection.BeginTransaction())
-                {
-                    List<object> keys = new List<object>();
-                    using (SqliteCommand command = SqliteSisoDatabase.Command(connection, transaction,
-                        "SELECT Id, Json FROM " + schema.QuotedName))
-                    {
-                        using (SqliteDataReader reader = command.ExecuteReader())
-                        {
-                            while (reader.Read())
-                            {
-                                if (match((T)schema.Deserialize(reader.GetString(1))))
-                                {
-                                    keys.Add(reader.GetValue(0));
-                                }
-                            }
-                        }
-                    }
-                    using (SqliteCommand command = SqliteSisoDatabase.Command(connection, transaction,
-                        "DELETE FROM " + schema.QuotedName + " WHERE Id = $id"))
-                    {
-                        SqliteParameter parameter = command.Parameters.Add("$id", SqliteType.Text);
-                        foreach (object key in keys)
-                        {
-                            parameter.SqliteType = key is long ? SqliteType.Integer : SqliteType.Text;
-                            parameter.Value = key;
-                            command.ExecuteNonQuery();
-                        }
-                    }
-                    transaction.Commit();
-                }
+                DeleteById<T>(schema.GetId(item));
             }
         }
 

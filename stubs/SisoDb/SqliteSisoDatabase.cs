@@ -108,7 +108,7 @@ namespace SisoDb
             {
                 Execute(connection, transaction, "CREATE TABLE IF NOT EXISTS " + StructuresTable + " (Name TEXT PRIMARY KEY NOT NULL)");
                 Execute(connection, transaction, "CREATE TABLE IF NOT EXISTS " + schema.QuotedName
-                    + " (Id " + schema.IdColumnType + " PRIMARY KEY NOT NULL, Json TEXT NOT NULL)");
+                    + " (Id INTEGER PRIMARY KEY NOT NULL, Json TEXT NOT NULL)");
                 using (SqliteCommand command = Command(connection, transaction, "INSERT OR IGNORE INTO " + StructuresTable + " (Name) VALUES ($name)"))
                 {
                     command.Parameters.AddWithValue("$name", schema.Name);

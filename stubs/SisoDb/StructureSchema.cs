@@ -11,16 +11,9 @@ using Newtonsoft.Json.Serialization;
 
 namespace SisoDb
 {
-    enum IdKind
-    {
-        Integer,
-        Guid,
-        String
-    }
-
     /// <summary>
-    /// A stored type: table name = type name; id = its public property Id (int, long, Guid or
-    /// string, nullable allowed); an optional Guid property ConcurrencyToken.
+    /// A stored type: table name = type name; id = its public property Id (int or long); an
+    /// optional Guid property ConcurrencyToken.
     /// </summary>
     sealed class StructureSchema
     {
@@ -52,26 +45,13 @@ namespace SisoDb
             if (idProperty == null || !idProperty.CanRead || idProperty.GetSetMethod(true) == null)
             {
                 throw new InvalidOperationException("Type " + type.FullName
-                    + " can't be stored: it needs a public property Id (int, long, Guid or string) with a setter.");
+                    + " can't be stored: it needs a public property Id (int or long) with a setter.");
             }
-            idType = Nullable.GetUnderlyingType(idProperty.PropertyType) ?? idProperty.PropertyType;
-            if (idType == typeof(int) || idType == typeof(long) || idType == typeof(short)
-                || idType == typeof(uint) || idType == typeof(ushort))
-            {
-                Kind = IdKind.Integer;
-            }
-            else if (idType == typeof(Guid))
-            {
-                Kind = IdKind.Guid;
-            }
-            else if (idType == typeof(string))
-            {
-                Kind = IdKind.String;
-            }
-            else
+            idType = idProperty.PropertyType;
+            if (idType != typeof(int) && idType != typeof(long))
             {
                 throw new InvalidOperationException("Type " + type.FullName + " can't be stored: its Id is of type "
-                    + idType.Name + "; int, long, Guid or string are supported.");
+                    + idType.Name + "; int or long are supported.");
             }
 
             PropertyInfo token = type.GetProperty("ConcurrencyToken", BindingFlags.Public | BindingFlags.Instance);
@@ -92,13 +72,6 @@ namespace SisoDb
 
         internal string QuotedName { get; private set; }
 
-        internal IdKind Kind { get; private set; }
-
-        internal string IdColumnType
-        {
-            get { return Kind == IdKind.Integer ? "INTEGER" : "TEXT"; }
-        }
-
         internal bool HasConcurrencyToken
         {
             get { return tokenProperty != null; }
@@ -111,17 +84,7 @@ namespace SisoDb
 
         internal void SetId(object item, object value)
         {
-            object converted = value;
-            if (value != null && Kind == IdKind.Integer)
-            {
-                converted = Convert.ChangeType(value, idType, CultureInfo.InvariantCulture);
-            }
-            idProperty.SetValue(item, converted);
-        }
-
-        internal Guid GetToken(object item)
-        {
-            return (Guid)tokenProperty.GetValue(item);
+            idProperty.SetValue(item, Convert.ChangeType(value, idType, CultureInfo.InvariantCulture));
         }
 
         internal void SetToken(object item, Guid value)
@@ -130,57 +93,20 @@ namespace SisoDb
         }
 
         /// <summary>
-        /// True when the id means "not yet given": 0 or null for integers, Guid.Empty or null for
-        /// Guids, null or "" for strings.
+        /// True when the id means "not yet given": 0.
         /// </summary>
         internal bool IsUnset(object id)
         {
-            if (id == null)
-            {
-                return true;
-            }
-            switch (Kind)
-            {
-                case IdKind.Integer:
-                    return Convert.ToInt64(id, CultureInfo.InvariantCulture) == 0;
-                case IdKind.Guid:
-                    return (Guid)id == Guid.Empty;
-                default:
-                    return ((string)id).Length == 0;
-            }
+            return Convert.ToInt64(id, CultureInfo.InvariantCulture) == 0;
         }
 
         /// <summary>
-        /// The value stored in the Id column for an id given by a caller: a long for integer ids,
-        /// the "D" text form for Guids, the text itself for strings. Null for a null id. Throws
-        /// ArgumentException when the id doesn't fit the type's Id.
+        /// The value stored in the Id column for an id given by a caller (a long). Null for a null
+        /// id.
         /// </summary>
         internal object Key(object id)
         {
-            if (id == null)
-            {
-                return null;
-            }
-            try
-            {
-                switch (Kind)
-                {
-                    case IdKind.Integer:
-                        return Convert.ToInt64(id, CultureInfo.InvariantCulture);
-                    case IdKind.Guid:
-                        if (id is Guid)
-                        {
-                            return ((Guid)id).ToString("D");
-                        }
-                        return Guid.Parse(Convert.ToString(id, CultureInfo.InvariantCulture)).ToString("D");
-                    default:
-                        return Convert.ToString(id, CultureInfo.InvariantCulture);
-                }
-            }
-            catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException)
-            {
-                throw new ArgumentException("'" + id + "' is not a valid id for " + Name + " (Id is " + idType.Name + ").", "id", e);
-            }
+            return id == null ? null : (object)Convert.ToInt64(id, CultureInfo.InvariantCulture);
         }
 
         internal string Serialize(object item)
