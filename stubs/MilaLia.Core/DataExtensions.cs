@@ -52,11 +52,6 @@ namespace MilaLia.Core.Extensions.Data
         public static List<T> ToTypedList<T>(this DataTable table) where T : new()
         {
             List<T> list = new List<T>();
-            if (table == null)
-            {
-                return list;
-            }
-
             List<KeyValuePair<DataColumn, PropertyInfo>> map = new List<KeyValuePair<DataColumn, PropertyInfo>>();
             foreach (PropertyInfo property in typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
@@ -102,10 +97,6 @@ namespace MilaLia.Core.Extensions.Data
         /// </summary>
         public static IEnumerable<int> Distinct(this DataTable table, string column)
         {
-            if (table == null)
-            {
-                throw new ArgumentNullException("table");
-            }
             if (!table.Columns.Contains(column))
             {
                 throw new ArgumentException("The table has no column '" + column + "'.", "column");
@@ -147,60 +138,18 @@ namespace MilaLia.Core.Extensions.Data
     }
 
     /// <summary>
-    /// Converts a value read from SQLite (long, double, string, byte[]) to a .NET type.
+    /// Converts a value read from SQLite (long, double, string) to a .NET type.
     /// </summary>
     static class DataValueConverter
     {
         internal static bool TryConvert(object value, Type type, out object result)
         {
-            result = null;
             try
             {
-                Type target = Nullable.GetUnderlyingType(type) ?? type;
-                if (target.IsInstanceOfType(value))
-                {
-                    result = value;
-                }
-                else if (target == typeof(object))
-                {
-                    result = value;
-                }
-                else if (target.IsEnum)
-                {
-                    string text = value as string;
-                    result = text != null
-                        ? Enum.Parse(target, text, true)
-                        : Enum.ToObject(target, Convert.ToInt64(value, CultureInfo.InvariantCulture));
-                }
-                else if (target == typeof(Guid))
-                {
-                    byte[] bytes = value as byte[];
-                    result = bytes != null ? new Guid(bytes) : Guid.Parse(Convert.ToString(value, CultureInfo.InvariantCulture));
-                }
-                else if (target == typeof(DateTime) && value is string)
-                {
-                    result = DateTime.Parse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-                }
-                else if (target == typeof(bool) && value is string)
-                {
-                    string text = ((string)value).Trim();
-                    long number;
-                    if (Int64.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
-                    {
-                        result = number != 0;
-                    }
-                    else
-                    {
-                        result = Boolean.Parse(text);
-                    }
-                }
-                else
-                {
-                    result = Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
-                }
+                result = Convert.ChangeType(value, Nullable.GetUnderlyingType(type) ?? type, CultureInfo.InvariantCulture);
                 return true;
             }
-            catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException || e is ArgumentException)
+            catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException)
             {
                 result = null;
                 return false;

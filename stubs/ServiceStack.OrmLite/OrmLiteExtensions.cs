@@ -75,7 +75,7 @@ namespace ServiceStack.OrmLite
                         {
                             continue;
                         }
-                        targets[i].SetValue(item, ModelDefinition.FromDb(reader.GetValue(i), targets[i].PropertyType, targets[i].Name));
+                        targets[i].SetValue(item, ModelDefinition.FromDb(reader.GetValue(i), targets[i].PropertyType));
                     }
                     list.Add((T)item);
                 }
@@ -92,10 +92,6 @@ namespace ServiceStack.OrmLite
         /// </summary>
         public static long Insert<T>(this IDbConnection db, T obj)
         {
-            if (obj == null)
-            {
-                throw new ArgumentNullException("obj");
-            }
             ModelDefinition model = ModelDefinition.For(typeof(T));
             List<PropertyInfo> columns = model.Columns.Where(p => !model.IsAutoIncrement(p)).ToList();
             using (IDbCommand command = db.CreateCommand())
@@ -108,9 +104,7 @@ namespace ServiceStack.OrmLite
                     values.Add("@p" + i);
                     ModelDefinition.AddParameter(command, "@p" + i, columns[i].GetValue(obj));
                 }
-                command.CommandText = names.Count == 0
-                    ? "INSERT INTO " + model.QuotedTable + " DEFAULT VALUES"
-                    : "INSERT INTO " + model.QuotedTable + " (" + String.Join(", ", names) + ") VALUES (" + String.Join(", ", values) + ")";
+                command.CommandText = "INSERT INTO " + model.QuotedTable + " (" + String.Join(", ", names) + ") VALUES (" + String.Join(", ", values) + ")";
                 return command.ExecuteNonQuery();
             }
         }
@@ -121,17 +115,9 @@ namespace ServiceStack.OrmLite
         /// </summary>
         public static int Update<T>(this IDbConnection db, T obj)
         {
-            if (obj == null)
-            {
-                throw new ArgumentNullException("obj");
-            }
             ModelDefinition model = ModelDefinition.For(typeof(T));
             PropertyInfo key = model.PrimaryKey;
             List<PropertyInfo> columns = model.Columns.Where(p => p != key && !model.IsAutoIncrement(p)).ToList();
-            if (columns.Count == 0)
-            {
-                return 0;
-            }
             using (IDbCommand command = db.CreateCommand())
             {
                 List<string> sets = new List<string>();
@@ -155,19 +141,14 @@ namespace ServiceStack.OrmLite
     {
         static readonly ConcurrentDictionary<Type, ModelDefinition> Cache = new ConcurrentDictionary<Type, ModelDefinition>();
 
-        readonly Type type;
-        readonly PropertyInfo primaryKey;
-
         ModelDefinition(Type type)
         {
-            this.type = type;
             QuotedTable = Quote(type.Name);
             Columns = type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(p => p.CanRead && p.CanWrite && p.GetGetMethod() != null && p.GetSetMethod() != null
                     && p.GetIndexParameters().Length == 0)
                 .ToList();
-            primaryKey = Columns.FirstOrDefault(p => p.IsDefined(typeof(PrimaryKeyAttribute), true))
-                ?? Columns.FirstOrDefault(p => String.Equals(p.Name, "Id", StringComparison.OrdinalIgnoreCase));
+            PrimaryKey = Columns.First(p => p.IsDefined(typeof(PrimaryKeyAttribute), true));
         }
 
         internal static ModelDefinition For(Type type)
@@ -180,19 +161,9 @@ namespace ServiceStack.OrmLite
         internal List<PropertyInfo> Columns { get; private set; }
 
         /// <summary>
-        /// The [PrimaryKey] property, else the one named Id.
+        /// The [PrimaryKey] property.
         /// </summary>
-        internal PropertyInfo PrimaryKey
-        {
-            get
-            {
-                if (primaryKey == null)
-                {
-                    throw new InvalidOperationException(type.Name + " has no [PrimaryKey] property nor one named Id.");
-                }
-                return primaryKey;
-            }
-        }
+        internal PropertyInfo PrimaryKey { get; private set; }
 
         internal bool IsAutoIncrement(PropertyInfo property)
         {
@@ -218,8 +189,7 @@ namespace ServiceStack.OrmLite
         }
 
         /// <summary>
-        /// A property value as SQLite stores it: DateTime as ISO text, bool as 0/1, Guid as text,
-        /// enums as their number, null as NULL.
+        /// A property value as SQLite stores it: DateTime as ISO text, bool as 0/1, null as NULL.
         /// </summary>
         static object ToDb(object value)
         {
@@ -231,80 +201,27 @@ namespace ServiceStack.OrmLite
             {
                 return ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture);
             }
-            if (value is DateTimeOffset)
-            {
-                return ((DateTimeOffset)value).ToString("yyyy-MM-dd HH:mm:ss.FFFFFFFzzz", CultureInfo.InvariantCulture);
-            }
             if (value is bool)
             {
                 return (bool)value ? 1L : 0L;
-            }
-            if (value is Guid)
-            {
-                return ((Guid)value).ToString("D");
-            }
-            if (value is Enum)
-            {
-                return Convert.ToInt64(value, CultureInfo.InvariantCulture);
-            }
-            if (value is decimal)
-            {
-                return Convert.ToDouble(value, CultureInfo.InvariantCulture);
             }
             return value;
         }
 
         /// <summary>
-        /// A value read from SQLite (long, double, string or byte[]) as the property's type.
+        /// A value read from SQLite (long, double or string) as the property's type.
         /// </summary>
-        internal static object FromDb(object value, Type propertyType, string propertyName)
+        internal static object FromDb(object value, Type propertyType)
         {
-            Type target = Nullable.GetUnderlyingType(propertyType) ?? propertyType;
-            try
+            if (propertyType == typeof(DateTime))
             {
-                if (target.IsInstanceOfType(value))
-                {
-                    return value;
-                }
-                if (target == typeof(DateTime))
-                {
-                    return DateTime.Parse(Convert.ToString(value, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-                }
-                if (target == typeof(DateTimeOffset))
-                {
-                    return DateTimeOffset.Parse(Convert.ToString(value, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
-                }
-                if (target == typeof(bool))
-                {
-                    string text = value as string;
-                    if (text != null)
-                    {
-                        long number;
-                        if (Int64.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
-                        {
-                            return number != 0;
-                        }
-                        return Boolean.Parse(text);
-                    }
-                    return Convert.ToInt64(value, CultureInfo.InvariantCulture) != 0;
-                }
-                if (target == typeof(Guid))
-                {
-                    byte[] bytes = value as byte[];
-                    return bytes != null ? new Guid(bytes) : Guid.Parse(Convert.ToString(value, CultureInfo.InvariantCulture));
-                }
-                if (target.IsEnum)
-                {
-                    string text = value as string;
-                    return text != null ? Enum.Parse(target, text, true) : Enum.ToObject(target, Convert.ToInt64(value, CultureInfo.InvariantCulture));
-                }
-                return Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
+                return DateTime.Parse(Convert.ToString(value, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             }
-            catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException || e is ArgumentException)
+            if (propertyType == typeof(bool))
             {
-                throw new InvalidOperationException("Column value '" + value + "' does not convert to " + propertyName
-                    + " (" + target.Name + ").", e);
+                return Convert.ToInt64(value, CultureInfo.InvariantCulture) != 0;
             }
+            return Convert.ChangeType(value, propertyType, CultureInfo.InvariantCulture);
         }
     }
 }
