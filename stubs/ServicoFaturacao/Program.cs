@@ -52,7 +52,7 @@ namespace ServicoFaturacao
         }
 
         /// <summary>Builds (does not start) the stand-in. url: "http://127.0.0.1:0" picks a free port;
-        /// the host is always 127.0.0.1. seedPath null: seed.json beside the assembly (or the embedded copy).</summary>
+        /// the host is always 127.0.0.1. seedPath null: seed.json beside the assembly.</summary>
         public static WebApplication Build(string url, string nif = NifPorDefeito, string secret = SecretPorDefeito, string seedPath = null)
         {
             int porta = 5080;
@@ -87,18 +87,7 @@ namespace ServicoFaturacao
 
         static JsonObject LerSeed(string caminho)
         {
-            string texto;
-            if (!string.IsNullOrWhiteSpace(caminho)) texto = File.ReadAllText(caminho);
-            else
-            {
-                string p = Path.Combine(AppContext.BaseDirectory, "seed.json");
-                string p2 = Path.Combine(Path.GetDirectoryName(typeof(Store).Assembly.Location) ?? "", "seed.json");
-                if (File.Exists(p)) texto = File.ReadAllText(p);
-                else if (File.Exists(p2)) texto = File.ReadAllText(p2);
-                else
-                    using (Stream s = typeof(Store).Assembly.GetManifestResourceStream("ServicoFaturacao.seed.json"))
-                    using (var r = new StreamReader(s)) texto = r.ReadToEnd();
-            }
+            string texto = File.ReadAllText(string.IsNullOrWhiteSpace(caminho) ? Path.Combine(AppContext.BaseDirectory, "seed.json") : caminho);
             return (JsonObject)JsonNode.Parse(texto, null, new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
         }
 
