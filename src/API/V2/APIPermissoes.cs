@@ -40,9 +40,8 @@ namespace Faturacao.API.V2
         }
 
         /// <summary>
-        /// Upsert of each permission: update when its Id exists, insert otherwise. A new one (Id 0)
-        /// takes the Id of the saved permission of the same employee and functionality, so none
-        /// is stored twice. The same list is returned, new items carrying their Ids.
+        /// Upsert of each permission: update when its Id exists, insert otherwise. The same list is
+        /// returned, new items carrying their Ids.
         /// </summary>
         public List<PermissaoFuncionario> SaveAll(List<PermissaoFuncionario> permissoes)
         {
@@ -55,19 +54,6 @@ namespace Faturacao.API.V2
             {
                 foreach (PermissaoFuncionario permissao in permissoes)
                 {
-                    if (permissao.Id == 0)
-                    {
-                        int fkFunc = permissao.FK_Func;
-                        TipoFuncionalidade funcionalidade = permissao.Funcionalidade;
-                        PermissaoFuncionario guardada = session.Query<PermissaoFuncionario>()
-                            .Where(x => x.FK_Func == fkFunc && x.Funcionalidade == funcionalidade)
-                            .FirstOrDefault();
-                        if (guardada != null)
-                        {
-                            permissao.Id = guardada.Id;
-                        }
-                    }
-
                     if (session.Exists<PermissaoFuncionario>(permissao.Id))
                     {
                         session.Update(permissao);
