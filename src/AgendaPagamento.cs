@@ -944,6 +944,7 @@ namespace Faturacao
                         LinhaVenda.TipoDocumento = LinhaDoc.TipoDoc;
                         LinhaVenda.Serie = LinhaDoc.Serie;
                         LinhaVenda.DataDoc = LinhaDoc.DataDoc;
+                        LinhaVenda.DataVencimento = LinhaDoc.DataVencimento;
                         LinhaVenda.TotalDocumento = LinhaDoc.TotalDocumento;
                         LinhaVenda.DescricaoDoc = LinhaAgenda.Fatura;
                         LinhaVenda.ModoPag = "DD";

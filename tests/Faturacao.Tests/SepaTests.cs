@@ -175,6 +175,7 @@ namespace Faturacao.Tests
             Assert.Equal(new[] { a.IDdoc, a2.IDdoc }, docs.Select(x => x.IDdoc));
             Assert.All(docs, x => Assert.Equal("211111111", x.NifResponsavel));
             Assert.Equal(new[] { 40.0, 25.0 }, docs.Select(x => x.TotalDocumento));
+            Assert.Equal(new DateTime(2024, 3, 10), new FaturacaoService().CriaRemessaComBaseDocumentos(docs, 2024, C).DataCobranca);
         }
 
         [Fact]
