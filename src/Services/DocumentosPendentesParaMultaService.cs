@@ -148,7 +148,7 @@ namespace Faturacao.Services
             APIResponse<Documento> doc;
             string DocumentoMulta;
             List<Documento> docsMultas = new List<Documento>();
-            Dictionary<string, int> dicNifAlunos = new Dictionary<string, int>();
+            List<int> idsAlunos = new List<int>();
             // Each document is sent separately, so one failure does not stop the rest and every
             // input gets exactly one result.
             foreach (var docMulta in documentosAMultar)
@@ -185,7 +185,7 @@ namespace Faturacao.Services
                     doc.Dados.NifResponsavel = docMulta.Nif;
                     doc.Dados.DocGuid = documento.DocGuid;
                     docsMultas.Add(doc.Dados);
-                    dicNifAlunos[docMulta.Nif] = docMulta.IdAluno;
+                    idsAlunos.Add(docMulta.IdAluno);
                     resultado.Add(new ResultadoOperacao() { Mensagem = string.Format(" Multa referente ao documento {0} gerada com sucesso {1}", docMulta.Doc, DocumentoMulta), Sucesso = true });
                 }
                 else
@@ -194,9 +194,14 @@ namespace Faturacao.Services
                     resultado.Add(new ResultadoOperacao() { Mensagem = doc.Message, Sucesso = false });
                 }
             }
-            // The issued fines go on the students' schedules; a failure there is reported as one
-            // more result.
-            ResultadoOperacao resAgenda = new AgendaService(CnnIdent, AnoLetivo).CriaLinhaNaAgenda(docsMultas, dicNifAlunos);
+            // Each issued fine goes on its own student's schedule (siblings share the guardian's
+            // NIF); the first failure there is reported as one more result.
+            AgendaService agendas = new AgendaService(CnnIdent, AnoLetivo);
+            ResultadoOperacao resAgenda = new ResultadoOperacao() { Sucesso = true };
+            for (int i = 0; i < docsMultas.Count && resAgenda.Sucesso; i++)
+            {
+                resAgenda = agendas.CriaLinhaNaAgenda(new List<Documento>() { docsMultas[i] }, new Dictionary<string, int>() { { docsMultas[i].NifResponsavel, idsAlunos[i] } });
+            }
             if (!resAgenda.Sucesso)
             {
                 resultado.Add(resAgenda);
@@ -211,9 +216,8 @@ namespace Faturacao.Services
         /// <returns>Percentagem de multa e diferença em dias da data atual e data do doc(numero de dias de atraso)</returns>
         private Tuple<int, decimal> GetPercentagemMulta(DateTime dataDoc, List<Multa> confMultas)
         {
-            // Days late are rounded up, so any part of a day past the due date counts as a full
-            // day.
-            var dias = (int)Math.Ceiling((DateTime.Now - dataDoc).TotalDays);
+            // Days late are the whole days since the due date, 0 on the due date itself.
+            var dias = (DateTime.Today - dataDoc.Date).Days;
             // Ranges include both ends, and the first match in list order wins when ranges
             // overlap.
             var multa = confMultas.FirstOrDefault(x => dias >= x.DiaDe && dias <= x.DiaAte);

@@ -77,23 +77,28 @@ namespace Faturacao.Tests
         {
             Artigo(1, "PROPINA");
             Escaloes(new MultasServices("ident"));
-            // 11 days late (5%), with a line of an unknown article dropped from the lines but not from the base
+            // 10 days late (5%), with a line of an unknown article dropped from the lines but not from the base
             Documento a = Emite("FA", "111111111", 10, null, ("PROPINA", 33.33), ("XPTO", 50));
-            // ~91 days late (open-ended 20%), 50 credited back by an active credit note
+            // 90 days late (open-ended 20%), 50 credited back by an active credit note
             Documento b = Emite("FA", "222222222", 90, null, ("PROPINA", 200));
             Emite("NC", "222222222", 0, b.IDdoc, ("PROPINA", 50));
             // only unknown articles; not yet due
             Emite("FA", "333333333", 40, null, ("XPTO", 80));
             Emite("FA", "444444444", -5, null, ("PROPINA", 70));
+            // due today: 0 days late; due 30 days ago: still the first tier
+            Emite("FA", "555555555", 0, null, ("PROPINA", 70));
+            Documento c = Emite("FA", "666666666", 30, null, ("PROPINA", 100));
 
             List<DocumentoComMulta> docs = new DocumentosPendentesParaMultaService("ident", Ano).GetDocumentosPendentesComMulta();
 
-            Assert.Equal(new[] { "111111111", "222222222" }, docs.Select(x => x.Nif).OrderBy(x => x));
+            Assert.Equal(new[] { "111111111", "222222222", "666666666" }, docs.Select(x => x.Nif).OrderBy(x => x));
+            DocumentoComMulta mc = docs.Single(x => x.IdDoc == c.IDdoc);
+            Assert.Equal((30, 0.05m), (mc.DiasAtraso, mc.PerMulta));
             DocumentoComMulta ma = docs.Single(x => x.IdDoc == a.IDdoc);
             Assert.Equal(4.17, ma.ValorMulta);
             Assert.Equal(83.33, ma.ValorEmDivida, 2);
             Assert.Equal("PROPINA", Assert.Single(ma.LinhasPendentes).Referencia);
-            Assert.InRange(ma.DiasAtraso, 10, 11);
+            Assert.Equal(10, ma.DiasAtraso);
             Assert.Equal("FA A/" + a.Numero, ma.Doc);
             DocumentoComMulta mb = docs.Single(x => x.IdDoc == b.IDdoc);
             Assert.Equal(200, mb.ValorEmDivida, 2);
@@ -108,7 +113,9 @@ namespace Faturacao.Tests
             List<DocumentoComMulta> docs = new List<DocumentoComMulta>
             {
                 new DocumentoComMulta { Nif = "111111111", Nome = "Ana", IdAluno = 7, Doc = "FA A/1", ValorMulta = 7.5, AnoCurricular = "5", Turma = "B" },
-                new DocumentoComMulta { Nif = "222222222", Nome = "Rui", IdAluno = 8, Doc = "FA A/2", ValorMulta = 12 }
+                new DocumentoComMulta { Nif = "222222222", Nome = "Rui", IdAluno = 8, Doc = "FA A/2", ValorMulta = 12 },
+                // Ana's sibling, same guardian
+                new DocumentoComMulta { Nif = "111111111", Nome = "Ana", IdAluno = 9, Doc = "FA A/3", ValorMulta = 3 }
             };
             ResultadoOperacao falta = Assert.Single(dpm.CriarMultas(docs));
             Assert.False(falta.Sucesso);
@@ -118,10 +125,12 @@ namespace Faturacao.Tests
             Artigo(6, "PR0006");
             AgendasDePagamentos apiAg = new AgendasDePagamentos("ident");
             apiAg.Save(new AgendaPagamento { IdAluno = 7, AnoLetivo = Ano, NIF = "111111111" });
+            apiAg.Save(new AgendaPagamento { IdAluno = 9, AnoLetivo = Ano, NIF = "111111111" });
 
             List<ResultadoOperacao> res = dpm.CriarMultas(docs);
 
-            Assert.Equal(2, res.Count);
+            Assert.Equal(3, res.Count);
+            Assert.Equal(3, Assert.Single(apiAg.Get(9, Ano).LinhasAgenda).Valor);
             Assert.All(res, r => Assert.True(r.Sucesso, r.Mensagem));
             LinhaAgenda l = Assert.Single(apiAg.Get(7, Ano).LinhasAgenda);
             Assert.EndsWith("FA A/1 gerada com sucesso " + l.Fatura, res[0].Mensagem);
