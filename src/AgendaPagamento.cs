@@ -43,11 +43,7 @@ namespace Faturacao
 
         public string NIF { get; set; }
 
-        /// <summary>
-        /// This constructor leaves the lists null. The Adiciona methods create them when needed,
-        /// but the other methods assume they exist.
-        /// </summary>
-        public AgendaPagamento(Int32 IdAgenda, Int32 IdAluno, int AnoLetivo,string Nif)
+        public AgendaPagamento(Int32 IdAgenda, Int32 IdAluno, int AnoLetivo,string Nif) : this()
         {
             this.IdAluno = IdAluno;
             this.AnoLetivo = AnoLetivo;
@@ -1821,7 +1817,7 @@ namespace Faturacao
             {
                 // The new lines are returned without being added to this agenda. Their ids and
                 // credit or debit settings are reset, and their dates are taken from the document.
-                LinhaAgenda LinhaAg = new LinhaAgenda("", Linha.IdPlano, Linha.IdProduto, Linha.Descricao, Linha.Iva, Linha.Valor, Doc.DataDoc, Doc.DataDoc, Linha.IdResponsavel, Linha.Descricao, Linha.Desconto, Id,
+                LinhaAgenda LinhaAg = new LinhaAgenda("", Linha.IdPlano, Linha.IdProduto, Linha.NomeProd, Linha.Iva, Linha.Valor, Doc.DataDoc, Doc.DataDoc, Linha.IdResponsavel, Linha.Descricao, Linha.Desconto, Id,
                      Linha.PrSD, Linha.Referencia, false, 0, new DateTime(1900, 1, 1), false, 0, new DateTime(1900, 1, 1), 0);
                 LResultado.Add(LinhaAg);
             }

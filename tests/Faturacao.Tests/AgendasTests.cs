@@ -216,6 +216,7 @@ namespace Faturacao.Tests
 
             // New agenda: each plan line split 60/40, the expired product left out.
             AgendaPagamento ag = api.AplicarPlano(plano.Id, 7, 2024, Inicio, "123456789", false, false);
+            Assert.False(ag.TemDocumentos("ident"));
             ag = api.Get(7, 2024);
             Assert.Equal("123456789", ag.NIF);
             Assert.Equal(new[] { r[0], r[1], r[0], r[1] }, ag.LinhasAgenda.OrderBy(x => x.DataFaturacaoEsperada).Select(x => x.IdResponsavel));
@@ -279,6 +280,10 @@ namespace Faturacao.Tests
             Assert.Equal(0, li.IdResponsavel);
             Assert.Equal(100, li.Valor);
             Assert.Empty(api.PreValidarAplicarPlano(plano, null, Inicio.AddHours(15)));
+            // So does a charge added by hand, and it stays whole when the plan is applied again.
+            Assert.True(api.AplicarLinhaAgenda(api.Get(7, 2024), Manual(20, 80, Set)));
+            api.AplicarPlano(plano.Id, 7, 2024, Inicio, "", false, false);
+            Assert.Equal((0, 80.0), api.Get(7, 2024).LinhasAgenda.Where(x => x.IdPlano == 0).Select(x => (x.IdResponsavel, x.Valor)).Single());
         }
 
         static string Log(string classe)

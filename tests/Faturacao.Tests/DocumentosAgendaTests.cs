@@ -263,7 +263,12 @@ namespace Faturacao.Tests
             Assert.Equal(ag.LinhasAgenda[0].IDdoc, nc.NumDocOriginal);
             Documento emitida = Emite(ag, nc);
             Assert.Equal(30, emitida.TotalDocumento);
-            Assert.Equal(nome, api.Get(ag.Id).LinhasAgenda[0].Fatura);
+            AgendaPagamento g = api.Get(ag.Id);
+            Assert.Equal(nome, g.LinhasAgenda[0].Fatura);
+            // Recorded, negative, on the agenda and on the credited line: not proposed again.
+            Assert.Equal((emitida.IDdoc, -30.0), (Assert.Single(g.LstNotasCredito).IdDoc, g.LstNotasCredito[0].Valor));
+            Assert.Equal("NC A/" + emitida.Numero, g.LinhasAgenda[0].DescrNC);
+            Assert.Empty(fs.GeraListaNotasDeCredito(new DateTime(Ano, 12, 1), new List<AgendaPagamento> { g }, Cnn));
             Assert.Empty(fs.GeraListaNotasDeCredito(Dia, new List<AgendaPagamento>(), Cnn));
         }
 
@@ -286,7 +291,8 @@ namespace Faturacao.Tests
             AgendaPagamento g = api.Get(ag.Id);
             DetalheNotaCredito det = Assert.Single(g.LstNotasCredito);
             Assert.Equal(nc.IDdoc, det.IdDoc);
-            Assert.Equal(pai.Nif, det.NifEntidade);
+            Assert.Equal((pai.Nif, -60.0), (det.NifEntidade, det.Valor));
+            Assert.Equal(0, g.GetTotalDivida(pai.Nif, Cnn));
             Assert.All(g.LinhasAgenda, l => Assert.Equal("NC A/" + nc.Numero, l.DescrNC));
             Assert.All(g.LinhasAgenda, l => Assert.Equal(nc.IDdoc, l.IdDocNC));
         }
@@ -312,7 +318,7 @@ namespace Faturacao.Tests
             Assert.Equal(rel[0].IdDoc, g.LinhasAgenda[0].IdDocNC);
             LinhaAgenda nova = g.LinhasAgenda[2];
             Assert.Equal(rel[1].IdDoc, nova.IDdoc);
-            Assert.Equal(30, nova.Valor);
+            Assert.Equal((30.0, "P2"), (nova.Valor, nova.NomeProd));
             Assert.Equal(13, nova.Iva);
             Assert.Empty(api.GetDocumentosSemIVA_Errados(Ano, ac.Nif));
         }

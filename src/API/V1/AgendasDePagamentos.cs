@@ -518,9 +518,8 @@ namespace Faturacao.API.V1
 
             bool AtribuiuOriginal = true; 
 
-            // If guardians exist but all have a zero share, no line is added, yet the agenda is
-            // still saved and true is returned.
-            if (LstRespAluno.Count > 0)
+            // With no guardian holding a share above zero, the charge stays whole with no guardian.
+            if (LstRespAluno.Any(x => x.ContribuicaoPerc > 0))
             {
                 
                 foreach (Responsavel Resp in LstRespAluno)
@@ -604,7 +603,7 @@ namespace Faturacao.API.V1
 
             bool AtribuiuOriginal = true;
 
-            if (LstRespAluno.Count > 0)
+            if (LstRespAluno.Any(x => x.ContribuicaoPerc > 0))
             {
 
                 foreach (Responsavel Resp in LstRespAluno)
@@ -1631,7 +1630,8 @@ namespace Faturacao.API.V1
                 throw new Exception("Não foi possivel criar a nota de crédito referente ao documento " + DocumentoInserir.Doc.GetNomeDoc() + ". Motivo: " + Resposta.Message);
             }
 
-            Agenda.SetDetalhesNota(ref DetNota, Dados.DataDoc, Dados.IDdoc, _DocDados.TipoDocumento, Dados.Serie, Dados.Numero, Dados.TotalDocumento, clienteDados.Nif);
+            // Credit-note values are kept negative on the agenda.
+            Agenda.SetDetalhesNota(ref DetNota, Dados.DataDoc, Dados.IDdoc, _DocDados.TipoDocumento, Dados.Serie, Dados.Numero, -Math.Abs(Dados.TotalDocumento), clienteDados.Nif);
 
             // Every agenda line of the original document records the credit note's Id and its name
             // in the form "type series/number". This also stops GetDocumentosSemIVA_Errados from
@@ -1802,8 +1802,8 @@ namespace Faturacao.API.V1
             var Dados = Resposta.Dados;
 
             // Invoices and invoice-receipts record the issued document on each source line. A
-            // pro-forma records only its Id and clears the payment method. A credit note writes
-            // nothing to the lines.
+            // pro-forma records only its Id and clears the payment method. A credit note is
+            // recorded on the agenda with a negative value, and named on each credited line.
             if (_DocDados.TipoDocumento == FA)
             {
                 foreach (LinhasDocumento Li in _DocDados.LinhasDoc)
@@ -1815,7 +1815,12 @@ namespace Faturacao.API.V1
                 }
             } else if (_DocDados.TipoDocumento == NC)
             {
-
+                Agenda.AdicionaNotaCredito(Dados.DataDoc, Dados.IDdoc, Dados.TipoDocumento, Dados.Serie, Dados.Numero, -Math.Abs(Dados.TotalDocumento), Dados.Cliente.Nif, _DocDados.DocGuid);
+                foreach (LinhasDocumento Li in _DocDados.LinhasDoc)
+                {
+                    Li.RefLinhaAgenda.IdDocNC = Dados.IDdoc;
+                    Li.RefLinhaAgenda.DescrNC = Dados.TipoDocumento + " " + Dados.Serie + "/" + Dados.Numero;
+                }
             } else if (_DocDados.TipoDocumento == PF)
             {
                 foreach (LinhasDocumento Li in _DocDados.LinhasDoc)
