@@ -1787,10 +1787,9 @@ namespace Faturacao
             foreach (LinhaAgenda Lag in AuxLinhas)
             {
                 
-                // Every line of the document is given the same list instance, so a receipt added
-                // through one line shows on all of them. Any receipts those lines already had are
-                // replaced.
-                Lag.Recibos = LinhasRecibo;
+                // Every line of the document is given its own copy of the list. Any receipts
+                // those lines already had are replaced.
+                Lag.Recibos = new List<Recibos>(LinhasRecibo);
             }
             
         }

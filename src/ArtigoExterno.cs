@@ -69,13 +69,13 @@ namespace Faturacao
         public ArtigoExterno Clone()
         {
 
-            return new ArtigoExterno(Id, Descricao, Referencia, Preco, Iva, MotivoIsencao, Unidade, IvaIncluido, EmUso,Familia,SubFamilia);
+            return new ArtigoExterno(Id, Descricao, Referencia, Preco, Iva, MotivoIsencao, Unidade, IvaIncluido, EmUso,Familia,SubFamilia) { IvaTexto = IvaTexto };
         }
 
         public static ArtigoExterno Clone(ArtigoExterno Artigo)
         {
 
-            return new ArtigoExterno(Artigo.Id, Artigo.Descricao, Artigo.Referencia, Artigo.Preco, Artigo.Iva, Artigo.MotivoIsencao, Artigo.Unidade, Artigo.IvaIncluido, Artigo.EmUso,Artigo.Familia,Artigo.SubFamilia);
+            return new ArtigoExterno(Artigo.Id, Artigo.Descricao, Artigo.Referencia, Artigo.Preco, Artigo.Iva, Artigo.MotivoIsencao, Artigo.Unidade, Artigo.IvaIncluido, Artigo.EmUso,Artigo.Familia,Artigo.SubFamilia) { IvaTexto = Artigo.IvaTexto };
         }
     }
 }

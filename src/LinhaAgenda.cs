@@ -521,9 +521,9 @@ namespace Faturacao
                     _recibos.Add(r.Clone());
                 }
             }
-            // The copy does not take IDdoc, DocGerado, LinhaGuid, Quantidade, the NC/ND ids or
-            // descriptions, or PlanoRemovido; only Fatura keeps the document's name.
-            return new LinhaAgenda(this.Fatura, this.IdPlano, this.IdProduto, this.NomeProd, this.Iva, this.Valor, this.DataFaturacaoEsperada, this.DataAplicavel, this.IdResponsavel, this.Descricao, this.Desconto, this.IdAgenda, this.PrSD, this.Referencia, this.NC, this.ValorNC, this.DataPrevNC, this.ND, this.ValorND, this.DataPrevND, this.TxDescontoNC) { Observacao = Observacao, Recibos = _recibos };
+            // The copy keeps the issued document (Fatura, IDdoc and a copy of DocGerado) but not
+            // LinhaGuid, Quantidade, the NC/ND ids or descriptions, or PlanoRemovido.
+            return new LinhaAgenda(this.Fatura, this.IdPlano, this.IdProduto, this.NomeProd, this.Iva, this.Valor, this.DataFaturacaoEsperada, this.DataAplicavel, this.IdResponsavel, this.Descricao, this.Desconto, this.IdAgenda, this.PrSD, this.Referencia, this.NC, this.ValorNC, this.DataPrevNC, this.ND, this.ValorND, this.DataPrevND, this.TxDescontoNC) { Observacao = Observacao, Recibos = _recibos, IDdoc = IDdoc, DocGerado = DocGerado.Clone() };
         }
 
         /// <summary>
@@ -589,8 +589,8 @@ namespace Faturacao
             DocGerado.TipoDoc = "";
             DocGerado.TotalDocumento = 0;
             // Receipts are cleared here even though the caller is expected to have removed them
-            // already.
-            this.Recibos.Clear();
+            // already. A copy made without receipts holds none, so it gets an empty list.
+            this.Recibos = new List<Recibos>();
 
             this.IdDocNC = "";
             this.IdDocND = "";

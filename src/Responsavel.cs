@@ -83,8 +83,7 @@ namespace Faturacao
          }
 
          /// <summary>
-         /// Copies Country and Moeda over after construction, but EntRef comes back empty in the
-         /// copy.
+         /// Copies Country, Moeda and EntRef over after construction.
          /// </summary>
          public Responsavel Clone()
          {
@@ -92,6 +91,7 @@ namespace Faturacao
                 this.Parentesco, this.Morada, this.Email, this.CodPostal, this.Localidade, this.Telefone, this.DescParentesco);
              NovoResp.Country = this.Country;
              NovoResp.Moeda = this.Moeda;
+             NovoResp.EntRef = this.EntRef;
              return NovoResp;
          }
 

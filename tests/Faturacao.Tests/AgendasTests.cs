@@ -196,6 +196,16 @@ namespace Faturacao.Tests
             api.Save(ag);
             Assert.DoesNotContain(api.GetLinhasAgendaPorRegularizar(7, 2024), x => x.Fatura != "");
 
+            // Copies keep the issued document and the guardian's entity reference; a copy without
+            // receipts can still have its document taken off.
+            LinhaAgenda faturada = Manual(11, 50, Set);
+            Fatura(faturada, "FA 2024/2");
+            Assert.Equal(50, faturada.Clone().DevValorPorRegularizar());
+            LinhaAgenda semRecibos = faturada.Clone(false);
+            semRecibos.RetirarDocumento();
+            Assert.Equal("", semRecibos.Fatura);
+            Assert.Equal("E1", new Responsavel { EntRef = "E1" }.Clone().EntRef);
+
             // A student without guardians gets the whole charge.
             AgendaPagamento ag9 = api.Get(api.Save(new AgendaPagamento { IdAluno = 9, AnoLetivo = 2024 }));
             api.AplicarLinhaAgenda(ag9, Manual(10, 100, Set));

@@ -282,7 +282,7 @@ namespace Faturacao.Tests
             Assert.Equal("PROP", lido.Familia);
             Assert.Contains(wp.GetProdutos(out msg), a => a.Referencia == "TRANSP");
             Assert.Equal("TRANSP", Assert.Single(wp.GetProdutosListaIds(new List<string> { "TRANSP" }, out msg)).Referencia);
-            Assert.Contains(wp.GetLstProdutos(out msg), a => a.Referencia == "TRANSP");
+            Assert.Equal("06", wp.GetLstProdutos(out msg).Single(a => a.Referencia == "TRANSP").Clone().IvaTexto);
 
             Assert.True(wp.RemoveProduto("TRANSP", out msg), msg);
             Assert.Null(wp.GetProduto("TRANSP", out msg));

@@ -373,6 +373,12 @@ namespace Faturacao.Tests
 
             api.LimparDocumentosAgendas();
             Assert.All(api.Get(ag.Id).LinhasAgenda, l => Assert.True(l.Fatura == "" && l.DocGerado.IDdoc == ""));
+
+            // Settlements copied onto a two-line document, then one more receipt: each line holds two.
+            ag = Nova(F("F5", "FA", 5, 100), F("F5", "FA", 5, 100));
+            ag.CriaLinhasReciboDoDocumento("F5", new List<LinhasLiquidacao> { new LinhasLiquidacao { IdDoc = "F5", IdRecibo = "R5", NumDoc = 5, Serie = "A", TipoDoc = "RE", ValorRecebido = 30 } });
+            ag.AdicionaRecibo("A", 5, ExternalServices.TipoDocumento.Fatura, new Recibos("R6", "RE A/6", 20, Dia, "RE", "A", 6));
+            Assert.All(ag.LinhasAgenda, l => Assert.Equal(new[] { "R5", "R6" }, l.Recibos.Select(r => r.Id)));
         }
 
         // J9: statement of the schedule; a cancelled document and its reversal cancel out (the

@@ -120,18 +120,21 @@ namespace Faturacao.API.V1
         public bool TemFaturasPorRegularizar(Int32 IdAluno, Int32 AnoLetivo)
         {
             var Agenda = Get(IdAluno, AnoLetivo); 
+            if (Agenda == null) return false;
             return (Agenda.LinhasAgenda.Find(x => x.EstaTotalmentePago() == false) != null); 
         }
 
         public List<LinhaAgenda> GetLinhasAgendaPorRegularizar(Int32 IdAluno, Int32 AnoLetivo)
         {
             var Agenda = Get(IdAluno, AnoLetivo);
+            if (Agenda == null) return new List<LinhaAgenda>();
             return Agenda.LinhasAgenda.FindAll(x => x.EstaTotalmentePago() == false);
         }
 
         public bool PlanoAgendaRegularizado(Int32 IdAluno, Int32 AnoLetivo, Int32 IdPlano)
         {
             var Agenda = Get(IdAluno, AnoLetivo);
+            if (Agenda == null) return false;
             return (Agenda.LinhasAgenda.Find(x => x.IdPlano == IdPlano && x.EstaTotalmentePago() == false) != null); 
         }
 

@@ -35,5 +35,10 @@ namespace Faturacao.ExternalServices.Domain
             DataGravacao = new DateTime(1900, 1, 1);
             DataVencimento = new DateTime(1900, 1, 1);
         }
+
+        public InfoDocGerado Clone()
+        {
+            return (InfoDocGerado)MemberwiseClone();
+        }
     }
 }
