@@ -31,18 +31,21 @@ namespace Faturacao.Helpers
             }
 
             //adicioná-lo á lista pq não existe
-            if (!DcIdsDocTipoDoc.ContainsKey(IdDoc))
+            // The lookup and the add run under the lock, so concurrent callers never see the
+            // shared dictionary half-written.
+            lock (Semaforo)
             {
-                string TipoDoc = GetTipoDocumento(IdDoc, TipoPorDefeito, CnnIdent);
-                if (TipoDoc == "")
+                if (!DcIdsDocTipoDoc.ContainsKey(IdDoc))
                 {
-                    TipoDoc = TipoPorDefeito;
+                    string TipoDoc = GetTipoDocumento(IdDoc, TipoPorDefeito, CnnIdent);
+                    if (TipoDoc == "")
+                    {
+                        TipoDoc = TipoPorDefeito;
+                    }
+                    DcIdsDocTipoDoc.Add(IdDoc, TipoDoc);
                 }
-                // Add runs outside the lock, so two threads adding the same unknown id at once can
-                // throw on the duplicate key.
-                DcIdsDocTipoDoc.Add(IdDoc, TipoDoc);
+                return DcIdsDocTipoDoc[IdDoc];
             }
-            return DcIdsDocTipoDoc[IdDoc];
         }
 
         /// <summary>

@@ -215,6 +215,11 @@ namespace Faturacao.Services
 
         private Funcionario GetFuncionario(int FK_Funcionario)
         {
+            if (String.IsNullOrWhiteSpace(CnnUtilizadores))
+            {
+                return new Funcionario();
+            }
+
             String cmd = String.Format(@"select distinct u.PK_Utilizador, nu.Nome
                     from utilizador u 
 	                inner join NomesUtilizadores nu on nu.FK_Utilizador = u.PK_Utilizador

@@ -58,9 +58,10 @@ namespace Faturacao.Services
             // formed XML still throws from Read, and then no event is raised.
             settings.ValidationEventHandler += new System.Xml.Schema.ValidationEventHandler(Settings_ValidationEventHandler);
 
-            XmlReader Validado = XmlReader.Create(XmlPath, settings);
-            
-            while (Validado.Read()) ;
+            using (XmlReader Validado = XmlReader.Create(XmlPath, settings))
+            {
+                while (Validado.Read()) ;
+            }
 
             this.RaiseEvent(EventArgs.Empty);
         }

@@ -109,11 +109,13 @@ namespace Faturacao.Tests
             Assert.False(r.Success);
             Assert.Contains("Tipo de documento inválido", r.Message);
 
-            Documento semLinhas = Novo("FA", "100000002");
+            // A refused document keeps the caller's code, so a retry converts it again.
+            Documento semLinhas = Novo("ND", "100000002");
             r = ws.CriaDocumento(semLinhas);
             Assert.False(r.Success);
             Assert.Equal("O documento não tem linhas", r.Message);
             Assert.Null(r.Dados);
+            Assert.Equal("ND", semLinhas.TipoDocumento);
         }
 
         [Fact]

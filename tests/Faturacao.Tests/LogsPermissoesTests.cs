@@ -155,6 +155,7 @@ namespace Faturacao.Tests
             Assert.False(ps.TemPermisssoesConfiguradas());
             Assert.All(ps.GetFuncionarioConfiguracoes(2).Permissoes, p => Assert.False(p.Permite));
             Assert.Empty(new PermissoesService(cnnEscola, "").GetAllPessoalConfiguracoes());
+            Assert.Equal(0, new PermissoesService(cnnEscola, "").GetFuncionarioConfiguracoes(2).FK_Funcionario);
         }
     }
 }

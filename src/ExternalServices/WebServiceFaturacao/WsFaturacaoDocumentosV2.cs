@@ -7,6 +7,7 @@ using RestSharp.Authenticators;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -93,9 +94,8 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
                 Multa MltAte20 = LstMultas.FirstOrDefault(x => x.DiaDe == 31);
 
                 // With fines, the path becomes id + "/" + "/" + rates. For example, id "A1" with
-                // rates 10 and 20 and exchange 61.5 gives "A1//10/20/61.5/". The numbers use the
-                // current culture's ToString, so the decimal separator follows the machine
-                // settings.
+                // rates 10 and 20 and exchange 61.5 gives "A1//10/20/61.5/". The numbers are
+                // written with the invariant culture, so the decimal separator is always a point.
                 req += idDocumento + "/";
 
                 if (IsMz && MltAte10 != null && MltAte20 != null)
@@ -103,7 +103,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
                     decimal Taxa10 = MltAte10.Taxa;
                     decimal Taxa20 = MltAte20.Taxa;
 
-                    req += "/" + Taxa10.ToString() + "/" + Taxa20.ToString() + "/" + taxaEuroMetical.ToString() + "/";
+                    req += "/" + Taxa10.ToString(CultureInfo.InvariantCulture) + "/" + Taxa20.ToString(CultureInfo.InvariantCulture) + "/" + taxaEuroMetical.ToString(CultureInfo.InvariantCulture) + "/";
 
 
                 }
@@ -233,7 +233,8 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
                 return Ret;
             }
-            // From here on, Doc holds the converted code until the success path restores it.
+            // Doc holds the converted code only while it is serialized, so a failed call leaves
+            // the caller's code in place for a retry.
             Doc.TipoDocumento = TDocConv;
 
             var client = new RestClient(DadosAcesso.WsUrl);
@@ -255,6 +256,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             settings.DateFormatHandling = DateFormatHandling.MicrosoftDateFormat;
 
             string ds = JsonConvert.SerializeObject(Doc, settings);
+            Doc.TipoDocumento = TDOc;
             request.AddParameter("application/json", ds, ParameterType.RequestBody);
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
@@ -667,12 +669,17 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
 
         /// <summary>
-        /// Fetches a document by type, series and number. This method does not check the access
-        /// data first.
+        /// Fetches a document by type, series and number.
         /// </summary>
         public Documento GetDadosDocumento(string CodTipoDoc, string Serie, int Numero, out string Msg)
         {
             Msg = "";
+
+            if (!Utils.TemDadosAcesso(DadosAcesso))
+            {
+                Msg = "Sem dados de acesso";
+                return null;
+            }
 
             string TDocConv = DadosAcesso.GetTipoDocumentoPeloCodigo(CodTipoDoc);
             if (string.IsNullOrWhiteSpace(TDocConv))
