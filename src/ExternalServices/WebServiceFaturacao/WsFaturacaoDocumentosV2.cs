@@ -302,7 +302,6 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
                         }
 
-                        Doc.TipoDocumento = TDOc;
                         Ret.Message = response.Data.Message;
                         Ret.Dados = response.Data.Dados;
                         Ret.Success = true;
