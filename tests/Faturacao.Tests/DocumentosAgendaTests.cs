@@ -11,7 +11,7 @@ using Xunit;
 namespace Faturacao.Tests
 {
     /// <summary>
-    /// Issue 6, jobs 4-12: documents built from a student's schedule, issued through the stand-in
+    /// Documents built from a student's schedule, issued through the stand-in
     /// service and written back, recovered, credited, settled, listed, reconciled and printed.
     /// </summary>
     public class DocumentosAgendaTests : IClassFixture<ServicoDeTeste>
@@ -77,7 +77,6 @@ namespace Faturacao.Tests
             return api.CriaDocumento(ag, doc, "u1", "menu", ac).Dados;
         }
 
-        // J4
         [Fact]
         public void GeraDocumentos_AgrupaPorClienteOuUmPorLinha_SoComLinhasPorFaturar()
         {
@@ -110,7 +109,7 @@ namespace Faturacao.Tests
             Assert.Equal("", um[0].Serie);
         }
 
-        // J4: display groups per plan, product and date; the student's line heads its group.
+        // Display groups per plan, product and date; the student's line heads its group.
         [Fact]
         public void DevLinhasAgendaAgrupada_LinhaDoAlunoPrincipalENotasDeCreditoAParte()
         {
@@ -131,7 +130,6 @@ namespace Faturacao.Tests
             Assert.Equal(4, ag.LinhasAgenda.Count);
         }
 
-        // J5
         [Fact]
         public void CriaDocumentos_EmiteRelataEEscreveNasLinhas()
         {
@@ -181,7 +179,7 @@ namespace Faturacao.Tests
             return new Documento(new DadosCliente { Nome = "Pai", Nif = nif }, linhas) { TipoDocumento = tipo, DocGuid = guid, DataDoc = Dia };
         }
 
-        // J6: requests whose answer was lost are matched by GUID; unknown ones are freed.
+        // Requests whose answer was lost are matched by GUID; unknown ones are freed.
         [Fact]
         public void VerificaRecuperaDocumentos_RecuperaOsEmitidosELibertaOsOutros()
         {
@@ -221,7 +219,7 @@ namespace Faturacao.Tests
             Assert.Equal(-8, g.LstNotasDebito[0].Valor);
         }
 
-        // J6: the settlement (AUL) of an invoice-receipt that has none on the schedule.
+        // The settlement (AUL) of an invoice-receipt that has none on the schedule.
         [Fact]
         public void RecuperaAUL_PreencheALiquidacaoDaFaturaRecibo()
         {
@@ -239,7 +237,7 @@ namespace Faturacao.Tests
             Assert.Empty(ag.GetLinhaAgComFaturaReciboSemAutoLiquidacao());
         }
 
-        // J7: planned credit notes of invoiced lines, proposed and issued.
+        // Planned credit notes of invoiced lines, proposed and issued.
         [Fact]
         public void GeraListaNotasDeCredito_PropoeENotaEmitida()
         {
@@ -272,7 +270,7 @@ namespace Faturacao.Tests
             Assert.Empty(fs.GeraListaNotasDeCredito(Dia, new List<AgendaPagamento>(), Cnn));
         }
 
-        // J7: a whole document credited, its lines read back from the service.
+        // A whole document credited, its lines read back from the service.
         [Fact]
         public void CriaNotaCredito_CreditaODocumentoInteiro()
         {
@@ -297,7 +295,7 @@ namespace Faturacao.Tests
             Assert.All(g.LinhasAgenda, l => Assert.Equal(nc.IDdoc, l.IdDocNC));
         }
 
-        // J7: invoices issued without VAT for lines that carry it are found, credited and reissued.
+        // Invoices issued without VAT for lines that carry it are found, credited and reissued.
         [Fact]
         public void FaturasSemIVA_EncontradasCreditadasECorrigidas()
         {
@@ -330,7 +328,7 @@ namespace Faturacao.Tests
             return l;
         }
 
-        // J8: receipts put on and taken off documents, cancellations and look-ups, all in the store.
+        // Receipts put on and taken off documents, cancellations and look-ups, all in the store.
         [Fact]
         public void RecibosEAnulacoes_DentroDasAgendas()
         {
@@ -381,7 +379,7 @@ namespace Faturacao.Tests
             Assert.All(ag.LinhasAgenda, l => Assert.Equal(new[] { "R5", "R6" }, l.Recibos.Select(r => r.Id)));
         }
 
-        // J9: statement of the schedule; a cancelled document and its reversal cancel out (the
+        // Statement of the schedule; a cancelled document and its reversal cancel out (the
         // reversing row's balance is its own).
         [Fact]
         public void ContaCorrenteEPendentes_DaAgenda()
@@ -421,7 +419,7 @@ namespace Faturacao.Tests
             Assert.Equal(10, api.DevNumeroDocumentosExistentes());
         }
 
-        // J10: a client's current account, the receipts map and the line dictionaries, read from the service.
+        // A client's current account, the receipts map and the line dictionaries, read from the service.
         [Fact]
         public void ContaCorrenteGeralEMapaDeRecebimentos_DoServico()
         {
@@ -463,7 +461,7 @@ namespace Faturacao.Tests
             Assert.Equal(fa.Numero, Assert.Single(fs.GetDcIdLinhasRecibosSemValores(di, df, Cnn)[re.IDdoc]).NumDocOrig);
         }
 
-        // J11: documents recovered without client data are mended from the service; documents of the
+        // Documents recovered without client data are mended from the service; documents of the
         // year missing from the schedules are listed and can be brought in.
         [Fact]
         public void Reconciliacao_ComOsDocumentosDoServico()
@@ -509,7 +507,6 @@ namespace Faturacao.Tests
             Assert.Equal("", copia.Fatura);
         }
 
-        // J12
         [Fact]
         public void ImprimirDocumentos_DevolveOPdfDoDocumentoOuDoRecibo()
         {
