@@ -32,8 +32,7 @@ namespace Faturacao.API.V1
         {
             using (var session = DB.GetSession())
             {
-                var res = session.GetById<AgendaPagamento>(idAgenda);
-                return res;
+                return session.GetById<AgendaPagamento>(idAgenda);
             }
         }
 
@@ -41,8 +40,7 @@ namespace Faturacao.API.V1
         {
             using (var session = DB.GetSession())
             {
-                var res = session.Query<AgendaPagamento>().ToList();
-                return res.ToList();
+                return session.Query<AgendaPagamento>().ToList();
             }
         }
 
@@ -50,8 +48,7 @@ namespace Faturacao.API.V1
         {
             using (var session = DB.GetSession())
             {
-                var res = session.Query<AgendaPagamento>().Where(r => r.IdAluno == idAluno && r.AnoLetivo == anoLetivo).FirstOrDefault();
-                return res;
+                return session.Query<AgendaPagamento>().Where(r => r.IdAluno == idAluno && r.AnoLetivo == anoLetivo).FirstOrDefault();
             }
         }
 
@@ -93,8 +90,7 @@ namespace Faturacao.API.V1
         {
             using (var session = DB.GetSession())
             {
-                var res = session.Query<AgendaPagamento>().Where(r => r.AnoLetivo == anoLetivo).ToList();
-                return res.ToList();
+                return session.Query<AgendaPagamento>().Where(r => r.AnoLetivo == anoLetivo).ToList();
             }
         }
 
@@ -102,9 +98,8 @@ namespace Faturacao.API.V1
         {
             using (var session = DB.GetSession())
             {
-                var res = session.Query<AgendaPagamento>()
+                return session.Query<AgendaPagamento>()
                     .Where(r => r.AnoLetivo == anoLetivo && r.NIF == Nif).FirstOrDefault();
-                return res;
             }
         }
 
@@ -112,8 +107,7 @@ namespace Faturacao.API.V1
         {
             using (var session = DB.GetSession())
             {
-                var Resultado = session.Query<AgendaPagamento>().ToList().Select(y => y.IdAluno).Distinct().ToList();
-                return Resultado;
+                return session.Query<AgendaPagamento>().ToList().Select(y => y.IdAluno).Distinct().ToList();
             }
         }
 
@@ -359,8 +353,7 @@ namespace Faturacao.API.V1
         public List<AgendaPagamento> GetAgendasAluno(Int32 IdAluno) {
             using (var session = DB.GetSession())
             {
-                var res = session.Query<AgendaPagamento>().Where(x => x.IdAluno == IdAluno).ToList();
-                return res.ToList();
+                return session.Query<AgendaPagamento>().Where(x => x.IdAluno == IdAluno).ToList();
             }
         }
 
@@ -368,8 +361,7 @@ namespace Faturacao.API.V1
         {
             using (var session = DB.GetSession())
             {
-                var res = session.Query<AgendaPagamento>().Where(x => x.IdAluno == IdAluno && x.AnoLetivo == AnoLetivo).ToList();
-                return res.ToList();
+                return session.Query<AgendaPagamento>().Where(x => x.IdAluno == IdAluno && x.AnoLetivo == AnoLetivo).ToList();
             }
         }
 
@@ -749,8 +741,7 @@ namespace Faturacao.API.V1
                 // Save may return the Id of an agenda that already exists for this student and
                 // year instead of inserting. The Id is copied back so the caller sees the stored
                 // record.
-                Int32 IdAg = this.Save(Agenda);
-                Agenda.Id = IdAg; 
+                Agenda.Id = this.Save(Agenda);
                 return Agenda;
             }
             // Every unbilled line of this plan is dropped first, so reapplying rebuilds them from
@@ -937,9 +928,7 @@ namespace Faturacao.API.V1
         //Retorna um dicionario onde a chave é  o Id da agenda, e o valor é o ano letivo
         public Dictionary<Int32,Int32> GetDcIdAgendaAno()
         {
-            var listaIds = new Dictionary<Int32, Int32>();
-            var agendas  = Get();
-            return agendas.ToDictionary(k=> k.Id, v => v.AnoLetivo); 
+            return Get().ToDictionary(k=> k.Id, v => v.AnoLetivo); 
         }
 
 
@@ -1100,8 +1089,7 @@ namespace Faturacao.API.V1
                 if (!DcIdAgendaResponsaveis.ContainsKey(Ag.Id))
                     DcIdAgendaResponsaveis.Add(Ag.Id, new List<Responsavel>());
 
-                var f = DcResponsaveis;
-                var lst = f.Where(x => x.Value.IdAluno == Ag.IdAluno).Select(y => y.Value).ToList();
+                var lst = DcResponsaveis.Where(x => x.Value.IdAluno == Ag.IdAluno).Select(y => y.Value).ToList();
 
                 DcIdAgendaResponsaveis[Ag.Id].AddRange(lst); 
             }
@@ -1120,8 +1108,7 @@ namespace Faturacao.API.V1
                 if (!DcIdAgendaResponsaveis.ContainsKey(Ag.Id))
                     DcIdAgendaResponsaveis.Add(Ag.Id, new List<string>());
 
-                var f = DcResponsaveis;
-                var lst = f.Where(x => x.Value.IdAluno == Ag.IdAluno).Select(y => y.Value).ToList();
+                var lst = DcResponsaveis.Where(x => x.Value.IdAluno == Ag.IdAluno).Select(y => y.Value).ToList();
 
                 DcIdAgendaResponsaveis[Ag.Id].AddRange(lst.Select(x => x.Nif).Distinct());
             }
@@ -1138,8 +1125,7 @@ namespace Faturacao.API.V1
         {
             try
             {
-                int res = 0; 
-                res = res + Ag.LstPendentes.RemoveAll(x => x.IdDoc == IdDoc);
+                int res = Ag.LstPendentes.RemoveAll(x => x.IdDoc == IdDoc);
 
                 if (res > 0)
                 {
@@ -1641,9 +1627,8 @@ namespace Faturacao.API.V1
             // selecting it again.
             foreach (LinhaAgenda Li in LstLinhasDocsOriginais)
             {
-                String Doc = Dados.TipoDocumento;
                 Li.IdDocNC = Dados.IDdoc;
-                Li.DescrNC = Doc + " " + Dados.Serie + "/" + Dados.Numero;
+                Li.DescrNC = Dados.TipoDocumento + " " + Dados.Serie + "/" + Dados.Numero;
             }
            
             Save(Agenda);
@@ -1683,7 +1668,6 @@ namespace Faturacao.API.V1
             ArtigosServicos _Artigos = new ArtigosServicos(this.CnnStr);
             var DcArtigos = _Artigos.GetDcArtigos();
 
-            Int32 ContProcessados = 0; 
             foreach (var IdAgenda in LstIdsAgenda)
             {
                 AgendaPagamento Ag = this.Get(IdAgenda);
@@ -1763,9 +1747,6 @@ namespace Faturacao.API.V1
 
       
                 }
-
-                ContProcessados++; 
-                
             }
 
             return resultado; 
@@ -1794,9 +1775,7 @@ namespace Faturacao.API.V1
             #endregion Gerar guids para os documentos
 
             var _DocDados = DadosDoc;
-            var _DocAgenda = Agenda;
-            var _AcessoServicoDados = DadosAcesso;
-            WsFaturacaoDocumentosV2 _WsFaturacaodocumentos = new WsFaturacaoDocumentosV2(_AcessoServicoDados);
+            WsFaturacaoDocumentosV2 _WsFaturacaodocumentos = new WsFaturacaoDocumentosV2(DadosAcesso);
             var Resposta = _WsFaturacaodocumentos.CriaDocumento(_DocDados);
 
             if (Resposta.Dados == null)
@@ -1883,7 +1862,6 @@ namespace Faturacao.API.V1
         {
             var resultado = new List<RelatorioProcessamentoDocs>(); 
 
-            Int32 Cont = 0;
             foreach (Documento DadosDoc in LstDadosDoc)
             {
                 DateTime Dt = DateTime.Now; 
@@ -1900,8 +1878,6 @@ namespace Faturacao.API.V1
                     resultado.Add(new RelatorioProcessamentoDocs(Agenda.Id, Dt, DadosDoc.DocGuid, DadosDoc.DataDoc, "", DadosDoc.TipoDocumento, DadosDoc.Serie, DadosDoc.Numero, ex.Message,
                         DadosDoc.Cliente.Nome, DadosDoc.Cliente.Nif, false, IDUtilizador, 0));
                 }
-              
-                Cont++;
             }
             
             return resultado; 
