@@ -24,7 +24,7 @@ namespace Faturacao.API.V1
         }
         #endregion
 
-        static object sem = new object();
+        static object Semaforo = new object();
 
         #region Métodos Públicos
 
@@ -296,15 +296,15 @@ namespace Faturacao.API.V1
         /// </summary>
         public bool PlanoNaAgendaSoComFatura(AgendaPagamento Ag, int IdPlano)
         {
-            var tmp = Ag.LinhasAgenda.Where(x => x.IdPlano == IdPlano);
-            var NumItems = tmp.Count();
+            var LinhasDoPlano = Ag.LinhasAgenda.Where(x => x.IdPlano == IdPlano);
+            var NumItems = LinhasDoPlano.Count();
             if (NumItems == 0)
             {
                 return false;
             }
             else
             {
-                var NumItemsFaturadosRemovidos = tmp.Where(x => !String.IsNullOrEmpty(x.Fatura) && x.PlanoRemovido == true).Count(); 
+                var NumItemsFaturadosRemovidos = LinhasDoPlano.Where(x => !String.IsNullOrEmpty(x.Fatura) && x.PlanoRemovido == true).Count(); 
                 return NumItems == NumItemsFaturadosRemovidos;
             }  
         }
@@ -330,7 +330,7 @@ namespace Faturacao.API.V1
         /// </summary>
         public void RegenerarAgendasComPlano(Int32 IdPlano, DateTime DataInicial, String IDUtilizador, String FromMenu)
         {
-            lock (sem)
+            lock (Semaforo)
             {
                 List<AgendaPagamento> Agendas = GetAgendasComPlano(IdPlano);
                 List<Int32> IdAlunos = new List<int>();
@@ -846,7 +846,7 @@ namespace Faturacao.API.V1
         /// </summary>
         public AgendaPagamento AplicarPlano(Int32 IdPlano, Int32 IdAluno, Int32 AnoLetivo, DateTime DataInicial, String Nif, bool removerPlano, bool forceApply)
         {
-            lock (sem)
+            lock (Semaforo)
             {
                 ResponsaveisFinanceiros resps = new ResponsaveisFinanceiros(this.CnnStr);
                 List<Responsavel> LstRespAluno = resps.GetResponsaveisAluno(IdAluno);
@@ -862,8 +862,8 @@ namespace Faturacao.API.V1
                 // summed) is passed once through AlterarLinhaAgenda, which removes its unbilled
                 // splits and divides it again among the current guardians. This keeps hand-added
                 // charges in step with any change to the shares.
-                var LLL = Agenda.LinhasAgenda.Where(x => x.IdPlano == 0 && x.Fatura == "").GroupBy(x => new { x.DataFaturacaoEsperada, x.IdProduto }).ToList();
-                foreach (var g in LLL)
+                var CobrancasSemPlano = Agenda.LinhasAgenda.Where(x => x.IdPlano == 0 && x.Fatura == "").GroupBy(x => new { x.DataFaturacaoEsperada, x.IdProduto }).ToList();
+                foreach (var g in CobrancasSemPlano)
                 {
                     var x = g.First().Clone(false);
                     x.Valor = g.Sum(y => y.Valor);
@@ -1352,10 +1352,10 @@ namespace Faturacao.API.V1
             if (Ag == null)
                 return false;
 
-            bool RemoverLinhasDocumentosInternos = Ag.LinhasAgenda.Any(x => x.IDdoc == idDocumentoExterno && x.Recibos.Count == 0);
-            bool RemoverLinhasDocumentosInternos2 = Ag.LstNotasCredito.Any(x => x.IdDoc == idDocumentoExterno && x.ListaRecibos.Count == 0);
-            if (!RemoverLinhasDocumentosInternos)
-                return RemoverLinhasDocumentosInternos2;
+            bool LinhaSemRecibos = Ag.LinhasAgenda.Any(x => x.IDdoc == idDocumentoExterno && x.Recibos.Count == 0);
+            bool NotaCreditoSemRecibos = Ag.LstNotasCredito.Any(x => x.IdDoc == idDocumentoExterno && x.ListaRecibos.Count == 0);
+            if (!LinhaSemRecibos)
+                return NotaCreditoSemRecibos;
 
             else
                 return true; 
@@ -1524,11 +1524,11 @@ namespace Faturacao.API.V1
             {
                 // Only lines with VAT above zero, no credit note and an issued document qualify.
                 // Each document Id is taken once per agenda.
-                var Li = Ag.LinhasAgenda.FindAll(x => x.Iva > 0 && String.IsNullOrEmpty(x.IdDocNC) && !String.IsNullOrEmpty(x.IDdoc));
-                if (Li.Count == 0)
+                var Linhas = Ag.LinhasAgenda.FindAll(x => x.Iva > 0 && String.IsNullOrEmpty(x.IdDocNC) && !String.IsNullOrEmpty(x.IDdoc));
+                if (Linhas.Count == 0)
                     continue;
 
-                var LiIds = Li.Select(x => x.IDdoc).Distinct().ToList();
+                var LiIds = Linhas.Select(x => x.IDdoc).Distinct().ToList();
                 if (LiIds.Count == 0)
                     continue;
 
