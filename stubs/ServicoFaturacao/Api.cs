@@ -17,7 +17,7 @@ namespace ServicoFaturacao
         /// <summary>null = no such route (answered 404).</summary>
         public static Resposta Despachar(Pedido p, Store st)
         {
-            // ---- products (#1-#6) ----
+            // ---- products ----
             if (p.E("GET", "Produtos/GetLista")) return Resposta.Ok(st.Artigos.Select(a => ArtigoOut(a, st.ArtigoEmUso(a))).ToList());
             if (p.E("GET", "Produtos/Get/Todos")) return Resposta.Ok(st.Artigos.Select(a => ArtigoOut(a, null)).ToList());
             if (p.E("POST", "Produtos/Get/Lista"))
@@ -45,7 +45,7 @@ namespace ServicoFaturacao
                 return Resposta.Ok(a.Referencia);
             }
 
-            // ---- families (#49-#52, inferred; Dados is the code as a string) ----
+            // ---- families (inferred routes; Dados is the code as a string) ----
             if (p.E("GET", "Familias")) return Resposta.Ok(st.Familias.Select(f => new { f.Id, Familia = f.Codigo, f.Descricao }).ToList());
             if (p.E("GET", "SubFamilias")) return Resposta.Ok(st.SubFamilias.Select(s => new { s.Id, s.Familia, SubFamilia = s.Codigo, s.Descricao }).ToList());
             if (p.E("POST", "Familias/Novo"))

@@ -193,7 +193,7 @@ namespace ServicoFaturacao
             return r;
         }
 
-        /// <summary>Creates a document from a Documento body (route #11 and #12). The type is the one
+        /// <summary>Creates a document from a Documento body. The type is the one
         /// in the body (the service code) or else the route's. An invoice-receipt gets its
         /// auto-settlement (type tipoAul); a credit note naming its original is applied to it.</summary>
         public Doc CriarDocumento(JsonNode b, string tipoRota, string tipoAul, out string erro)
@@ -255,7 +255,7 @@ namespace ServicoFaturacao
             return d;
         }
 
-        /// <summary>A receipt (route #13) settling the documents of the body, each by its
+        /// <summary>A receipt settling the documents of the body, each by its
         /// ValorPendente when given (capped at what is still pending), else all that is pending.
         /// Credit documents in the list count against the receipt.</summary>
         public Doc CriarRecibo(JsonNode b, string tipo, string serie, string modoPag, string conta, out string erro)
@@ -296,7 +296,7 @@ namespace ServicoFaturacao
             return rec;
         }
 
-        /// <summary>Cancels a document (routes #19, #21, #22). A document still settled by a live
+        /// <summary>Cancels a document. A document still settled by a live
         /// receipt or credit note is refused; cancelling a receipt (or AUL, or credit note) gives
         /// back what it settled; cancelling an invoice-receipt cancels its AUL too.</summary>
         public string Anular(Doc d)
