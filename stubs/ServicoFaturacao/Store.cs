@@ -333,7 +333,7 @@ namespace ServicoFaturacao
 
         // ---------- products and families ----------
 
-        /// <summary>Insert or update by Referencia; get reads one field of the body (JSON or XML).</summary>
+        /// <summary>Insert or update by Referencia; get reads one field of the body.</summary>
         public Artigo GuardarArtigo(JsonNode src, Func<JsonNode, string, string> get)
         {
             return GuardarArtigo(n => get(src, n));
