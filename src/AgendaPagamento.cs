@@ -222,7 +222,6 @@ namespace Faturacao
                 string Descricao = "";
                 Descricao = TipoDocumentosHelper.GetTipoDoc(LinhaAgenda.DocGerado.IDdoc, LinhaAgenda.DocGerado.TipoDoc, CnnIdent) +
                             " " + LinhaAgenda.DocGerado.Serie + "/" + LinhaAgenda.DocGerado.Numero;
-                // The trailing semicolon after this block is an empty statement and has no effect.
                 if (!DcIdJaExiste.ContainsKey(Descricao))
                 {
                     LinhaDocPendente = new DocumentosPendentes(LinhaAgenda.DocGerado.IDdoc, LinhaAgenda.DocGerado.DataDoc, Descricao,
@@ -230,7 +229,7 @@ namespace Faturacao
                      LinhaAgenda.DocGerado.Serie, LinhaAgenda.DocGerado.NomeCliente, LinhaAgenda.DocGerado.ModoPag);
                     LstPendentes.Add(LinhaDocPendente);
                     DcIdJaExiste.Add(Descricao, LinhaAgenda.IdResponsavel.ToString());
-                };
+                }
             }
             // Math.Abs lets negative pending amounts through as well, so credit notes with a
             // balance in either direction are listed.
@@ -320,7 +319,7 @@ namespace Faturacao
                      LinhaAgenda.DocGerado.Serie, LinhaAgenda.DocGerado.NomeCliente, LinhaAgenda.DocGerado.ModoPag);
                     LstPendentes.Add(LinhaDocPendente);
                     DcIdJaExiste.Add(Descricao, LinhaAgenda.IdResponsavel.ToString());
-                };
+                }
             }
             List<DetalheNotaCredito> LstNC = this.LstNotasCredito.FindAll(x => Math.Abs(x.DevValorPorRegularizar()) > 0);
             foreach (DetalheNotaCredito Nota in LstNC)
@@ -373,7 +372,7 @@ namespace Faturacao
                      LinhaAgenda.DocGerado.Serie, LinhaAgenda.DocGerado.NomeCliente, LinhaAgenda.DocGerado.ModoPag);
                     LstPendentes.Add(LinhaDocPendente);
                     DcIdJaExiste.Add(LinhaAgenda.Fatura, LinhaAgenda.IdResponsavel.ToString());
-                };
+                }
             }
             return LstPendentes;
         }
