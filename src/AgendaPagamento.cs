@@ -219,8 +219,7 @@ namespace Faturacao
             foreach (LinhaAgenda LinhaAgenda in Lst)
             {
                 DocumentosPendentes LinhaDocPendente;
-                string Descricao = "";
-                Descricao = TipoDocumentosHelper.GetTipoDoc(LinhaAgenda.DocGerado.IDdoc, LinhaAgenda.DocGerado.TipoDoc, CnnIdent) +
+                string Descricao = TipoDocumentosHelper.GetTipoDoc(LinhaAgenda.DocGerado.IDdoc, LinhaAgenda.DocGerado.TipoDoc, CnnIdent) +
                             " " + LinhaAgenda.DocGerado.Serie + "/" + LinhaAgenda.DocGerado.Numero;
                 if (!DcIdJaExiste.ContainsKey(Descricao))
                 {
@@ -270,12 +269,8 @@ namespace Faturacao
             {
                 return LDoc;
             }
-            string TipoNC = Faturacao.Helpers.Utils.GetEnumDescription(TipoDocumento.MovCreditoContaCorrenteRGC);
-            string TipoND = Faturacao.Helpers.Utils.GetEnumDescription(TipoDocumento.MovDebitoContaCorrenteFac);
-            List<DetalheDocPendendes> LstPendentes = this.LstPendentes;
-            foreach (DetalheDocPendendes Linha in LstPendentes)
+            foreach (DetalheDocPendendes Nota in this.LstPendentes)
             {
-                DetalheDocPendendes Nota = Linha;
                 Documento LinhaDoc = new Documento();
                 LinhaDoc.Cliente.Nif = Nota.NifEntidade;
                 LinhaDoc.Cliente.Nome = Nota.NomeCliente;
@@ -309,8 +304,7 @@ namespace Faturacao
             foreach (LinhaAgenda LinhaAgenda in Lst)
             {
                 DocumentosPendentes LinhaDocPendente;
-                string Descricao = "";
-                Descricao = TipoDocumentosHelper.GetTipoDoc(LinhaAgenda.DocGerado.IDdoc, LinhaAgenda.DocGerado.TipoDoc, CnnIdent) +
+                string Descricao = TipoDocumentosHelper.GetTipoDoc(LinhaAgenda.DocGerado.IDdoc, LinhaAgenda.DocGerado.TipoDoc, CnnIdent) +
                             " " + LinhaAgenda.DocGerado.Serie + "/" + LinhaAgenda.DocGerado.Numero;
                 if (!DcIdJaExiste.ContainsKey(Descricao))
                 {
@@ -361,8 +355,7 @@ namespace Faturacao
             foreach (LinhaAgenda LinhaAgenda in Lst)
             {
                 DocumentosPendentes LinhaDocPendente;
-                string Descricao = "";
-                Descricao = LinhaAgenda.Fatura;
+                string Descricao = LinhaAgenda.Fatura;
                 // The key is the line's Fatura text, which can be empty or stale. Lines whose
                 // Fatura text matches are merged into one entry.
                 if (!DcIdJaExiste.ContainsKey(Descricao))
@@ -580,32 +573,23 @@ namespace Faturacao
         public double GetTotalDivida(string Nif, string CnnIdent)
         {
 
-            double TotalPendente = 0;
-
-            TotalPendente = GetPendentes(Nif, CnnIdent).Sum(x => x.Pendente);
-
-
-            return TotalPendente;
+            return GetPendentes(Nif, CnnIdent).Sum(x => x.Pendente);
         }
         public double GetTotalNotasCreditoCliente(string Nif)
         {
-            double Total = 0;
             if (this.LstNotasCredito == null)
             {
                 return 0;
             }
-            Total = this.LstNotasCredito.FindAll(x => x.NifEntidade == Nif).Sum(y => Math.Abs(y.Valor));
-            return Total;
+            return this.LstNotasCredito.FindAll(x => x.NifEntidade == Nif).Sum(y => Math.Abs(y.Valor));
         }
         public double GetTotalNotasDebitoCliente(string Nif)
         {
-            double Total = 0;
             if (this.LstNotasDebito == null)
             {
                 return 0;
             }
-            Total = this.LstNotasDebito.FindAll(x => x.NifEntidade == Nif).Sum(y => Math.Abs(y.Valor));
-            return Total;
+            return this.LstNotasDebito.FindAll(x => x.NifEntidade == Nif).Sum(y => Math.Abs(y.Valor));
         }
 
 
@@ -833,10 +817,6 @@ namespace Faturacao
         public void CorrigeListaGuidsSemDocumento(List<string> lstGuids, AgendasDePagamentos ApiAgenda)
         {
             string TipoNC = Faturacao.Helpers.Utils.GetEnumDescription(TipoDocumento.NotaDeCredito);
-            // The deduplicated list is not used afterwards. The filter below works on the list as
-            // passed in.
-            List<string> Lst = lstGuids.Select(x => x).Distinct().ToList();
-
             List<LinhaAgenda> Lst2 = this.LinhasAgenda.FindAll(x => string.IsNullOrEmpty(x.Fatura) && lstGuids.Contains(x.LinhaGuid) && x.DocGerado.TipoDoc!=TipoNC);
             Lst2.ForEach(x => x.LinhaGuid = "");
             // This always saves, even when no line matched.
@@ -1107,8 +1087,7 @@ namespace Faturacao
 
         public List<int> GetLstIdsResponsaveis()
         {
-            List<int> LstIdResp = LinhasAgenda.Select(x => x.IdResponsavel).Distinct().ToList();
-            return LstIdResp;
+            return LinhasAgenda.Select(x => x.IdResponsavel).Distinct().ToList();
         }
 
 
