@@ -71,8 +71,8 @@ namespace Faturacao
             {
                 this.LstNotasDebito = new List<DetalheNotaCredito>();
             }
-            DetalheNotaCredito NotaCredito = new DetalheNotaCredito(DataDoc, Id, TipoDoc, Serie, Numero, valor, Nif, LinhaGuid, false);
-            this.LstNotasDebito.Add(NotaCredito);
+            DetalheNotaCredito NotaDebito = new DetalheNotaCredito(DataDoc, Id, TipoDoc, Serie, Numero, valor, Nif, LinhaGuid, false);
+            this.LstNotasDebito.Add(NotaDebito);
         }
         public void AdicionaDocumentoPendente(DateTime DataDoc, string Id, string TipoDoc, string Serie, int Numero, double valor, string Nif, string LinhaGuid,string NomeCliente)
         {
@@ -102,11 +102,11 @@ namespace Faturacao
             {
                 this.LstNotasDebito = new List<DetalheNotaCredito>();
             }
-            DetalheNotaCredito NotaCredito = new DetalheNotaCredito();
-            NotaCredito.LinhaGuid = LinhaGuid;
-            NotaCredito.NifEntidade = Nif;
-            this.LstNotasDebito.Add(NotaCredito);
-            return NotaCredito;
+            DetalheNotaCredito NotaDebito = new DetalheNotaCredito();
+            NotaDebito.LinhaGuid = LinhaGuid;
+            NotaDebito.NifEntidade = Nif;
+            this.LstNotasDebito.Add(NotaDebito);
+            return NotaDebito;
         }
         public DetalheDocPendendes AdicionaDocumentoPendente(string LinhaGuid, string Nif, string NomeCliente)
         {
@@ -114,12 +114,12 @@ namespace Faturacao
             {
                 this.LstPendentes = new List<DetalheDocPendendes>();
             }
-            DetalheDocPendendes NotaCredito = new DetalheDocPendendes();
-            NotaCredito.LinhaGuid = LinhaGuid;
-            NotaCredito.NifEntidade = Nif;
-            NotaCredito.NomeCliente = NomeCliente;
-            this.LstPendentes.Add(NotaCredito);
-            return NotaCredito;
+            DetalheDocPendendes Pen = new DetalheDocPendendes();
+            Pen.LinhaGuid = LinhaGuid;
+            Pen.NifEntidade = Nif;
+            Pen.NomeCliente = NomeCliente;
+            this.LstPendentes.Add(Pen);
+            return Pen;
         }
 
         /// <summary>
@@ -798,12 +798,11 @@ namespace Faturacao
         {
             string TipoNC = Faturacao.Helpers.Utils.GetEnumDescription(TipoDocumento.NotaDeCredito);
             // Lines with a guid but no document name are requests that were sent and still have no
-            // answer. Credit-note lines are left out. Duplicate guids are not removed here, even
-            // though the variable name suggests it.
+            // answer. Credit-note lines are left out. Duplicate guids are not removed here.
             List<LinhaAgenda> LstSemDocuemnto = this.LinhasAgenda.FindAll(x =>string.IsNullOrEmpty(x.Fatura) && !string.IsNullOrEmpty(x.LinhaGuid)  && x.DocGerado.TipoDoc!=TipoNC);
             List<GuidPedidos> LstGuids = new List<GuidPedidos>();
-            List<string> DistinctLGuids = LstSemDocuemnto.Select(x => x.LinhaGuid).ToList();
-            foreach (string Linha in DistinctLGuids)
+            List<string> LGuids = LstSemDocuemnto.Select(x => x.LinhaGuid).ToList();
+            foreach (string Linha in LGuids)
             {
                 LstGuids.Add(new GuidPedidos(this.AnoLetivo.ToString(), Linha));
             }
@@ -817,8 +816,8 @@ namespace Faturacao
         public void CorrigeListaGuidsSemDocumento(List<string> lstGuids, AgendasDePagamentos ApiAgenda)
         {
             string TipoNC = Faturacao.Helpers.Utils.GetEnumDescription(TipoDocumento.NotaDeCredito);
-            List<LinhaAgenda> Lst2 = this.LinhasAgenda.FindAll(x => string.IsNullOrEmpty(x.Fatura) && lstGuids.Contains(x.LinhaGuid) && x.DocGerado.TipoDoc!=TipoNC);
-            Lst2.ForEach(x => x.LinhaGuid = "");
+            List<LinhaAgenda> LstSemDocumento = this.LinhasAgenda.FindAll(x => string.IsNullOrEmpty(x.Fatura) && lstGuids.Contains(x.LinhaGuid) && x.DocGerado.TipoDoc!=TipoNC);
+            LstSemDocumento.ForEach(x => x.LinhaGuid = "");
             // This always saves, even when no line matched.
             ApiAgenda.Save(this);
         }
@@ -827,8 +826,8 @@ namespace Faturacao
         {
             List<DetalheNotaCredito> Lst = this.LstNotasCredito.FindAll(x => string.IsNullOrEmpty(x.IdDoc) && !string.IsNullOrEmpty(x.LinhaGuid));
             List<GuidPedidos> LstGuids = new List<GuidPedidos>();
-            List<string> DistinctLGuids = Lst.Select(x => x.LinhaGuid).ToList();
-            foreach (string Linha in DistinctLGuids)
+            List<string> LGuids = Lst.Select(x => x.LinhaGuid).ToList();
+            foreach (string Linha in LGuids)
             {
                 LstGuids.Add(new GuidPedidos(this.AnoLetivo.ToString(), Linha));
             }
@@ -838,8 +837,8 @@ namespace Faturacao
         {
             List<DetalheNotaCredito> Lst = this.LstNotasDebito.FindAll(x => string.IsNullOrEmpty(x.IdDoc) && !string.IsNullOrEmpty(x.LinhaGuid));
             List<GuidPedidos> LstGuids = new List<GuidPedidos>();
-            List<string> DistinctLGuids = Lst.Select(x => x.LinhaGuid).ToList();
-            foreach (string Linha in DistinctLGuids)
+            List<string> LGuids = Lst.Select(x => x.LinhaGuid).ToList();
+            foreach (string Linha in LGuids)
             {
                 LstGuids.Add(new GuidPedidos(this.AnoLetivo.ToString(), Linha));
             }
@@ -973,21 +972,21 @@ namespace Faturacao
                 return LDoc;
             }
 
-            foreach (DetalheNotaCredito DetCredito in this.LstNotasDebito)
+            foreach (DetalheNotaCredito DetDebito in this.LstNotasDebito)
             {
                 Documento LinhaND = new Documento();
 
-                LinhaND.Cliente.Nif = DetCredito.NifEntidade;
+                LinhaND.Cliente.Nif = DetDebito.NifEntidade;
                 LinhaND.Cliente.Nome = "";
-                LinhaND.IDdoc = DetCredito.IdDoc;
+                LinhaND.IDdoc = DetDebito.IdDoc;
 
-                LinhaND.Numero = DetCredito.Numero;
-                LinhaND.TipoDocumento = DetCredito.TipoDoc;
-                LinhaND.Serie = DetCredito.Serie;
-                LinhaND.DataDoc = DetCredito.DataDoc;
-                LinhaND.TotalDocumento = DetCredito.Valor;
-                LinhaND.DescricaoDoc = TipoDocumentosHelper.GetTipoDoc(DetCredito.IdDoc, DetCredito.TipoDoc, CnnIdent) + " " + DetCredito.Serie + "/" + DetCredito.Numero;
-                LinhaND.Anulado = DetCredito.Anulado;
+                LinhaND.Numero = DetDebito.Numero;
+                LinhaND.TipoDocumento = DetDebito.TipoDoc;
+                LinhaND.Serie = DetDebito.Serie;
+                LinhaND.DataDoc = DetDebito.DataDoc;
+                LinhaND.TotalDocumento = DetDebito.Valor;
+                LinhaND.DescricaoDoc = TipoDocumentosHelper.GetTipoDoc(DetDebito.IdDoc, DetDebito.TipoDoc, CnnIdent) + " " + DetDebito.Serie + "/" + DetDebito.Numero;
+                LinhaND.Anulado = DetDebito.Anulado;
                 LDoc.Add(LinhaND);
             }
             LDoc = LDoc.OrderBy(x => x.Cliente.Nome).ThenBy(y => y.Cliente.Nif).ToList();
@@ -1007,8 +1006,8 @@ namespace Faturacao
             }
             // An agenda counts as having documents if any line was invoiced, or if any credit note
             // or pending document exists. Debit notes are not checked.
-            bool Teste = this.LinhasAgenda.Exists(x => !string.IsNullOrWhiteSpace(x.DocGerado.IDdoc));
-            if (Teste)
+            bool TemLinhasComDocumento = this.LinhasAgenda.Exists(x => !string.IsNullOrWhiteSpace(x.DocGerado.IDdoc));
+            if (TemLinhasComDocumento)
             {
                 return true;
             }
@@ -1165,9 +1164,9 @@ namespace Faturacao
 
             if (LstNotasDebito != null)
             {
-                foreach (DetalheNotaCredito DetNc in LstNotasDebito)
+                foreach (DetalheNotaCredito DetNd in LstNotasDebito)
                 {
-                    foreach (var recibo in DetNc.ListaRecibos)
+                    foreach (var recibo in DetNd.ListaRecibos)
                     {
                         if (!String.IsNullOrEmpty(recibo.Id))
                         {
