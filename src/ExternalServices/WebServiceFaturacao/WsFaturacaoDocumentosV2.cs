@@ -130,10 +130,9 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             // turned into an array here.
             var response = client.Execute<APIResponse<List<byte>>>(request);
             // Any non-200 status, an empty envelope or missing bytes all give null. The status
-            // text and the server message are read but not returned, so callers only see null.
+            // text and the server message are not returned, so callers only see null.
             if (response.StatusCode != HttpStatusCode.OK)
             {
-                string Err = response.StatusDescription;
                 return null;
             }
             else
@@ -142,8 +141,6 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
                 { return null; }
                 else
                 {
-                    string Msg = response.Data.Message;
-
                     if (response.Data.Dados != null)
                     { return response.Data.Dados.ToArray(); }
                     else { return null; }
@@ -185,7 +182,6 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             var response = client.Execute<APIResponse<List<byte>>>(request);
             if (response.StatusCode != HttpStatusCode.OK)
             {
-                string Err = response.StatusDescription;
                 return null;
             }
             else
@@ -194,8 +190,6 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
                 { return null; }
                 else
                 {
-                    string Msg = response.Data.Message;
-
                     if (response.Data.Dados != null)
                     { return response.Data.Dados.ToArray(); }
                     else { return null; }
@@ -260,8 +254,6 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             request.AddParameter("application/json", ds, ParameterType.RequestBody);
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
-
-            APIResponse<Documento> Aux = new APIResponse<Documento>();
 
             var response = client.Execute<APIResponse<Documento>>(request);
 
@@ -352,8 +344,6 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
-            APIResponse<Documento> Aux = new APIResponse<Documento>();
-
             var response = client.Execute<APIResponse<Documento>>(request);
 
             if (response.StatusCode != HttpStatusCode.OK)
@@ -432,8 +422,6 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             request.AddBody(LstDoc);
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
-
-            APIResponse<Documento> Aux = new APIResponse<Documento>();
 
             var response = client.Execute<APIResponse<Documento>>(request);
 
@@ -548,7 +536,6 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
-                string Err = response.StatusDescription;
                 return null;
             }
             else
@@ -557,8 +544,6 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
                 { return null; }
                 else
                 {
-                    string Msg = response.Data.Message;
-
                     if (response.Data.Dados != null)
                     {
                         // For Mocambique, service codes are folded into the local ones: FAP and
@@ -814,8 +799,6 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             request.AddParameter("application/json", ds, ParameterType.RequestBody);
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
-
-            APIResponse<string> Aux = new APIResponse<string>();
 
             var response = client.Execute<APIResponse<string>>(request);
 
@@ -1737,7 +1720,6 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
 
             if (response.StatusCode != HttpStatusCode.OK)
             {
-                string _Status = response.StatusDescription;
                 return new List<DocumentosPendentes>();
             }
             else
@@ -1748,8 +1730,6 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
                 }
                 else
                 {
-                    string _Msg = response.Data.Message;
-
                     if (response.Data.Dados == null)
                     {
                         return new List<DocumentosPendentes>();
