@@ -1606,10 +1606,10 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             var client = new RestClient(DadosAcesso.WsUrl);
             var request = new RestRequest("api/Primavera/Documentosv2/GetValorPendente", Method.POST);
 
-            string seriesSerialized = JsonConvert.SerializeObject(Ids);
+            string idsSerializados = JsonConvert.SerializeObject(Ids);
             request.RequestFormat = DataFormat.Json;
 
-            request.AddParameter("application/json", seriesSerialized, ParameterType.RequestBody);
+            request.AddParameter("application/json", idsSerializados, ParameterType.RequestBody);
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
 
@@ -1891,10 +1891,10 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             var client = new RestClient(DadosAcesso.WsUrl);
             var request = new RestRequest("api/Primavera/Documentosv2/Historico", Method.POST);
 
-            string seriesSerialized = JsonConvert.SerializeObject(Filtro);
+            string filtroSerializado = JsonConvert.SerializeObject(Filtro);
             request.RequestFormat = DataFormat.Json;
 
-            request.AddParameter("application/json", seriesSerialized, ParameterType.RequestBody);
+            request.AddParameter("application/json", filtroSerializado, ParameterType.RequestBody);
 
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
@@ -1945,10 +1945,10 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
             var client = new RestClient(DadosAcesso.WsUrl);
             var request = new RestRequest("api/Primavera/Documentosv2/ExtratoCCGeral/v2", Method.POST);
 
-            string seriesSerialized = JsonConvert.SerializeObject(Filtro);
+            string filtroSerializado = JsonConvert.SerializeObject(Filtro);
             request.RequestFormat = DataFormat.Json;
 
-            request.AddParameter("application/json", seriesSerialized, ParameterType.RequestBody);
+            request.AddParameter("application/json", filtroSerializado, ParameterType.RequestBody);
 
 
             client.Authenticator = new HttpBasicAuthenticator(DadosAcesso.Nif, DadosAcesso.Secret);
