@@ -583,7 +583,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
         public byte[] ImprimirListaDocumentosVenda(List<Documento> LstDocs, int IdVia, bool A5, bool ComLogotipo, string IBAN, string cnnIdent, double txaEuroMetical)
         {
 
-            List<Stream> LstByteArray = new List<Stream>();
+            List<Stream> LstPdfs = new List<Stream>();
 
             foreach (Documento D in LstDocs)
             {
@@ -592,11 +592,11 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
                 {
                     Stream stream = new MemoryStream(Pdf);
 
-                    LstByteArray.Add(stream);
+                    LstPdfs.Add(stream);
                 }
             }
 
-            return Utils.JuntarVariosPDFsNumSo(LstByteArray);
+            return Utils.JuntarVariosPDFsNumSo(LstPdfs);
         }
 
         /// <summary>
