@@ -702,7 +702,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
                     Msg = response.Data.Message;
                     if (response.Data.Dados != null)
                     {
-                        response.Data.Dados.TipoDocumento = (CodTipoDoc);
+                        response.Data.Dados.TipoDocumento = CodTipoDoc;
                     }
                     return response.Data.Dados;
 
