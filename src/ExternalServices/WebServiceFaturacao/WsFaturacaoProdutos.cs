@@ -74,9 +74,7 @@ namespace Faturacao.ExternalServices.WebServiceFaturacao
         public List<ArtigoExterno> GetLstProdutos(out string Msg)
         {
             WsService InterfaceWs = new WsService(DadosAcesso, "api/Primavera/Produtos/GetLista");
-            List<ArtigoExterno> Lista = InterfaceWs.GetTabela<ArtigoExterno>(out Msg);
-
-            return Lista;
+            return InterfaceWs.GetTabela<ArtigoExterno>(out Msg);
         }
 
         public List<Artigos> GetProdutos(out string Msg)
