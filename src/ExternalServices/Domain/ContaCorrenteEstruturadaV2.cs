@@ -32,13 +32,12 @@ namespace Faturacao.ExternalServices.Domain
                     ContaCorrente cc = new ContaCorrente();
                     cc.Documento = linDet.Documento;
                     cc.DataDoc = linDet.DataDoc;
-                    // Credit, debit and balance are cast to double to fit the flat row type.
-                    cc.Credito = (double)linDet.Credito;
-                    cc.Debito = (double)linDet.Debito;
+                    cc.Credito = linDet.Credito;
+                    cc.Debito = linDet.Debito;
                     cc.IdDoc = linDet.IdDoc;
                     cc.NifCliente = conta.LinhaCabecalho.NifCliente;
                     cc.Numero = linDet.Numero;
-                    cc.Saldo = (double)linDet.Saldo;
+                    cc.Saldo = linDet.Saldo;
                     cc.Serie = linDet.Serie;
                     cc.TipoDoc = linDet.TipoDoc;
                     cc.NomeCliente = conta.LinhaCabecalho.NomeCliente;
