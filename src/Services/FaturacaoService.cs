@@ -37,36 +37,36 @@ namespace Faturacao.Services
             // culture, so the later FindAll must build the key the same way to match.
             List<string> Chaves = Agenda.LinhasAgenda.Select(x => x.IdPlano + "#" + x.IdProduto + "#" + x.DataFaturacaoEsperada).Distinct().ToList();
             LinhaAgendaAgrupada LaA;
-            List<LinhaAgenda> LinhasComAgr;
+            List<LinhaAgenda> LinhasAluno;
             foreach (string Chave in Chaves)
             {
                 LaA = new LinhaAgendaAgrupada();
                 ///DEVOLVE EM PRIMEIRO LUGAR TODOS AS LINHAS QUE TÊM IDRESPONSAVEL = 0, QUE CORRESPONDEM ÁS DO ALUNO.
                 ///DE SEGUIDA DEVOLVE TODAS AS DO RESPONSÁVEL
-                List<LinhaAgenda> Linha = Agenda.LinhasAgenda.FindAll(x => x.IdPlano + "#" + x.IdProduto + "#" + x.DataFaturacaoEsperada == Chave);
+                List<LinhaAgenda> LinhasDaChave = Agenda.LinhasAgenda.FindAll(x => x.IdPlano + "#" + x.IdProduto + "#" + x.DataFaturacaoEsperada == Chave);
                 // FindAll cannot return an empty list for a key taken from the same list. This
                 // only guards against LinhasAgenda changing between the two reads.
-                if (Linha.Count == 0) continue;
-                LinhasComAgr = Linha.FindAll(x => x.IdResponsavel == 0);
+                if (LinhasDaChave.Count == 0) continue;
+                LinhasAluno = LinhasDaChave.FindAll(x => x.IdResponsavel == 0);
                 LinhaAgenda PrLinha = null;
-                if (LinhasComAgr.Count == 0)
+                if (LinhasAluno.Count == 0)
                 {
                     // Lines with no student entry can only belong to responsibles. That first line
                     // is still added to Linhas below, so it appears both as principal and in
                     // Linhas.
-                    PrLinha = Linha.FirstOrDefault();
+                    PrLinha = LinhasDaChave.FirstOrDefault();
                 }
                 else
                 {
-                    PrLinha = LinhasComAgr.FirstOrDefault();
-                    if (LinhasComAgr.Count > 1)
+                    PrLinha = LinhasAluno.FirstOrDefault();
+                    if (LinhasAluno.Count > 1)
                     {
                         LaA.Linhas = new List<LinhaAgenda>();
                         // Starts at 1 because index 0 is already LinhaPrincipal. For three student
                         // lines, Linhas gets the 2nd and 3rd.
-                        for (int x = 1; x < LinhasComAgr.Count; x++)
+                        for (int x = 1; x < LinhasAluno.Count; x++)
                         {
-                            LaA.Linhas.Add(LinhasComAgr[x]);
+                            LaA.Linhas.Add(LinhasAluno[x]);
                         }
                     }
                 }
@@ -74,11 +74,11 @@ namespace Faturacao.Services
                 
                 // Every responsible line is appended after the extra student lines, giving the
                 // order students then responsibles.
-                if (Linha.Exists(x => x.IdResponsavel > 0))
+                if (LinhasDaChave.Exists(x => x.IdResponsavel > 0))
                 {
                     if (LaA.Linhas == null)
                         LaA.Linhas = new List<LinhaAgenda>();
-                    foreach (LinhaAgenda Lin in Linha.Where(x => x.IdResponsavel > 0))
+                    foreach (LinhaAgenda Lin in LinhasDaChave.Where(x => x.IdResponsavel > 0))
                     {
                         LaA.Linhas.Add(Lin);
                     }
@@ -977,20 +977,17 @@ namespace Faturacao.Services
                 List<ExtratoDocumentosContaCorrente> Documentos = Lista.FindAll(x => x.Nif == Nif);
                 if (Documentos.Count == 0) continue;
                 ExtratoDocumentosContaCorrente Ex = Documentos.FirstOrDefault();
-                // The names are swapped: ValorCredito sums debit-type documents and ValorDebito
-                // sums credit-type ones. The header maps them back, so Saldo means debits minus
-                // credits.
-                decimal ValorCredito = Documentos.FindAll(x => DocsDebito.Contains(x.TipoDoc)).Sum(x => (decimal)x.Total);
-                decimal ValorDebito = Documentos.FindAll(x => DocsCredito.Contains(x.TipoDoc)).Sum(x => (decimal)x.Total);
+                decimal ValorDebito = Documentos.FindAll(x => DocsDebito.Contains(x.TipoDoc)).Sum(x => (decimal)x.Total);
+                decimal ValorCredito = Documentos.FindAll(x => DocsCredito.Contains(x.TipoDoc)).Sum(x => (decimal)x.Total);
                 // Credit documents arrive as negative totals. Abs makes them positive before
                 // subtracting.
-                ValorDebito = Math.Abs(ValorDebito);
-                decimal VAlorSaldo = ValorCredito - ValorDebito;
+                ValorCredito = Math.Abs(ValorCredito);
+                decimal VAlorSaldo = ValorDebito - ValorCredito;
                 ContaCorrenteEstruturada ContaEstruturada = new ContaCorrenteEstruturada();
                 //cabeçalho
                 ContaEstruturada.LinhaCabecalho.NifCliente = Nif;
-                ContaEstruturada.LinhaCabecalho.Credito = (double)ValorDebito;
-                ContaEstruturada.LinhaCabecalho.Debito = (double)ValorCredito;
+                ContaEstruturada.LinhaCabecalho.Credito = (double)ValorCredito;
+                ContaEstruturada.LinhaCabecalho.Debito = (double)ValorDebito;
                 ContaEstruturada.LinhaCabecalho.Documento = "";
                 ContaEstruturada.LinhaCabecalho.NomeCliente = Ex.NomeCliente;
                 ContaEstruturada.LinhaCabecalho.Saldo = (double)VAlorSaldo;
@@ -1210,7 +1207,7 @@ namespace Faturacao.Services
         }
         public Dictionary<string,List<LinhaPendentes>> GetDcNifLinhasPendendentes(string CnnIdent)
         {
-            Dictionary<string, List<LinhaPendentes>> DcUrls= new Dictionary<string, List<LinhaPendentes>>();
+            Dictionary<string, List<LinhaPendentes>> DcNifLinhas= new Dictionary<string, List<LinhaPendentes>>();
 
             AcessoAoServico ServAcc = new AcessoAoServico(CnnIdent);
             AcessoServico Ac = ServAcc.Get(1);//null verifica-se enquanto não houver ligação a primavera via WS
@@ -1220,16 +1217,16 @@ namespace Faturacao.Services
             string Erros = "";
             List<LinhaPendentes> LinhasPendentes = FaturacaoDoc.GetLinhasPendentes(out Erros);
             if (LinhasPendentes == null)
-                return DcUrls;
+                return DcNifLinhas;
 
             foreach (LinhaPendentes Linha in LinhasPendentes)
             {
-                if (!DcUrls.ContainsKey(Linha.NIF))
-                    DcUrls.Add(Linha.NIF, new List<LinhaPendentes>());
-                DcUrls[Linha.NIF].Add(Linha);
+                if (!DcNifLinhas.ContainsKey(Linha.NIF))
+                    DcNifLinhas.Add(Linha.NIF, new List<LinhaPendentes>());
+                DcNifLinhas[Linha.NIF].Add(Linha);
             }
 
-            return DcUrls;
+            return DcNifLinhas;
         }
 
         public List<Documento> GetDocumentosVendaInvalidos(string CnnIdent)
@@ -1267,10 +1264,10 @@ namespace Faturacao.Services
                 if(!DcDocs.ContainsKey(D.IdDoc))
                 {
                     Documento Do = new Documento();
-                    DadosCliente Xc = new DadosCliente();
-                    Xc.Nif = D.Nif;
-                    Xc.Nome = D.NomeCliente;
-                    Do.Cliente = Xc;
+                    DadosCliente ClienteDoc = new DadosCliente();
+                    ClienteDoc.Nif = D.Nif;
+                    ClienteDoc.Nome = D.NomeCliente;
+                    Do.Cliente = ClienteDoc;
                     Do.DataDoc = D.DataDoc;
                     Do.DataVencimento = D.DataVenc;
                     // A due date that is missing or set to the placeholder falls back to the
@@ -1320,7 +1317,7 @@ namespace Faturacao.Services
         /// <returns></returns>
         public Dictionary<string, List<LinhasLiq>> GetDcIdLinhasRecibosSemValores(DateTime DataInicio,DateTime DataFim,string CnnIdent)
         {
-            Dictionary<string, List<LinhasLiq>> DcUrls = new Dictionary<string, List<LinhasLiq>>();
+            Dictionary<string, List<LinhasLiq>> DcIdLinhas = new Dictionary<string, List<LinhasLiq>>();
 
             AcessoAoServico ServAcc = new AcessoAoServico(CnnIdent);
             AcessoServico Ac = ServAcc.Get(1);//null verifica-se enquanto não houver ligação a primavera via WS
@@ -1330,13 +1327,13 @@ namespace Faturacao.Services
             string Erros = "";
             List<LinhasLiq> LinhasLiquidacoes = FaturacaoDoc.GetLinhasRecibosSemValores(DataInicio,DataFim, out Erros);
             if (LinhasLiquidacoes == null)
-                return DcUrls;
+                return DcIdLinhas;
 
             // Groups by the liquidation line's id. The result is keyed by receipt document id, to
             // match IdDoc in the statement.
-            DcUrls = LinhasLiquidacoes.GroupBy(x => x.id).ToDictionary(x => x.Key, x => x.ToList());
+            DcIdLinhas = LinhasLiquidacoes.GroupBy(x => x.id).ToDictionary(x => x.Key, x => x.ToList());
 
-            return DcUrls;
+            return DcIdLinhas;
         }
 
         /// <summary>
@@ -1346,7 +1343,7 @@ namespace Faturacao.Services
         /// <returns></returns>
         public Dictionary<string, List<LinhaPendentes>> GetDcIdDocLinhasDocumento(DateTime DataInicio, DateTime DataFim, string CnnIdent)
         {
-            Dictionary<string, List<LinhaPendentes>> DcUrls = new Dictionary<string, List<LinhaPendentes>>();
+            Dictionary<string, List<LinhaPendentes>> DcIdDocLinhas = new Dictionary<string, List<LinhaPendentes>>();
 
             AcessoAoServico ServAcc = new AcessoAoServico(CnnIdent);
             AcessoServico Ac = ServAcc.Get(1);//null verifica-se enquanto não houver ligação a primavera via WS
@@ -1356,16 +1353,16 @@ namespace Faturacao.Services
             string Erros = "";
             List<LinhaPendentes> LinhasDocumentos = FaturacaoDoc.GetLinhasDocumentos(DataInicio, DataFim,out Erros);
             if (LinhasDocumentos == null)
-                return DcUrls;
+                return DcIdDocLinhas;
 
             foreach (LinhaPendentes Linha in LinhasDocumentos)
             {
-                if (!DcUrls.ContainsKey(Linha.IdDoc))
-                    DcUrls.Add(Linha.IdDoc, new List<LinhaPendentes>());
-                DcUrls[Linha.IdDoc].Add(Linha);
+                if (!DcIdDocLinhas.ContainsKey(Linha.IdDoc))
+                    DcIdDocLinhas.Add(Linha.IdDoc, new List<LinhaPendentes>());
+                DcIdDocLinhas[Linha.IdDoc].Add(Linha);
             }
 
-            return DcUrls;
+            return DcIdDocLinhas;
         }
 
         /// <summary>
@@ -1375,7 +1372,7 @@ namespace Faturacao.Services
         /// <returns></returns>
         public Dictionary<string, List<LinhaPendentes>> GetDcIdDocLinhasPendendentes(string CnnIdent)
         {
-            Dictionary<string, List<LinhaPendentes>> DcUrls = new Dictionary<string, List<LinhaPendentes>>();
+            Dictionary<string, List<LinhaPendentes>> DcIdDocLinhas = new Dictionary<string, List<LinhaPendentes>>();
 
             AcessoAoServico ServAcc = new AcessoAoServico(CnnIdent);
             AcessoServico Ac = ServAcc.Get(1);//null verifica-se enquanto não houver ligação a primavera via WS
@@ -1385,16 +1382,16 @@ namespace Faturacao.Services
             string Erros = "";
             List<LinhaPendentes> LinhasPendentes = FaturacaoDoc.GetLinhasPendentes(out Erros);
             if (LinhasPendentes == null)
-                return DcUrls;
+                return DcIdDocLinhas;
 
             foreach (LinhaPendentes Linha in LinhasPendentes)
             {
-                if (!DcUrls.ContainsKey(Linha.IdDoc))
-                    DcUrls.Add(Linha.IdDoc, new List<LinhaPendentes>());
-                DcUrls[Linha.IdDoc].Add(Linha);
+                if (!DcIdDocLinhas.ContainsKey(Linha.IdDoc))
+                    DcIdDocLinhas.Add(Linha.IdDoc, new List<LinhaPendentes>());
+                DcIdDocLinhas[Linha.IdDoc].Add(Linha);
             }
 
-            return DcUrls;
+            return DcIdDocLinhas;
         }
 
         public List<DocumentosHistorico> GetDocsPrimaveraNaoPresentesAgenda(string CnnIdent, int AnoLetivo,string NIFEscola)
