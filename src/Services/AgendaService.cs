@@ -44,7 +44,6 @@ namespace Faturacao.Services
 
             Artigos artProd = apiArtServ.Get("PR0006");
 
-            int idProdMulta=0;
             // Stops before touching any schedule when that article is missing, so no partial save
             // happens.
             if (artProd == null)
@@ -52,7 +51,7 @@ namespace Faturacao.Services
                 return new ResultadoOperacao() { Sucesso = false, Mensagem = "O produto multa não está sincronizado" };
             }
 
-            idProdMulta = artProd.Id;
+            int idProdMulta = artProd.Id;
 
             // Each entry maps a responsible person's NIF (key) to a student id (value) used to
             // look up that student's schedule.

@@ -613,10 +613,8 @@ namespace Faturacao.Services
             if (Remessa == null) return null;
             DateTime Data = DateTime.Now;
             CEPAservice CEPA = new CEPAservice();
-            //obter local de gravação do ficheiro
-            string PhysicalWebPathLocal = PhysicalWebPath;
             //faz a verificação do caminho da pasta dos ficheiros SEPA
-            string PathSEPA = Path.Combine(PhysicalWebPathLocal, "FICHEIROS_SEPA");
+            string PathSEPA = Path.Combine(PhysicalWebPath, "FICHEIROS_SEPA");
             if (!Directory.Exists(PathSEPA))
             {
                 Directory.CreateDirectory(PathSEPA);
@@ -1045,10 +1043,7 @@ namespace Faturacao.Services
                         StringBuilder Sb = new StringBuilder();
                         foreach (LinhasLiq Linha in ListLinhas)
                         {
-                            string TipoDocOrig = Linha.TipoDocOrig;
-                            string SerieOrig = Linha.SerieOrig;
-                            int NumDocOrig = Linha.NumDocOrig;
-                            Sb.AppendLine(string.Format("{0} {1}\\{2}", TipoDocOrig, SerieOrig, NumDocOrig));
+                            Sb.AppendLine(string.Format("{0} {1}\\{2}", Linha.TipoDocOrig, Linha.SerieOrig, Linha.NumDocOrig));
                         }
                         LinhaExtrato.Obs = Sb.ToString();
                     }
@@ -1101,8 +1096,7 @@ namespace Faturacao.Services
             }
             else
             {
-                var logs = new LogsService().ReadAll();
-                ListEmissao = logs.ToList();
+                ListEmissao = new LogsService().ReadAll().ToList();
               
             }
                 
@@ -1331,9 +1325,7 @@ namespace Faturacao.Services
 
             // Groups by the liquidation line's id. The result is keyed by receipt document id, to
             // match IdDoc in the statement.
-            DcIdLinhas = LinhasLiquidacoes.GroupBy(x => x.id).ToDictionary(x => x.Key, x => x.ToList());
-
-            return DcIdLinhas;
+            return LinhasLiquidacoes.GroupBy(x => x.id).ToDictionary(x => x.Key, x => x.ToList());
         }
 
         /// <summary>
@@ -1433,8 +1425,7 @@ namespace Faturacao.Services
                     ListaDocsPrimavera.Add(Doc);
                 }
             }
-            ListaDocsPrimavera = ListaDocsPrimavera.OrderBy(x => x.DataUltimaActualizacao).ToList();
-            return ListaDocsPrimavera;
+            return ListaDocsPrimavera.OrderBy(x => x.DataUltimaActualizacao).ToList();
 
         }
     }

@@ -43,9 +43,7 @@ namespace Faturacao.Services
         public List<string> CriaProdutosNoPrimavera()
         {
             List<Artigos> LstProdutos = GetProdutos();
-            List<string> lstErros = CriaProdutosNoPrimavera(LstProdutos);
-
-            return lstErros;
+            return CriaProdutosNoPrimavera(LstProdutos);
         }
 
         public List<string> CriaProdutosNoPrimavera(List<Artigos> LstProdutos)
