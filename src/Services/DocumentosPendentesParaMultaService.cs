@@ -167,7 +167,7 @@ namespace Faturacao.Services
                     Quantidade = 1,
                     Valor = docMulta.ValorMulta
                 };
-                documento = new Documento(dadosCliente, new List<LinhasDocumento>() { linhaDocumento }.ToList());
+                documento = new Documento(dadosCliente, new List<LinhasDocumento>() { linhaDocumento });
                 // The series is the current calendar year, not the school year.
                 documento.Serie = DateTime.Now.Year.ToString();
                 documento.CDU_ANO = docMulta.AnoCurricular;

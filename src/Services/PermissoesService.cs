@@ -59,7 +59,7 @@ namespace Faturacao.Services
                 };
 
                 // Assumes Get() never returns null; a null list would throw here.
-                List<PermissaoFuncionario> permissoesFunc = permissoesGuardadas.FindAll(x => x.FK_Func == func.PK_Funcionario).ToList();
+                List<PermissaoFuncionario> permissoesFunc = permissoesGuardadas.FindAll(x => x.FK_Func == func.PK_Funcionario);
                 permFunc.Permissoes = PermissoesFuncionario(func, permissoesFunc);
 
                 perms.Add(permFunc);
