@@ -139,7 +139,7 @@ namespace Faturacao.Logs
                     GravaLogEmissaoDocumento(DadosDoc, IDUtilizador, FromMenu);
                 }
             }
-            catch { };
+            catch { }
         }
         /// <summary>
         /// No try/catch here; when called directly, failures reach the caller.
@@ -206,7 +206,7 @@ namespace Faturacao.Logs
                 Save(log);
             }
             catch
-            { }; ;
+            { }
         }
 
         /// <summary>
@@ -228,7 +228,7 @@ namespace Faturacao.Logs
                 Save(log);
             }
             catch
-            { };
+            { }
         }
                 
         /// <summary>
@@ -253,7 +253,7 @@ namespace Faturacao.Logs
                 Save(log);
             }
             catch
-            { };
+            { }
         }
 
     }
