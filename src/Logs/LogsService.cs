@@ -19,7 +19,7 @@ namespace Faturacao.Logs
         /// </summary>
         public void Save<T>(Faturacao.Logs.Models.GenericLog<T> log) where T : IDesc
         {
-            var tmp = new LogFat
+            var logFat = new LogFat
             {
                 DataMember = log.Model.SerializeToString(),
                 ClassName = log.ClassName,
@@ -29,7 +29,7 @@ namespace Faturacao.Logs
                 FromMenu = log.FromMenu
             };
             var db = new DBASE.LogDBService();
-            db.Save(tmp);
+            db.Save(logFat);
         }
         /// <summary>
         /// Looks up, in the log database, the user IDs recorded for the given class names within
@@ -38,8 +38,7 @@ namespace Faturacao.Logs
         public Dictionary<string, string> GetDicNomeUtilizador(string conUsers, string[] logName, DateTime start, DateTime ends)
         {
             var users = new Faturacao.DBASE.LogDBService().Users(logName, start, ends);
-            var result = PermissoesService.GetUtilizadores(users, conUsers);
-            return result;
+            return PermissoesService.GetUtilizadores(users, conUsers);
         }
 
         /// <summary>
@@ -49,9 +48,8 @@ namespace Faturacao.Logs
         public IEnumerable<EmissaoFaturaRecibo> GetEmissaoFaturaRecibo(string idUser)
         {
             List<EmissaoFaturaRecibo> result = new List<EmissaoFaturaRecibo>();
-            var tmp = new EmissaoFaturaRecibo();
             string[] names = new string[] {
-                tmp.GetType().Name,
+                new EmissaoFaturaRecibo().GetType().Name,
                 new EmissaoRecibo().GetType().Name
             };
              
@@ -73,9 +71,8 @@ namespace Faturacao.Logs
         public IEnumerable<EmissaoFaturaRecibo> ReadAll()
         {
             List<EmissaoFaturaRecibo> result = new List<EmissaoFaturaRecibo>();
-            var tmp = new EmissaoFaturaRecibo();
             string[] names = new string[] {
-                tmp.GetType().Name,
+                new EmissaoFaturaRecibo().GetType().Name,
                 new EmissaoRecibo().GetType().Name
             };
 
@@ -93,10 +90,9 @@ namespace Faturacao.Logs
         public IEnumerable<EnvioDeEmail> ReadAllEnvioDeEmail()
         {
             List<EnvioDeEmail> result = new List<EnvioDeEmail>();
-            var tmp = new EnvioDeEmail();
             // Both entries give the same type name, so only EnvioDeEmail records are matched.
             string[] names = new string[] {
-                tmp.GetType().Name,
+                new EnvioDeEmail().GetType().Name,
                 new EnvioDeEmail().GetType().Name
             };
 
