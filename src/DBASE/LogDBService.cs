@@ -14,8 +14,7 @@ namespace Faturacao.DBASE
         {
             using (IDbConnection db = DBFactory.Open())
             {
-                var shipments = db.Select<LogFat>();
-                return shipments;
+                return db.Select<LogFat>();
             }
         }
 
@@ -43,8 +42,8 @@ namespace Faturacao.DBASE
         {
             using (IDbConnection db = DBFactory.Open())
             {
-                var shipments = db.Select<LogFat>();
-				return shipments.ToArray().Select(x=>x.IDUtilizador).Distinct();
+                var rows = db.Select<LogFat>();
+				return rows.ToArray().Select(x=>x.IDUtilizador).Distinct();
             }
         }
 
@@ -68,8 +67,8 @@ namespace Faturacao.DBASE
         {
             using (IDbConnection db = DBFactory.Open())
             {
-                var shipments = db.Select<LogFat>();
-                return shipments.ToArray().Select(x => x.ClassName).Distinct();
+                var rows = db.Select<LogFat>();
+                return rows.ToArray().Select(x => x.ClassName).Distinct();
             }
         }
 
