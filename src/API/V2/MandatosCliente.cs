@@ -45,51 +45,51 @@ namespace Faturacao.API.V2
 
         public Dictionary<int, Mandatos> GetDcIdMandato()
         {
-            Dictionary<int, Mandatos> ldctm = new Dictionary<int, Mandatos>();
+            Dictionary<int, Mandatos> dcMandatos = new Dictionary<int, Mandatos>();
             List<Mandatos> lstMAndatos = Get();
             foreach (Mandatos mand in lstMAndatos)
             {
                 // Ids are unique keys, so this guard only protects the dictionary against a
                 // repeated row.
-                if (!ldctm.ContainsKey(mand.Id))
+                if (!dcMandatos.ContainsKey(mand.Id))
                 {
-                    ldctm.Add(mand.Id, mand);
+                    dcMandatos.Add(mand.Id, mand);
                 }
             }
-            return ldctm;
+            return dcMandatos;
         }
 
         public Dictionary<string, Mandatos> GetDcIdStrMandato()
         {
-            Dictionary<string, Mandatos> ldctm = new Dictionary<string, Mandatos>();
+            Dictionary<string, Mandatos> dcMandatos = new Dictionary<string, Mandatos>();
             List<Mandatos> lstMAndatos = Get();
             foreach (Mandatos mand in lstMAndatos)
             {
                 string str = mand.GetMandatoStr();
                 // When two mandates produce the same string, the first one returned by the query
                 // wins and the rest are dropped.
-                if (!ldctm.ContainsKey(str))
+                if (!dcMandatos.ContainsKey(str))
                 {
-                    ldctm.Add(str, mand);
+                    dcMandatos.Add(str, mand);
                 }
             }
-            return ldctm;
+            return dcMandatos;
         }
 
         public Dictionary<string, Mandatos> GetDcNifsAtivos()
         {
-            Dictionary<string, Mandatos> ldctm = new Dictionary<string, Mandatos>();
+            Dictionary<string, Mandatos> dcMandatos = new Dictionary<string, Mandatos>();
             List<Mandatos> lstMAndatos = GetAtivos();
             foreach (Mandatos mand in lstMAndatos)
             {
                 // If several mandates with one tax number are active, only the first one returned
                 // by the query is kept.
-                if (!ldctm.ContainsKey(mand.NIF))
+                if (!dcMandatos.ContainsKey(mand.NIF))
                 {
-                    ldctm.Add(mand.NIF, mand);
+                    dcMandatos.Add(mand.NIF, mand);
                 }
             }
-            return ldctm;
+            return dcMandatos;
         }
 
         public List<Mandatos> GetNIF(string NIF)
