@@ -104,8 +104,6 @@ namespace Faturacao.API.V2
             // year is the one kept.
             RemessaBancaria RemBancaria = new RemessaBancaria(DateTime.Now.Year, DateTime.Today, 0, DataCobranca);
 
-            var apiAgenda = new Faturacao.API.V1.AgendasDePagamentos(CnnStr);
-
             var ApiMandatos = new MandatosCliente(CnnStr);
             // Keyed by NIF; when two active mandates share a NIF, the first one returned wins and
             // the rest are ignored.
