@@ -322,12 +322,12 @@ namespace Faturacao.API.V2
             Dictionary<string, Mandatos> DcNifMandaros = ApiMandatos.GetDcNifsAtivos();
 
             // Only pupils with at least one financial payer are considered.
-            var LstIdsAlunosComDDAtivos = DcResponsaveis.Select(x => x.Value.IdAluno).Distinct().ToList();
+            var LstIdsAlunosComResponsaveis = DcResponsaveis.Select(x => x.Value.IdAluno).Distinct().ToList();
             Dictionary<int, List<string>> DcIdAgendaListNifsResp = AgendaApi.GetDcIdAgendaNifsResponsaveis(LstAgenda, DcResponsaveis);
 
             foreach (AgendaPagamento Agenda in LstAgenda)
             {
-                if (LstIdsAlunosComDDAtivos.Contains(Agenda.IdAluno))
+                if (LstIdsAlunosComResponsaveis.Contains(Agenda.IdAluno))
                 {
                     Lista.AddRange(Agenda.GetDocumentosVendaDebitoDireto(true));
                 }
@@ -401,26 +401,26 @@ namespace Faturacao.API.V2
                 // Newest first, so the first line added for a document comes from its latest
                 // batch.
                 List<RemessaBancaria> LstCobrancasRecibo = Get().OrderByDescending(x => x.Id).ToList();
-                List<LinhasRemessasBanc> LstTodasLinhasCobrancas = new List<LinhasRemessasBanc>();
+                List<LinhasRemessasBanc> LstLinhasSemResposta = new List<LinhasRemessasBanc>();
                 foreach (RemessaBancaria Cobranca in LstCobrancasRecibo.FindAll(x => string.IsNullOrWhiteSpace(x.RespCodigoMsgCabecalho)))
                 {
-                    LstTodasLinhasCobrancas.AddRange(Cobranca.LinhasRem);
+                    LstLinhasSemResposta.AddRange(Cobranca.LinhasRem);
                 }
-                List<LinhasRemessasBanc> LstLinhasRejeitadas = new List<LinhasRemessasBanc>();
+                List<LinhasRemessasBanc> LstTodasLinhas = new List<LinhasRemessasBanc>();
                 foreach (RemessaBancaria Cobranca in LstCobrancasRecibo)
                 {
-                    LstLinhasRejeitadas.AddRange(Cobranca.LinhasRem);
+                    LstTodasLinhas.AddRange(Cobranca.LinhasRem);
                 }
                 // Lines with code 0000 from every batch mark a document as accepted.
-                List<LinhasRemessasBanc> LstLinhasReenviadas = LstLinhasRejeitadas.FindAll(x => x.CodigoReversao == "0000");
+                List<LinhasRemessasBanc> LstLinhasAceites = LstTodasLinhas.FindAll(x => x.CodigoReversao == "0000");
 
-                List<string> LstIdsDocsAceites = LstLinhasReenviadas.Select(x => x.IDDocOrig).Distinct().ToList();
+                List<string> LstIdsDocsAceites = LstLinhasAceites.Select(x => x.IDDocOrig).Distinct().ToList();
 
-                List<string> LstIdsDocsRecuperados = LstTodasLinhasCobrancas.Select(x => x.IDDocOrig).Distinct().ToList();
+                List<string> LstIdsDocsSemResposta = LstLinhasSemResposta.Select(x => x.IDDocOrig).Distinct().ToList();
 
                 // Documents in batches with no header response yet are treated as still in
                 // progress and left out as well.
-                LstIdsDocsAceites.AddRange(LstIdsDocsRecuperados);
+                LstIdsDocsAceites.AddRange(LstIdsDocsSemResposta);
 
                 List<RemessaBancaria> LstCobrancas = LstCobrancasRecibo.FindAll(x => x.IdFicheiro > 0);
 
@@ -443,8 +443,8 @@ namespace Faturacao.API.V2
                         {
                            if (!DcIdDocRecibos.ContainsKey(LinhaRem.IDDocOrig) || DcIdDocRecibos[LinhaRem.IDDocOrig].Count <= 0)
                            {
-                               LinhasRemessasBanc IsLinhaLista = Lista.Find(x => x.IDDocOrig == LinhaRem.IDDocOrig);
-                               if (IsLinhaLista == null)
+                               LinhasRemessasBanc LinhaNaLista = Lista.Find(x => x.IDDocOrig == LinhaRem.IDDocOrig);
+                               if (LinhaNaLista == null)
                                {
                                    Lista.Add(LinhaRem);
                                }                               
@@ -508,7 +508,7 @@ namespace Faturacao.API.V2
         /// </summary>
         public EstadoCobranca GetInformacaoMandatoUltimaCobranca(string Mandato)
         {
-            EstadoCobranca DcInfo = null;
+            EstadoCobranca UltimoEstado = null;
             List<RemessaBancaria> LstCobrancas = Get().FindAll(x => x.LinhasRem.Any(y => y.Mandato == Mandato)).OrderByDescending(x => x.Id).ToList();
             foreach (RemessaBancaria cobranca in LstCobrancas)
             {
@@ -516,16 +516,16 @@ namespace Faturacao.API.V2
                 {
                     if (LinhaRem.Mandato == Mandato)
                     {
-                        DcInfo = new EstadoCobranca(LinhaRem.Mandato, cobranca.DataCobranca, LinhaRem.EstadoCobranca, LinhaRem.CodigoReversao, LinhaRem.DescricaoReversao);
+                        UltimoEstado = new EstadoCobranca(LinhaRem.Mandato, cobranca.DataCobranca, LinhaRem.EstadoCobranca, LinhaRem.CodigoReversao, LinhaRem.DescricaoReversao);
                         break;
                     }
                 }
-                if (DcInfo != null)
+                if (UltimoEstado != null)
                 {
                     break;
                 }
             }
-            return DcInfo;
+            return UltimoEstado;
         }
     }
 }
